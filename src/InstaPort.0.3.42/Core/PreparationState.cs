@@ -16,7 +16,7 @@ namespace InstaPort.Core {
 
         public void Assess(double now, bool authoritativeHost, bool nativeCoverage,
             bool objectsReady, bool fullManifest, bool receivedObjects, double replyAge) {
-            Path = authoritativeHost && objectsReady ? PreparationPath.SetArea
+            Path = authoritativeHost && objectsReady ? PreparationPath.HostLoadedArea
                 : nativeCoverage ? PreparationPath.MeshCoverage : PreparationPath.RemoteManifest;
             ObjectsReady = objectsReady && (LocalArea
                 || fullManifest && receivedObjects && !double.IsNaN(replyAge) && !double.IsInfinity(replyAge) && replyAge >= 0d && replyAge <= 2.5);

@@ -1,0 +1,3 @@
+namespace InstaPort.Core {
+    public enum PreparationPath { RemoteManifest, MeshCoverage, HostLoadedArea }
+}

@@ -1,0 +1,3 @@
+namespace InstaPort.Core {
+    public enum PreviewAction { Render, Hold, Hide }
+}

@@ -1,0 +1,3 @@
+namespace InstaPort.Core {
+    public enum StreamingMode { Suspended, Playing, PortalTransit, InitialLoading }
+}

@@ -1,0 +1,4 @@
+namespace InstaPort.Core
+{
+    internal enum JoinKind { None = 0, Bird, Livestock, Stand }
+}
