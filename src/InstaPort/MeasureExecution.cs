@@ -25,11 +25,11 @@ internal static class MeasureClientStages
             nameof(DestinationStreams.Tick) => CpuBreakdown.StreamsTick,
             nameof(WorldStreaming.PrepareExpensive) => CpuBreakdown.WorldStreaming,
             nameof(PortalAsync.Pump) => CpuBreakdown.AsyncPump,
-            nameof(PortalClient.FindPortal) => CpuBreakdown.FindPortal,
-            nameof(PortalClient.Adopt) or nameof(PortalClient.Drain) or nameof(PortalClient.MaintainDormant) => CpuBreakdown.Commit,
-            nameof(PortalClient.AssessReady) => CpuBreakdown.Assess,
-            nameof(PortalClient.BuildRemoteObjects) => CpuBreakdown.BuildRemoteObjects,
-            nameof(PortalClient.LoadOneZone)=> CpuBreakdown.LoadOneZone,
+            "FindPortal" => CpuBreakdown.FindPortal,
+            "Adopt" or "Drain" or "MaintainDormant" => CpuBreakdown.Commit,
+            "AssessReady" => CpuBreakdown.Assess,
+            "BuildRemoteObjects" => CpuBreakdown.BuildRemoteObjects,
+            "LoadOneZone"=> CpuBreakdown.LoadOneZone,
             _ => CpuBreakdown.ClientMaintain,
         };
         CpuBreakdown.End(kind, __state);
@@ -37,7 +37,7 @@ internal static class MeasureClientStages
     }
 }
 
-[HarmonyPatch(typeof(Plugin), nameof(Plugin.Update))]
+[HarmonyPatch(typeof(Plugin), "Update")]
 internal static class MeasurePortalUpdateInclusive
 {
     static bool Prepare() => Plugin.ProfileHotPaths;

@@ -1,0 +1,5 @@
+namespace InstaPort
+{
+    internal static class CpuBreakdown { }
+    internal static class CpuPhase { }
+}

@@ -1,0 +1,4 @@
+namespace InstaPort
+{
+    internal static class JoinPrefabs { }
+}

@@ -1,0 +1,4 @@
+namespace InstaPort
+{
+    internal struct JoinRecord { }
+}

@@ -1,0 +1,4 @@
+namespace InstaPort.Core
+{
+    internal static class WorldPreparation { }
+}

@@ -1,0 +1,4 @@
+namespace InstaPort
+{
+    internal sealed class StructuralReadiness { }
+}

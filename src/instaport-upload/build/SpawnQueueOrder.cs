@@ -1,0 +1,4 @@
+namespace InstaPort.Core
+{
+    internal sealed class SpawnQueueOrder<T> { }
+}
