@@ -34,7 +34,7 @@ internal static class TerrainOccupancyJobs {
  static long setupStarted;
  static double cpuMs,maxCpuMs,jobMs,maxJobMs;
  static float nextReport;
- internal enum Result { Deferred,Complete,Unavailable }
+ internal enum Result { Deferred,Complete,Unavailable,Suppressed }
  internal static bool Available=>!Application.isBatchMode&&!disabled&&(Plugin.ParallelOccupancy?.Value??false);
  static double Ms(long start)=>(System.Diagnostics.Stopwatch.GetTimestamp()-start)*1000.0/System.Diagnostics.Stopwatch.Frequency;
  static void UseScene(ZNetScene current){if((object)scene==current)return;Clear();scene=current;}
@@ -87,7 +87,7 @@ internal static class TerrainOccupancyJobs {
     if(!entries.TryGetValue(pair.Key,out Entry entry)||(object)entry.View!=view){if(view!=null){Queue(pair.Key,view);complete=false;}continue;}
     stamps[entry.Slot]=epoch;active.Add(entry);
    }
-   if(!complete){deferred++;return Result.Deferred;}
+   if(!complete){deferred++;return queued.Count<65536?Result.Suppressed:Result.Deferred;}
    occupied.Clear();if(active.Count==0){scans++;return Result.Complete;}
    long jobStart=System.Diagnostics.Stopwatch.GetTimestamp();
    var job=new PositionsJob{Stamps=stamps,Positions=positions,Epoch=epoch};

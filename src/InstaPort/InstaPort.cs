@@ -253,7 +253,7 @@ namespace InstaPort
         private static bool OtherOwner()
         {
             Patches info = Harmony.GetPatchInfo(target);
-            return info != null && System.Linq.Enumerable.Any(info.Owners, owner => owner != PluginInfo.PLUGIN_GUID);
+            return info != null && System.Linq.Enumerable.Any(info.Owners, owner => owner != Plugin.Id);
         }
 
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)

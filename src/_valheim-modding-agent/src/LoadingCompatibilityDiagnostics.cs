@@ -20,7 +20,7 @@ internal static class LoadingCompatibilityDiagnostics
             var hoeCam = "absent";
             if (Chainloader.PluginInfos.TryGetValue("valheim.hoecam", out var info))
                 hoeCam = info.Metadata.Version.ToString();
-            if (info?.Metadata.Version == new Version(0, 1, 9))
+            if (info?.Metadata.Version == new System.Version(0, 1, 9))
                 Plugin.Log.LogWarning("Hoe Cam 0.1.9 forces saved terrain carriers " +
                     "to spawn synchronously, bypassing InstaPort staging. Update Hoe Cam " +
                     "to 0.1.10 or later to remove this measured loading stall.");

@@ -81,7 +81,7 @@ static class PaintLoadingBridge {
         return;
       }
       if(Plugin.OptimizePaintLifecycle?.Value!=true)return;
-      if(info.Metadata.Version!=new Version(1,6,11)||asm.ManifestModule.ModuleVersionId.ToString()!=VerifiedModule){
+      if(info.Metadata.Version!=new System.Version(1,6,11)||asm.ManifestModule.ModuleVersionId.ToString()!=VerifiedModule){
         PortalDiagnostics.Event("paint_lifecycle_bridge","enabled=false reason=unverified_build version="+info.Metadata.Version);
         return;
       }
