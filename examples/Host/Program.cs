@@ -1,23 +1,40 @@
 // The start: plays BepInEx's and the game's part on the stand-ins, and no more.
 using System;
-using System.Reflection;
 using BepInEx.Bootstrap;
 using InstaPort;
 using UnityEngine;
 
-internal static class Program
+public static class Program
 {
-    const float Step = 1f / 60f;
-    const int MaxFrames = 60 * 90;
+    public const float Step = 1f / 60f;
+    public const int MaxFrames = 60 * 90;
+    public static readonly Vector3 Entry = new Vector3(0f, 0f, 0f), Exit = new Vector3(2000f, 0f, 0f);
 
-    static GameObject prefabs;
-
-    static int Main()
+    public static int Main()
     {
-        // The game: a listen-server world with its managers, prefabs, two linked portals 2 km apart and a base at the exit.
-        prefabs = new GameObject("prefabs");
-        prefabs.SetActive(false);
-        GameObject portal = Prefab("portal_wood", ZDO.ObjectType.Default, typeof(TeleportWorld));
+        World world = BuildWorld();
+        LoadPlugin();
+        // Stand a moment, then walk north through the entry portal at 4 m/s.
+        int frame = Walk(world, new Vector3(0f, 0f, 4f), MaxFrames, 180);
+        Console.WriteLine(world.Player.transform.position.x > 1000f
+            ? "Host: travel completed at frame " + frame + "; player at " + world.Player.transform.position
+            : "Host: stopped after " + frame + " frames; player at " + world.Player.transform.position);
+        return 0;
+    }
+
+    public sealed class World
+    {
+        public GameObject Prefabs, Main, Camera;
+        public ZDO EntryPortal, ExitPortal;
+        public Player Player;
+    }
+
+    // The game: a listen-server world with its managers, prefabs, two linked portals 2 km apart and a base at the exit.
+    public static World BuildWorld()
+    {
+        var world = new World { Prefabs = new GameObject("prefabs") };
+        world.Prefabs.SetActive(false);
+        GameObject portal = Prefab(world, "portal_wood", ZDO.ObjectType.Default, typeof(TeleportWorld));
         var trigger = new GameObject("TeleportTrigger");
         trigger.transform.SetParent(portal.transform, false);
         trigger.transform.localPosition = new Vector3(0f, 1.5f, 0f);
@@ -25,72 +42,76 @@ internal static class Program
         box.isTrigger = true;
         box.size = new Vector3(2f, 3f, 0.5f);
         trigger.AddComponent<TeleportWorldTrigger>();
-        GameObject wall = Prefab("wood_wall", ZDO.ObjectType.Solid, typeof(Piece), typeof(WearNTear));
+        GameObject wall = Prefab(world, "wood_wall", ZDO.ObjectType.Solid, typeof(Piece), typeof(WearNTear));
         wall.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.2f);
         wall.GetComponent<WearNTear>().m_noSupportWear = false;
-        GameObject tree = Prefab("Beech1", ZDO.ObjectType.Default, typeof(TreeBase));
+        GameObject tree = Prefab(world, "Beech1", ZDO.ObjectType.Default, typeof(TreeBase));
         tree.AddComponent<CapsuleCollider>();
 
-        var main = new GameObject("_GameMain");
-        main.AddComponent<ZNet>();
-        var scene = main.AddComponent<ZNetScene>();
+        world.Main = new GameObject("_GameMain");
+        world.Main.AddComponent<ZNet>();
+        var scene = world.Main.AddComponent<ZNetScene>();
         foreach (GameObject prefab in new[] { portal, wall, tree }) scene.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-        main.AddComponent<ZoneSystem>();
-        main.AddComponent<Game>();
-        main.AddComponent<Hud>();
-        main.AddComponent<MessageHud>();
-        main.AddComponent<Minimap>();
-        main.AddComponent<MonoUpdaters>();
-        var camera = new GameObject("Main Camera") { tag = "MainCamera" };
-        camera.AddComponent<Camera>();
-        camera.AddComponent<GameCamera>();
+        world.Main.AddComponent<ZoneSystem>();
+        world.Main.AddComponent<Game>();
+        world.Main.AddComponent<Hud>();
+        world.Main.AddComponent<MessageHud>();
+        world.Main.AddComponent<Minimap>();
+        world.Main.AddComponent<MonoUpdaters>();
+        world.Camera = new GameObject("Main Camera") { tag = "MainCamera" };
+        world.Camera.AddComponent<Camera>();
+        world.Camera.AddComponent<GameCamera>();
 
-        Vector3 entry = new Vector3(0f, 0f, 0f), exit = new Vector3(2000f, 0f, 0f);
-        ZDO a = Place(portal, entry, Quaternion.identity), b = Place(portal, exit, Quaternion.Euler(0f, 180f, 0f));
-        a.SetConnection(ZDOExtraData.ConnectionType.Portal, b.m_uid);
-        b.SetConnection(ZDOExtraData.ConnectionType.Portal, a.m_uid);
+        world.EntryPortal = Place(portal, Entry, Quaternion.identity);
+        world.ExitPortal = Place(portal, Exit, Quaternion.Euler(0f, 180f, 0f));
+        world.EntryPortal.SetConnection(ZDOExtraData.ConnectionType.Portal, world.ExitPortal.m_uid);
+        world.ExitPortal.SetConnection(ZDOExtraData.ConnectionType.Portal, world.EntryPortal.m_uid);
         for (int i = 0; i < 6; i++)
         {
-            Place(wall, exit + new Vector3(-6f + i * 2f, 0f, -8f), Quaternion.identity);
-            Place(tree, exit + new Vector3(20f * Mathf.Cos(i), 0f, 20f * Mathf.Sin(i)), Quaternion.identity);
+            Place(wall, Exit + new Vector3(-6f + i * 2f, 0f, -8f), Quaternion.identity);
+            Place(tree, Exit + new Vector3(20f * Mathf.Cos(i), 0f, 20f * Mathf.Sin(i)), Quaternion.identity);
         }
 
         var body = new GameObject("Player");
-        body.transform.position = new Vector3(0f, 0f, -40f);
+        body.transform.position = Entry + new Vector3(0f, 0f, -40f);
         body.AddComponent<ZNetView>();
         body.AddComponent<Rigidbody>();
         body.AddComponent<CapsuleCollider>().direction = 1;
-        Player player = body.AddComponent<Player>();
-        Player.m_localPlayer = player;
+        world.Player = body.AddComponent<Player>();
+        Player.m_localPlayer = world.Player;
+        return world;
+    }
 
-        // BepInEx: the manager object, the plug-in component, its PluginInfo.
+    // BepInEx: the manager object, the plug-in component, its PluginInfo.
+    public static Plugin LoadPlugin()
+    {
         var manager = new GameObject("BepInEx_Manager");
         Plugin plugin = manager.AddComponent<Plugin>();
         Chainloader.PluginInfos[Plugin.Id] = plugin.Info;
-
-        // Frames: stand a moment, then walk north through the entry portal.
-        Vector3 start = body.transform.position;
-        for (int frame = 0; frame < MaxFrames; frame++)
-        {
-            bool walking = frame >= 180 && !player.IsTeleporting() && body.transform.position.x < 1000f;
-            Vector3 velocity = walking ? new Vector3(0f, 0f, 4f) : Vector3.zero;
-            if (walking) body.transform.position += velocity * Step;
-            body.GetComponent<Rigidbody>().linearVelocity = velocity;
-            EngineLoop.RunFrame(Step);
-            if (body.transform.position.x > 1000f && !player.IsTeleporting())
-            {
-                Console.WriteLine("Host: travel completed at frame " + frame + "; player at " + body.transform.position);
-                return 0;
-            }
-        }
-        Console.WriteLine("Host: stopped after " + MaxFrames + " frames; player at " + body.transform.position + " (from " + start + ")");
-        return 0;
+        return plugin;
     }
 
-    static GameObject Prefab(string name, ZDO.ObjectType type, params Type[] components)
+    // Frames at 60 per second; the player stands for `wait` frames, then walks with `velocity` until the travel has completed.
+    public static int Walk(World world, Vector3 velocity, int frames, int wait = 0)
+    {
+        Transform body = world.Player.transform;
+        Vector3 start = body.position;
+        for (int frame = 0; frame < frames; frame++)
+        {
+            bool walking = frame >= wait && !world.Player.IsTeleporting() && (body.position - start).sqrMagnitude < 1000f * 1000f;
+            Vector3 move = walking ? velocity : Vector3.zero;
+            body.position += move * Step;
+            world.Player.GetComponent<Rigidbody>().linearVelocity = move;
+            EngineLoop.RunFrame(Step);
+            if ((body.position - start).sqrMagnitude > 1000f * 1000f && !world.Player.IsTeleporting()) return frame;
+        }
+        return frames;
+    }
+
+    static GameObject Prefab(World world, string name, ZDO.ObjectType type, params Type[] components)
     {
         var go = new GameObject(name);
-        go.transform.SetParent(prefabs.transform, false);
+        go.transform.SetParent(world.Prefabs.transform, false);
         var view = go.AddComponent<ZNetView>();
         view.m_persistent = true;
         view.m_type = type;

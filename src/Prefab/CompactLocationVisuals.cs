@@ -206,7 +206,7 @@ namespace InstaPort
                 foreach (object item in list) if (!Value(item, depth + 1, all, candidates, referenced, seen)) return false;
                 return true;
             }
-            if (!type.IsSerializable || value is IEnumerable) return true;
+            if ((type.Attributes & TypeAttributes.Serializable) == 0 || value is IEnumerable) return true;
             return Fields(value, type, depth + 1, all, candidates, referenced, seen);
         }
     }

@@ -344,6 +344,20 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
+        // A message with one argument to every script of the object (the physics step's trigger messages).
+        internal static void Send(GameObject target, string name, object argument)
+        {
+            foreach (Component component in target.components.ToArray())
+            {
+                if (!(component is MonoBehaviour) || component.destroyed) continue;
+                MethodInfo method = null;
+                for (Type t = component.GetType(); method == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    method = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, new[] { argument.GetType() }, null);
+                try { method?.Invoke(component, new[] { argument }); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            }
+        }
+
         // Awake (once) then OnEnable, for a component whose GameObject is active in the hierarchy.
         internal static void Wake(Component component)
         {

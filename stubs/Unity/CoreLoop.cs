@@ -48,7 +48,7 @@ namespace UnityEngine
             {
                 Time.fixedTime += Time.fixedDeltaTime;
                 Time.inFixedTimeStep = true;
-                try { Send("FixedUpdate"); }
+                try { Send("FixedUpdate"); Physics.Triggers(); }
                 finally { Time.inFixedTimeStep = false; }
             }
         }
@@ -59,7 +59,8 @@ namespace UnityEngine
 
     public static class Time
     {
-        static readonly long startTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
+        static long frameTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
+        static float realtime;
         const float maximumDeltaTime = 1f / 3f;
         static float deltaTimeValue, timeValue;
         internal static float fixedTime;
@@ -69,7 +70,8 @@ namespace UnityEngine
         public static float deltaTime { get { return inFixedTimeStep ? fixedDeltaTime : deltaTimeValue; } }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup { get { return (float)System.Diagnostics.Stopwatch.GetElapsedTime(startTimestamp).TotalSeconds; } }
+        // The frames' clock plus the wall time spent in the current frame, never going back.
+        public static float realtimeSinceStartup { get { return realtime = Math.Max(realtime, unscaledTime + (float)System.Diagnostics.Stopwatch.GetElapsedTime(frameTimestamp).TotalSeconds); } }
         public static int frameCount { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
@@ -77,6 +79,7 @@ namespace UnityEngine
         internal static void Advance(float delta)
         {
             frameCount++;
+            frameTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
             unscaledDeltaTime = delta;
             unscaledTime += delta;
             deltaTimeValue = Math.Min(delta, maximumDeltaTime) * timeScale;

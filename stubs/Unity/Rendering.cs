@@ -9,6 +9,30 @@ namespace UnityEngine
     // Physics: the stand-in simulates no physics scene, so scene queries answer as an empty scene does.
     public static class Physics
     {
+        static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+
+        // The physics step's trigger messages: an enabled trigger and a collider on another rigidbody that begin to overlap
+        // send OnTriggerEnter(Collider other) to the scripts of both objects, as Unity's physics does.
+        internal static void Triggers()
+        {
+            List<Collider> colliders = Lifecycle.Live<Collider>(false).FindAll(c => c.enabled);
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (Collider trigger in colliders)
+            {
+                if (!trigger.isTrigger) continue;
+                foreach (Collider other in colliders)
+                {
+                    Rigidbody body = other.attachedRigidbody;
+                    if (other.isTrigger || body == null || body == trigger.attachedRigidbody || !trigger.WorldBounds().Intersects(other.WorldBounds())) continue;
+                    now.Add((trigger, other));
+                    if (touching.Contains((trigger, other))) continue;
+                    Lifecycle.Send(trigger.gameObject, "OnTriggerEnter", other);
+                    Lifecycle.Send(body.gameObject, "OnTriggerEnter", trigger);
+                }
+            }
+            touching = now;
+        }
+
         static readonly HashSet<(Collider, Collider)> ignored = new();
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
@@ -69,6 +93,17 @@ namespace UnityEngine
             return false;
         }
 
+        // The shape's box in local space, for the physics step's trigger overlaps.
+        internal virtual Bounds LocalBounds() => new Bounds(Vector3.zero, Vector3.one);
+
+        internal Bounds WorldBounds()
+        {
+            Bounds local = LocalBounds(), world = new Bounds(transform.TransformPoint(local.min), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+                world.Encapsulate(transform.TransformPoint(new Vector3((i & 1) == 0 ? local.min.x : local.max.x, (i & 2) == 0 ? local.min.y : local.max.y, (i & 4) == 0 ? local.min.z : local.max.z)));
+            return world;
+        }
+
         internal static float Axis(Vector3 v, int axis) => axis == 0 ? v.x : axis == 1 ? v.y : v.z;
         internal static Vector3 Unit(int axis, float value) => new Vector3(axis == 0 ? value : 0f, axis == 1 ? value : 0f, axis == 2 ? value : 0f);
 
@@ -89,6 +124,7 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
+        internal override Bounds LocalBounds() => new Bounds(center, size);
 
         internal override bool Intersect(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
         {
@@ -118,6 +154,7 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public int direction { get; set; } = 1;
+        internal override Bounds LocalBounds() => new Bounds(center, Vector3.one * (radius * 2f) + Unit(direction, Mathf.Max(0f, height - radius * 2f)));
 
         internal override bool Intersect(Vector3 origin, Vector3 dir, out float distance, out Vector3 normal)
         {
@@ -148,6 +185,7 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
+        internal override Bounds LocalBounds() => sharedMesh != null ? sharedMesh.m_Bounds : new Bounds();
         public bool convex { get; set; }
 
         internal override bool Intersect(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)

@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace InstaPort.Tests
+{
+    // Loads the plug-in as the start does (examples/Host): the start's world, then the BepInEx_Manager with Plugin.
+    // Settings are written to the config file first, as a user would; the console log is captured.
+    internal sealed class PluginWorld : IDisposable
+    {
+        static readonly string ConfigPath = Path.GetFullPath(Path.Combine("BepInEx", "config", Plugin.Id + ".cfg"));
+        readonly StringWriter log = new StringWriter();
+        readonly TextWriter console = Console.Out;
+        public readonly Program.World World;
+        public readonly Plugin Plugin;
+
+        public PluginWorld(params (string section, string key, string value)[] settings)
+        {
+            if (File.Exists(ConfigPath)) File.Delete(ConfigPath);
+            if (settings.Length > 0)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+                var lines = new List<string>();
+                foreach (var s in settings) lines.AddRange(new[] { "[" + s.section + "]", s.key + " = " + s.value });
+                File.WriteAllLines(ConfigPath, lines);
+            }
+            Console.SetOut(log);
+            World = Program.BuildWorld();
+            Plugin = Program.LoadPlugin();
+        }
+
+        public string Log => log.ToString();
+
+        public int Walk(Vector3 velocity, int frames, int wait = 0) => Program.Walk(World, velocity, frames, wait);
+
+        public void Frames(int count) { for (int i = 0; i < count; i++) EngineLoop.RunFrame(Program.Step); }
+
+        public void Dispose()
+        {
+            foreach (GameObject go in Lifecycle.gameObjects.ToArray()) if (go && go.transform.parent == null) UnityEngine.Object.Destroy(go);
+            EngineLoop.RunFrame(Program.Step);
+            Chainloader.PluginInfos.Clear();
+            Console.SetOut(console);
+        }
+    }
+}
