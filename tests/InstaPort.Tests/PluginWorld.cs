@@ -16,7 +16,10 @@ namespace InstaPort.Tests
         public readonly Program.World World;
         public readonly Plugin Plugin;
 
-        public PluginWorld(params (string section, string key, string value)[] settings)
+        public PluginWorld(params (string section, string key, string value)[] settings) : this(null, settings) { }
+
+        // setup runs after the start's world is built and before the plug-in loads (extra portals, peers, other plug-ins …).
+        public PluginWorld(Action<Program.World> setup, params (string section, string key, string value)[] settings)
         {
             if (File.Exists(ConfigPath)) File.Delete(ConfigPath);
             if (settings.Length > 0)
@@ -28,6 +31,7 @@ namespace InstaPort.Tests
             }
             Console.SetOut(log);
             World = Program.BuildWorld();
+            setup?.Invoke(World);
             Plugin = Program.LoadPlugin();
         }
 
