@@ -277,7 +277,7 @@ namespace InstaPort
       return StreamingController.NativeShouldYield();
     }
 
-    public static int SortedLimit(int native) => !ShouldYield() ? (Pacing ? Math.Min(native,NativeCountLimit) : native) : 0;
+    public static int SortedLimit(int native) => !ShouldYield() ? WorldStreaming.NativeLimit(Pacing ? Math.Min(native,NativeCountLimit) : native) : 0;
     public static int DistantLimit(int native) => !ShouldYield() ? (Pacing ? Math.Min(native,NativeCountLimit-1) : native) : -1;
 
     internal static long StartBatch(List<ZDO> near,List<ZDO> distant) {

@@ -441,7 +441,6 @@ namespace UnityEngine
 
         public Vector3 localPosition { get { return localPositionValue; } set { localPositionValue = value; } }
         internal Quaternion localRotation { get { return localRotationValue; } set { localRotationValue = value; } }
-        internal Vector3 localScale { get { return localScaleValue; } set { localScaleValue = value; } }
 
         public Vector3 position
         {
@@ -465,7 +464,6 @@ namespace UnityEngine
                 return (object)parentValue == null ? local : parentValue.localToWorldMatrix * local;
             }
         }
-        public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 

@@ -131,7 +131,6 @@ namespace UnityEngine
     }
 
     public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
-    public enum RuntimePlatform { }
 }
 
 namespace UnityEngine.SceneManagement
@@ -160,7 +159,8 @@ namespace UnityEngine.LowLevel
                 Phase(typeof(UnityEngine.PlayerLoop.EarlyUpdate), typeof(UnityEngine.PlayerLoop.EarlyUpdate.UpdateAsyncInstantiate), AsyncInstantiateOperation.IntegratePending),
                 Phase(typeof(UnityEngine.PlayerLoop.FixedUpdate), typeof(UnityEngine.PlayerLoop.FixedUpdate.ScriptRunBehaviourFixedUpdate), EngineLoop.FixedUpdates),
                 Phase(typeof(UnityEngine.PlayerLoop.Update), typeof(UnityEngine.PlayerLoop.Update.ScriptRunBehaviourUpdate), EngineLoop.Updates),
-                Phase(typeof(UnityEngine.PlayerLoop.PreLateUpdate), typeof(UnityEngine.PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate), EngineLoop.LateUpdates)
+                Phase(typeof(UnityEngine.PlayerLoop.PreLateUpdate), typeof(UnityEngine.PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate), EngineLoop.LateUpdates),
+                Phase(typeof(UnityEngine.PlayerLoop.PostLateUpdate), typeof(UnityEngine.PlayerLoop.PostLateUpdate.FinishFrameRendering), Camera.RenderEnabled)
             }
         };
 
@@ -204,4 +204,5 @@ namespace UnityEngine.PlayerLoop
     public struct FixedUpdate { public struct ScriptRunBehaviourFixedUpdate { } }
     public struct Update { public struct ScriptRunBehaviourUpdate { } }
     public struct PreLateUpdate { public struct ScriptRunBehaviourLateUpdate { } }
+    public struct PostLateUpdate { public struct FinishFrameRendering { } }
 }

@@ -6,7 +6,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    // Physics: the stand-in simulates no physics scene, so scene queries answer as an empty scene does.
+    // Physics: no simulation; raycasts test the live colliders (the floor the game finds), overlaps and casts answer as an empty scene does.
     public static class Physics
     {
         static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
@@ -35,12 +35,31 @@ namespace UnityEngine
 
         static readonly HashSet<(Collider, Collider)> ignored = new();
 
+        // Scene raycasts: every enabled collider on a layer in the mask (triggers unless Ignore), each through Collider.Raycast.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
-            return false;
+            foreach (RaycastHit hit in Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction))
+                if (hitInfo.collider == null || hit.distance < hitInfo.distance) hitInfo = hit;
+            return hitInfo.collider != null;
         }
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            int count = 0;
+            foreach (RaycastHit hit in Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction))
+                if (count < results.Length) results[count++] = hit;
+            return count;
+        }
+        static IEnumerable<RaycastHit> Hits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query)
+        {
+            var ray = new Ray(origin, direction);
+            var reach = new Bounds(origin, Vector3.zero);
+            reach.Encapsulate(ray.GetPoint(Mathf.Min(maxDistance, 100000f)));
+            foreach (Collider c in Lifecycle.Live<Collider>(false))
+                if ((layerMask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && query == QueryTriggerInteraction.Ignore) &&
+                    reach.Intersects(c.WorldBounds()) && c.Raycast(ray, out RaycastHit hit, maxDistance))
+                    yield return hit;
+        }
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
         public static void SyncTransforms() { }
@@ -297,6 +316,13 @@ namespace UnityEngine
             return new Ray(near, far - near);
         }
 
+        // The frame's rendering: every enabled camera of an active object draws once.
+        internal static void RenderEnabled()
+        {
+            all.RemoveAll(c => c == null);
+            foreach (Camera c in all.ToArray()) if (c != null && c.isActiveAndEnabled) c.Render();
+        }
+
         // No scene is drawn; the render callbacks run as around a real render.
         public void Render()
         {
@@ -520,7 +546,7 @@ namespace UnityEngine
         static readonly Dictionary<int, Vector4> vectors = new();
         static readonly Dictionary<int, float> floats = new();
 
-        Shader() { }
+        internal Shader() { }
         public bool isSupported => false;
         // The stand-in player ships no shaders.
         public static Shader Find(string name) => null;

@@ -49,6 +49,17 @@ public class Character : MonoBehaviour
 
     protected virtual void OnDestroy() { s_characters.Remove(this); }
 
+    // Ground contact as the physics step reports it: a static floor just under the feet (the stand-in sends no collision messages).
+    private void FixedUpdate()
+    {
+        if (!Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, out RaycastHit hit, 0.3f,
+                LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain"), QueryTriggerInteraction.Ignore) || hit.normal.y < 0.5f) return;
+        m_groundContact = true;
+        m_lastGroundCollider = hit.collider;
+        m_lastGroundPoint = hit.point;
+        m_lastGroundNormal = hit.normal;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Update()
     {

@@ -21,11 +21,6 @@ public class Piece : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy() { s_allPieces.Remove(this); }
 
-    public void SetCreator(long uid)
-    {
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_creator, uid);
-    }
-
     public bool IsPlacedByPlayer() { return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(s_creator) != 0L; }
 }
 

@@ -92,7 +92,6 @@ public class EnemyHud : MonoBehaviour
 
     private class HudData
     {
-        public Character m_character;
         public GameObject m_gui;
     }
 

@@ -94,6 +94,9 @@ public class ZNetView : MonoBehaviour
 
 public class ZSyncTransform : MonoBehaviour
 {
+    // The owner writes its pose into the ZDO every frame, so the scene keeps the object where it is.
+    private void LateUpdate() { SyncNow(); }
+
     public void SyncNow()
     {
         ZNetView view = GetComponent<ZNetView>();
@@ -385,7 +388,7 @@ public class ZoneSystem : MonoBehaviour
         if (m_zones.TryGetValue(zoneID, out ZoneData data))
         {
             data.m_ttl = 0f;
-            return true;
+            return false;
         }
         GameObject root = m_zonePrefab != null ? UnityEngine.Object.Instantiate<GameObject>(m_zonePrefab, GetZonePos(zoneID), Quaternion.identity) : new GameObject("Zone " + zoneID);
         m_zones[zoneID] = new ZoneData { m_root = root };

@@ -161,10 +161,12 @@ public class MaterialVariationWorld : MonoBehaviour
 {
     private Location m_location;
 
+    // One-shot: picks the variation for its place once, then stops updating.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         m_location = Location.GetZoneLocation(transform.position);
+        enabled = false;
     }
 }
 
@@ -218,6 +220,8 @@ public class RenderGroupSubscriber : MonoBehaviour
 // Point-light admission: lights are ranked by distance to the camera; a LOD light beyond its distance or rank limit is off.
 public class LightLod : MonoBehaviour
 {
+    // Lights beyond the limits fade out over this time rather than switching off at once.
+    const float FadeSeconds = 1f;
     private static readonly HashSet<LightLod> m_lights = new HashSet<LightLod>();
     private static readonly List<LightLod> s_sorted = new List<LightLod>();
     private static int s_updatedFrame = -1;
@@ -230,11 +234,12 @@ public class LightLod : MonoBehaviour
     private Light m_light;
     private int m_lightPrio;
     private LightShadows m_shadows;
+    private float m_baseIntensity, m_lightFade = 1f, m_shadowFade = 1f;
 
     private void Awake()
     {
         m_light = GetComponent<Light>();
-        if (m_light != null) m_shadows = m_light.shadows;
+        if (m_light != null) { m_shadows = m_light.shadows; m_baseIntensity = m_light.intensity; }
     }
 
     private void OnEnable() { m_lights.Add(this); }
@@ -242,11 +247,20 @@ public class LightLod : MonoBehaviour
 
     private void Update()
     {
-        if (s_updatedFrame == Time.frameCount) return;
-        s_updatedFrame = Time.frameCount;
-        UpdateLights(Time.deltaTime);
+        if (s_updatedFrame != Time.frameCount) { s_updatedFrame = Time.frameCount; UpdateLights(Time.deltaTime); }
+        Camera camera = Utils.GetMainCamera();
+        if (m_light == null || camera == null) return;
+        float distance = Vector3.Distance(camera.transform.position, transform.position), step = Time.deltaTime / FadeSeconds;
+        bool light = !m_lightLod || distance < m_lightDistance && (m_lightLimit < 0 || m_lightPrio < m_lightLimit);
+        bool shadow = !m_shadowLod || distance < m_shadowDistance && (m_shadowLimit < 0 || m_lightPrio < m_shadowLimit);
+        m_lightFade = Mathf.Clamp01(m_lightFade + (light ? step : -step));
+        m_shadowFade = Mathf.Clamp01(m_shadowFade + (shadow ? step : -step));
+        m_light.intensity = m_baseIntensity * m_lightFade;
+        m_light.enabled = m_lightFade > 0f;
+        m_light.shadows = m_shadowFade > 0f ? m_shadows : LightShadows.None;
     }
 
+    // Ranks the lights by distance to the camera; each light fades toward its rank's admission in its Update.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void UpdateLights(float dt)
     {
@@ -256,15 +270,7 @@ public class LightLod : MonoBehaviour
         s_sorted.Clear();
         foreach (LightLod lod in m_lights) if (lod != null && lod.m_light != null) s_sorted.Add(lod);
         s_sorted.Sort((a, b) => (a.transform.position - eye).sqrMagnitude.CompareTo((b.transform.position - eye).sqrMagnitude));
-        for (int i = 0; i < s_sorted.Count; i++)
-        {
-            LightLod lod = s_sorted[i];
-            float distance = Vector3.Distance(eye, lod.transform.position);
-            lod.m_lightPrio = i;
-            lod.m_light.enabled = !lod.m_lightLod || distance < lod.m_lightDistance && (m_lightLimit < 0 || i < m_lightLimit);
-            bool shadow = !lod.m_shadowLod || distance < lod.m_shadowDistance && (m_shadowLimit < 0 || i < m_shadowLimit);
-            lod.m_light.shadows = shadow ? lod.m_shadows : LightShadows.None;
-        }
+        for (int i = 0; i < s_sorted.Count; i++) s_sorted[i].m_lightPrio = i;
     }
 }
 
