@@ -276,5 +276,55 @@ namespace InstaPort.Tests
             Assert.False(w.World.Player.IsTeleporting());
             Assert.True(w.World.Player.transform.position.x < 100f);
         }
+    
+        static int LiveNear(Vector3 at)
+        {
+            int n = 0;
+            foreach (WearNTear piece in WearNTear.GetAllInstances())
+                if (piece.gameObject.activeInHierarchy && piece.name.StartsWith("wood_wall") && (piece.transform.position - at).magnitude < 20f) n++;
+            return n;
+        }
+
+        // Approach the entry until its exit is prepared, then stand still beside it (no approach, no facing).
+        static void PrepareThenIdle(PluginWorld w)
+        {
+            w.Walk(North, 60);
+            w.Frames(150);
+            Assert.Equal(6, LiveNear(Program.Exit));
+            w.Walk(Vector3.zero, 360);
+        }
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        public void CachedDestinationCount_KeepsAtMostThatManyIdleDestinationsLive(int count)
+        {
+            using var w = new PluginWorld(world => Near(world, -10f), ("2. Performance", "CachedDestinationCount", count.ToString()),
+                ("2. Performance", "PerformanceGuardFps", "50"));
+            PrepareThenIdle(w);
+            Assert.Contains("phase=selection_end", w.Log);
+            Assert.Matches(count == 0 ? "phase=cache_not_retained .* capacity=0" : "phase=cache_stored .* dormant=1 capacity=1", w.Log);
+            Assert.Equal(count == 0 ? 0 : 6, LiveNear(Program.Exit));
+        }
+
+        [Fact]
+        public void BuildIdleDestinations_BuildsANeighbouringRouteWithoutAnApproach()
+        {
+            Vector3 far = new Vector3(-2000f, 0f, 0f);
+            using var w = new PluginWorld(world =>
+            {
+                Near(world, -10f);
+                besideRight = Pair(new Vector3(8f, 0f, 0f), far);
+                for (int i = 0; i < 3; i++) Place("wood_wall", far + new Vector3(i * 2f, 0f, 5f), Quaternion.identity);
+                var generated = Field<HashSet<Vector2s>>(ZoneSystem.instance, "m_generatedZones");
+                for (int x = -1; x <= 1; x++) for (int z = -1; z <= 1; z++) generated.Add(new Vector2s(ZoneSystem.GetZone(far).x + x, ZoneSystem.GetZone(far).y + z));
+            }, ("2. Performance", "BuildIdleDestinations", "true"), ("2. Performance", "PerformanceGuardFps", "50"));
+            PrepareThenIdle(w);
+            Assert.Contains("phase=nearby_preparation_begin", w.Log);
+            Assert.Contains("target=" + besideRight.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) + " dormant=1", w.Log);
+            Assert.Contains("phase=cache_stored t=", w.Log);
+            Assert.Equal(3, LiveNear(far));
+            Assert.Equal(6, LiveNear(Program.Exit));
+        }
     }
 }

@@ -92,6 +92,7 @@ namespace InstaPort.Tests
             ZDO[] walls = null;
             using var w = new PluginWorld(world => walls = Pieces("wood_wall", new Vector3(-170f, 0f, -60f), 150));
             w.Walk(new Vector3(-8f, 0f, 0f), 700);
+            w.Frames(300); // native_fast_path is written every 5 s, its phase carried over from earlier tests: close the window over the walk
             Assert.True(AllCreated(walls));
             Assert.True(Sum(w.Log, "native_fast_path", "eligible_decisions") > 0);
             Assert.True(Sum(w.Log, "native_fast_path", "full_native_samples") >= 4);
@@ -208,6 +209,59 @@ namespace InstaPort.Tests
             Assert.True(AllCreated(walls));
             Assert.Matches("phase=base_join .*?phase=busy objects=\\d+ building_pieces=1\\d{3}", w.Log);
             Assert.Matches("phase=base_join .*?phase=released .*?yielded_frames=[1-9]", w.Log);
+        }
+
+        // The player's feet follow the ground under it while walking (the test stands in for gravity).
+        static void WalkOnGround(PluginWorld w, Vector3 velocity, int frames)
+        {
+            Transform body = w.World.Player.transform;
+            for (int i = 0; i < frames; i++)
+            {
+                Vector3 p = body.position + velocity * Program.Step;
+                body.GetComponent<CapsuleCollider>().enabled = false;
+                if (Physics.Raycast(p + Vector3.up * 300f, Vector3.down, out RaycastHit hit, 600f, -1, QueryTriggerInteraction.Ignore)) p.y = hit.point.y;
+                body.GetComponent<CapsuleCollider>().enabled = true;
+                body.position = p;
+                w.World.Player.GetComponent<Rigidbody>().linearVelocity = velocity;
+                EngineLoop.RunFrame(Program.Step);
+            }
+        }
+
+        [Fact]
+        public void PrepareWorldOnApproach_WalkingOverGroundRequestsTerrainOneZoneAhead()
+            => OnGround(world =>
+            {
+                // The game's 64 m zone tile (32 x 2 m); its zone prefab is an asset found without includeInactive, so not under the inactive holder.
+                GameObject zone = ZoneSystem.instance.m_zonePrefab;
+                zone.GetComponentInChildren<Heightmap>(true).m_scale = 2f;
+                zone.transform.SetParent(null, false);
+                zone.transform.position = new Vector3(0f, -5000f, 0f);
+            }, w =>
+            {
+                WalkOnGround(w, new Vector3(-8f, 0f, 0f), 300);
+                Assert.True(w.World.Player.IsOnGround());
+                Assert.True(Sum(w.Log, "world_scene_work", "terrain_ready") > 0);
+            }, ("2. Performance", "PerformanceGuardFps", "50"));
+
+        [Fact]
+        public void DistantTreePacing_ExpensiveDistantTreesAheadAreCreatedOnePerFrame()
+        {
+            ZDO[] trees = null;
+            using var w = new PluginWorld(world =>
+            {
+                GameObject oak = Prefab(world, "Oak1");
+                var view = oak.AddComponent<ZNetView>();
+                view.m_persistent = view.m_distant = true;
+                oak.AddComponent<TreeBase>();
+                for (int i = 0; i < 4000; i++) Prefab(world, "branch").transform.SetParent(oak.transform, false);
+                ZNetScene.instance.m_namedPrefabs["Oak1".GetStableHashCode()] = oak;
+                trees = Enumerable.Range(0, 8).Select(i => Place("Oak1", new Vector3(-230f - (i % 8) * 6f, 0f, -60f + (i / 8) * 6f))).ToArray();
+                foreach (ZDO z in trees) z.Distant = true;
+            }, ("2. Performance", "PerformanceGuardFps", "50"));
+            w.Walk(new Vector3(-8f, 0f, 0f), 400);
+            Assert.True(AllCreated(trees));
+            Assert.True(Sum(w.Log, "distant_tree_priority", "deferred_candidate_checks") > 0);
+            Assert.True(Sum(w.Log, "distant_tree_priority", "admitted_candidate_checks") > 1);
         }
     }
 }
