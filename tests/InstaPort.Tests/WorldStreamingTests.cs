@@ -259,6 +259,7 @@ namespace InstaPort.Tests
                 foreach (ZDO z in trees) z.Distant = true;
             }, ("2. Performance", "PerformanceGuardFps", "50"));
             w.Walk(new Vector3(-8f, 0f, 0f), 400);
+            w.Frames(300);
             Assert.True(AllCreated(trees));
             Assert.True(Sum(w.Log, "distant_tree_priority", "deferred_candidate_checks") > 0);
             Assert.True(Sum(w.Log, "distant_tree_priority", "admitted_candidate_checks") > 1);
