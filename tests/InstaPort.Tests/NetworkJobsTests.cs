@@ -268,5 +268,48 @@ namespace InstaPort.Tests
             }
             finally { SetServer(true); }
         }
+
+        // With MaximumServerPreviews=1 a second remote player is not admitted; the admitted one's owner query is answered
+        // with the current owner, and its repair naming a deleted member makes the server refresh and send a delta.
+        [Fact]
+        public void ServerPreviews_CapAdmissions_AnswerOwnerQueryAndRepair()
+        {
+            static ZPackage Wire(Action<ZPackage> write) { var p = new ZPackage(); write(p); var o = new ZPackage(); o.Write(p); return o; }
+            ZNetPeer a = null, b = null;
+            using var w = new PluginWorld(world =>
+            {
+                a = AddPeer(4243, false, new Vector3(0f, 0f, -20f)); a.m_characterID = new ZDOID(4243, 1);
+                b = AddPeer(4244, false, new Vector3(0f, 0f, -20f)); b.m_characterID = new ZDOID(4244, 1);
+            }, ("2. Performance", "MaximumServerPreviews", "1"));
+            ZDOID source = w.World.EntryPortal.m_uid, target = w.World.ExitPortal.m_uid;
+            ZPackage Subscribe() => Wire(p => { p.Write(8); p.Write(1); p.Write(source); p.Write(300); p.Write(false); p.Write(false); p.Write(true); });
+            w.Frames(5);
+            Deliver(4243, "EasyInstaPort_v8_Subscribe", Subscribe());
+            Deliver(4244, "EasyInstaPort_v8_Subscribe", Subscribe());
+            w.Frames(5);
+            Assert.NotNull(Sent(a, "EasyInstaPort_v8_Manifest"));
+            Assert.Null(Sent(b, "EasyInstaPort_v8_Manifest"));
+            var all = (Dictionary<ZDOID, ZDO>)AccessTools.Field(typeof(ZDOMan), "m_objectsByID").GetValue(ZDOMan.instance);
+            var walls = all.Values.Where(z => z.GetPosition().x > 1000f && z.GetPrefab() == "wood_wall".GetStableHashCode()).ToList();
+            ZDO moved = walls[0], gone = walls[1];
+            uint data = moved.DataRevision; ushort was = moved.OwnerRevision;
+            moved.SetOwner(7777);
+            Deliver(4243, "EasyInstaPort_v8_OwnerQuery1", Wire(p =>
+            { p.Write(0x49504F31); p.Write(5L); p.Write(1); p.Write(1); p.Write(source); p.Write(target); p.Write(1); p.Write(moved.m_uid); p.Write(data); p.Write(was); }));
+            ZPackage reply = Sent(a, "EasyInstaPort_v8_OwnerReply1");
+            Assert.NotNull(reply);
+            ZPackage r = reply.ReadPackage();
+            Assert.Equal(0x49504F31, r.ReadInt()); Assert.Equal(5L, r.ReadLong()); r.ReadInt(); r.ReadInt(); r.ReadZDOID(); r.ReadZDOID();
+            Assert.Equal(1, r.ReadInt());
+            Assert.Equal(moved.m_uid, r.ReadZDOID()); Assert.Equal(data, r.ReadUInt()); Assert.Equal(moved.OwnerRevision, r.ReadUShort()); Assert.Equal(7777L, r.ReadLong());
+            ZDOID goneId = gone.m_uid;
+            gone.SetOwner(ZDOMan.GetSessionID());
+            ZDOMan.instance.DestroyZDO(gone);
+            Assert.Null(ZDOMan.instance.GetZDO(goneId));
+            Assert.Null(Sent(a, "EasyInstaPort_v8_Delta"));
+            Deliver(4243, "EasyInstaPort_v8_Repair", Wire(p => { p.Write(8); p.Write(1); p.Write(source); p.Write(target); p.Write(1); p.Write(goneId); }));
+            Assert.NotNull(Sent(a, "EasyInstaPort_v8_Delta"));
+            Assert.Null(Sent(b, "EasyInstaPort_v8_Manifest"));
+        }
     }
 }

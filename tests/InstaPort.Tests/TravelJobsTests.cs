@@ -258,6 +258,30 @@ namespace InstaPort.Tests
             Assert.DoesNotContain("destruction_request prefab=wood_wall", w.Log);
         }
 
+        [Fact]
+        public void ArrivalSafety_ReleasesSupportChecksAfterLoadingAndFloorsStand()
+        {
+            using var w = new PluginWorld(world =>
+            {
+                Near(world, -10f);
+                world.Main.AddComponent<WearNTearUpdater>();
+                world.Prefabs.transform.Find("wood_floor").GetComponent<WearNTear>().m_noSupportWear = true;
+                var zone = new GameObject("_Zone");
+                zone.transform.SetParent(world.Prefabs.transform, false);
+                var terrain = new GameObject("Terrain");
+                terrain.transform.SetParent(zone.transform, false);
+                terrain.AddComponent<MeshFilter>(); terrain.AddComponent<MeshCollider>(); terrain.AddComponent<Heightmap>();
+                ZoneSystem.instance.m_zonePrefab = zone;
+            });
+            Travel(w, 2300);
+            int floors = 0;
+            foreach (WearNTear piece in WearNTear.GetAllInstances())
+                if (piece.gameObject.activeInHierarchy && piece.name.StartsWith("wood_floor") && (piece.transform.position - Program.Exit).magnitude < 5f) floors++;
+            Assert.Equal(3, floors);
+            Assert.Matches("phase=structural_guard .* allowed=[1-9][0-9]* .*cache_releases=[1-9]", w.Log);
+            Assert.DoesNotContain("native_unsupported prefab=wood_floor", w.Log);
+        }
+
         [Theory]
         [InlineData("item", "items_not_teleportable")]
         [InlineData("key", "world_portals_disabled")]
