@@ -227,5 +227,27 @@ namespace InstaPort.Tests
             }
             finally { FreshProcess(); }
         }
+
+        [Fact]
+        public void ExtendedBuildingView_OpensReturnWindowAndKeepsGroupedWallsAfterAReturnTrip()
+        {
+            FreshProcess();
+            try
+            {
+                using var w = new PluginWorld(Base);
+                w.Frames(90);
+                GameObject cell = Assert.Single(Cells());
+                w.Walk(new Vector3(0f, 0f, 4f), 1400, 30);
+                Assert.True(w.World.Player.transform.position.x > 1900f);
+                w.Walk(new Vector3(0f, 0f, 4f), 1400, 30);
+                w.Frames(700);
+                Assert.True(w.World.Player.transform.position.x < 100f);
+                string report = w.Log.Split('\n').Last(l => l.Contains("phase=building_draw_cells"));
+                Assert.Contains("groups=1 grouped_pieces=6 detached_pieces=0", report);
+                Assert.Matches("shell_windows=[1-9]", report);
+                Assert.True(cell && cell.GetComponent<MeshRenderer>().enabled);
+            }
+            finally { FreshProcess(); }
+        }
     }
 }
