@@ -26,7 +26,6 @@ public class WorldGenerator
     }
 
     public static void Initialize(int seed) { m_instance = new WorldGenerator(seed); }
-    public static void Deinitialize() { m_instance = null; }
 
     public static bool IsAshlands(float x, float z) { return z < c_ashlandsEdge; }
     public static bool IsDeepnorth(float x, float z) { return z > c_deepnorthEdge; }

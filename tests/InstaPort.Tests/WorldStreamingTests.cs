@@ -140,7 +140,7 @@ namespace InstaPort.Tests
                 using var w = new PluginWorld(world => { Ground(world); setup?.Invoke(world); }, settings);
                 run(w);
             }
-            finally { WorldGenerator.Deinitialize(); }
+            finally { typeof(WorldGenerator).GetField("m_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null); }
         }
 
         [Fact]
