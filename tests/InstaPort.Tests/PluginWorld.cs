@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Collections.Generic;
 using System.IO;
 using BepInEx.Bootstrap;
@@ -45,6 +46,10 @@ namespace InstaPort.Tests
         {
             foreach (GameObject go in Lifecycle.gameObjects.ToArray()) if (go && go.transform.parent == null) UnityEngine.Object.Destroy(go);
             EngineLoop.RunFrame(Program.Step);
+            // The world's terrain worker ends with it; the next world starts its own.
+            FieldInfo builder = typeof(HeightmapBuilder).GetField("m_instance", BindingFlags.NonPublic | BindingFlags.Static);
+            if (builder.GetValue(null) is HeightmapBuilder running) typeof(HeightmapBuilder).GetField("m_stop", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(running, true);
+            builder.SetValue(null, null);
             Chainloader.PluginInfos.Clear();
             Console.SetOut(console);
         }

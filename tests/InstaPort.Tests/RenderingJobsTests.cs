@@ -249,5 +249,49 @@ namespace InstaPort.Tests
             }
             finally { FreshProcess(); }
         }
+
+        [Fact]
+        public void ExtendedBuildingView_DrawsCopiesOfAVisitedBuildingLeftUnloadedAfterAReturnTrip()
+        {
+            FreshProcess();
+            try
+            {
+                ZDO[] walls = null;
+                using var w = new PluginWorld(world =>
+                {
+                    // Three placed ashwood walls (structural, not grouped) 330 m south of the entry, where the player starts.
+                    var wall = new GameObject("ashwood_wall");
+                    wall.transform.SetParent(world.Prefabs.transform, false);
+                    var view = wall.AddComponent<ZNetView>();
+                    view.m_persistent = true;
+                    view.m_type = ZDO.ObjectType.Solid;
+                    wall.AddComponent<Piece>().m_category = Piece.PieceCategory.BuildingWorkbench;
+                    wall.AddComponent<WearNTear>();
+                    wall.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { new Vector3(-1, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 2, 0) }, triangles = new[] { 0, 2, 1 } };
+                    wall.AddComponent<MeshRenderer>().sharedMaterial = new Material(new Shader());
+                    ZNetScene.instance.m_namedPrefabs["ashwood_wall".GetStableHashCode()] = wall;
+                    walls = Enumerable.Range(0, 3).Select(i =>
+                    {
+                        ZDO zdo = ZDOMan.instance.CreateNewZDO(new Vector3(-4f + i * 4f, 0f, -330f), "ashwood_wall".GetStableHashCode());
+                        zdo.Persistent = true;
+                        zdo.Type = ZDO.ObjectType.Solid;
+                        zdo.Set("creator".GetStableHashCode(), 1L);
+                        return zdo;
+                    }).ToArray();
+                    world.Player.transform.position = new Vector3(0f, 0f, -320f);
+                });
+                w.Frames(120);
+                w.Walk(new Vector3(0f, 0f, 20f), 1400);
+                Assert.True(w.World.Player.transform.position.x > 1900f);
+                w.Walk(new Vector3(0f, 0f, 4f), 1400, 30);
+                // Back at the entry, the player turns to look south, towards the building it left.
+                w.World.Player.SetLookDir(new Vector3(0f, 0f, -1f));
+                w.Frames(700);
+                Assert.All(walls, z => Assert.Null(ZNetScene.instance.FindInstance(z)));
+                string report = w.Log.Split('\n').Last(l => l.Contains("phase=building_draw_cells"));
+                Assert.Matches("max_shell_copies=3 .*peak_shell_draws=3", report);
+            }
+            finally { FreshProcess(); }
+        }
     }
 }

@@ -264,5 +264,29 @@ namespace InstaPort.Tests
             Assert.True(Sum(w.Log, "distant_tree_priority", "deferred_candidate_checks") > 0);
             Assert.True(Sum(w.Log, "distant_tree_priority", "admitted_candidate_checks") > 1);
         }
+
+        [Fact]
+        public void AcceleratePortalTerrain_WorkerSkipsItsSleepWhileDestinationTilesAreQueued()
+            => OnGround(world =>
+            {
+                // The exit's zones were generated on an earlier visit (as a saved world keeps them), so preparation warms their terrain.
+                var generated = (System.Collections.Generic.HashSet<Vector2s>)typeof(ZoneSystem).GetField("m_generatedZones", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ZoneSystem.instance);
+                Vector2s exit = ZoneSystem.GetZone(Program.Exit);
+                for (int x = -2; x <= 2; x++) for (int y = -2; y <= 2; y++) generated.Add(new Vector2s(exit.x + x, exit.y + y));
+            }, w =>
+            {
+                // The zone prefab is an asset found without includeInactive; rooted after load, so the terrain worker starts under the plug-in's patch.
+                GameObject zone = ZoneSystem.instance.m_zonePrefab;
+                zone.transform.SetParent(null, false);
+                zone.transform.position = new Vector3(0f, -5000f, 0f);
+                // Frames at the game's pace: the worker's waits and the pacing report run on real time.
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                for (int frame = 1; frame <= 600 && !Regex.IsMatch(w.Log, "phase=terrain_worker_pacing .*skipped_sleeps=[1-9]"); frame++)
+                {
+                    w.Walk(new Vector3(0f, 0f, frame <= 300 ? 4f : 0f), 1);
+                    while (clock.Elapsed.TotalSeconds < frame * Program.Step) System.Threading.Thread.Sleep(1);
+                }
+                Assert.Matches("phase=terrain_worker_pacing .*skipped_sleeps=[1-9]", w.Log);
+            }, ("2. Performance", "PerformanceGuardFps", "50"));
     }
 }
