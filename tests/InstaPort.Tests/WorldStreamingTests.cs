@@ -267,13 +267,7 @@ namespace InstaPort.Tests
 
         [Fact]
         public void AcceleratePortalTerrain_WorkerSkipsItsSleepWhileDestinationTilesAreQueued()
-            => OnGround(world =>
-            {
-                // The exit's zones were generated on an earlier visit (as a saved world keeps them), so preparation warms their terrain.
-                var generated = (System.Collections.Generic.HashSet<Vector2s>)typeof(ZoneSystem).GetField("m_generatedZones", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ZoneSystem.instance);
-                Vector2s exit = ZoneSystem.GetZone(Program.Exit);
-                for (int x = -2; x <= 2; x++) for (int y = -2; y <= 2; y++) generated.Add(new Vector2s(exit.x + x, exit.y + y));
-            }, w =>
+            => OnGround(null, w =>
             {
                 // The zone prefab is an asset found without includeInactive; rooted after load, so the terrain worker starts under the plug-in's patch.
                 GameObject zone = ZoneSystem.instance.m_zonePrefab;
