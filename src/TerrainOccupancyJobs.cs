@@ -87,7 +87,7 @@ internal static class TerrainOccupancyJobs {
     if(!entries.TryGetValue(pair.Key,out Entry entry)||(object)entry.View!=view){if(view!=null){Queue(pair.Key,view);complete=false;}continue;}
     stamps[entry.Slot]=epoch;active.Add(entry);
    }
-   if(!complete){deferred++;return queued.Count<65536?Result.Suppressed:Result.Deferred;}
+   if(!complete){deferred++;return Result.Deferred;}
    occupied.Clear();if(active.Count==0){scans++;return Result.Complete;}
    long jobStart=System.Diagnostics.Stopwatch.GetTimestamp();
    var job=new PositionsJob{Stamps=stamps,Positions=positions,Epoch=epoch};

@@ -8,8 +8,8 @@ namespace InstaPort {
   // Joins LocationPreparation to the game's location shells as its signatures say.
   [HarmonyPatch(typeof(LocationProxy), "SpawnLocation")]
   internal static class StageLocationVisuals {
-    static bool Prefix(LocationProxy __instance) => LocationPreparation.Enter(__instance);
-    static Exception Finalizer(LocationProxy __instance, Exception __exception) { LocationPreparation.Leave(__instance, __exception); return __exception; }
+    static bool Prefix(LocationProxy __instance, out long __state) { __state = System.Diagnostics.Stopwatch.GetTimestamp(); return LocationPreparation.Enter(__instance); }
+    static Exception Finalizer(LocationProxy __instance, Exception __exception, long __state) { LocationPreparation.EndDispatch(__state, LocationPreparation.Dispatching); LocationPreparation.Leave(__instance, __exception); return __exception; }
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) {
       var from = AccessTools.Method(typeof(SoftReferenceableAssets.Utils), "Instantiate", new[] { typeof(SoftReference<GameObject>), typeof(Vector3), typeof(Quaternion) });
       var code = new List<CodeInstruction>(instructions); int sites = 0;

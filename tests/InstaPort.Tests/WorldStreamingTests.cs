@@ -112,6 +112,8 @@ namespace InstaPort.Tests
                 Assert.Equal(20, visual.GetComponentsInChildren<BoxCollider>().Length);
             }
             Assert.True(Sum(w.Log, "location_stage_work", "activated") > 0);
+            // The game's SpawnLocation, when the plug-in dispatched it, is timed and charged.
+            Assert.Matches(@"phase=location_stage_work .*? dispatch_cpu_ms=(?!0\.00 )[\d.]+ max_dispatch_ms=(?!0\.00 )", w.Log);
             Assert.Matches("location_native_prefab .*?prefab=Camp reason=active_network_child", w.Log);
         }
     
