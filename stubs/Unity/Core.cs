@@ -177,7 +177,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        internal bool activeSelfValue = true;
+        internal bool activeSelfValue = true, assetFolder;
         Transform transformValue;
 
         public GameObject(string name) : this(name, typeof(Transform)) { }
@@ -197,6 +197,12 @@ namespace UnityEngine
         public bool activeInHierarchy
         {
             get { for (Transform t = transformValue; (object)t != null; t = t.parentValue) if (!t.gameObject.activeSelfValue) return false; return true; }
+        }
+
+        // Active for component queries: a prefab asset (below an asset folder) is not in the scene, and is seen by its own flags as Unity's assets are.
+        internal bool activeForQueries
+        {
+            get { for (Transform t = transformValue; (object)t != null; t = t.parentValue) { if (t.gameObject.assetFolder) return true; if (!t.gameObject.activeSelfValue) return false; } return true; }
         }
 
         public void SetActive(bool value)
@@ -225,7 +231,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (includeInactive || activeInHierarchy) { T found = GetComponent<T>(); if (found != null) return found; }
+            if (includeInactive || activeForQueries) { T found = GetComponent<T>(); if (found != null) return found; }
             foreach (Transform child in transformValue.children)
             {
                 T found = child.gameObject.GetComponentInChildren<T>(includeInactive);
@@ -248,14 +254,14 @@ namespace UnityEngine
         }
         void Collect<T>(bool includeInactive, List<T> result)
         {
-            if (includeInactive || activeInHierarchy) foreach (Component c in components) if (c is T found) result.Add(found);
+            if (includeInactive || activeForQueries) foreach (Component c in components) if (c is T found) result.Add(found);
             foreach (Transform child in transformValue.children) child.gameObject.Collect(includeInactive, result);
         }
 
         public T GetComponentInParent<T>()
         {
             for (Transform t = transformValue; (object)t != null; t = t.parentValue)
-                if (t.gameObject.activeInHierarchy) { T found = t.gameObject.GetComponent<T>(); if (found != null) return found; }
+                if (t.gameObject.activeForQueries) { T found = t.gameObject.GetComponent<T>(); if (found != null) return found; }
             return default;
         }
     }

@@ -11,6 +11,14 @@ namespace UnityEngine
     {
         internal static readonly List<Object> destroyQueue = new List<Object>();
 
+        // The game's loaded assets: the folder's children are prefab assets, never awake and not in the scene.
+        public static GameObject AssetFolder(string name)
+        {
+            var folder = new GameObject(name) { assetFolder = true };
+            folder.SetActive(false);
+            return folder;
+        }
+
         public static void RunFrame(float deltaTime)
         {
             Time.Advance(deltaTime);

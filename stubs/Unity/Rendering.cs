@@ -546,7 +546,8 @@ namespace UnityEngine
         static readonly Dictionary<int, Vector4> vectors = new();
         static readonly Dictionary<int, float> floats = new();
 
-        internal Shader() { }
+        // The game's own shaders come with its assets (the start makes them).
+        public Shader() { }
         public bool isSupported => false;
         // The stand-in player ships no shaders.
         public static Shader Find(string name) => null;

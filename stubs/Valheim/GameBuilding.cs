@@ -37,6 +37,7 @@ public class WearNTear : MonoBehaviour
     private ZNetView m_nview;
     private float m_support;
     private float m_snowAmount;
+    private float m_updateCoverTimer;
     private bool m_haveRoof;
     private bool m_grounded;
     private bool m_supportCached;
@@ -97,6 +98,9 @@ public class WearNTear : MonoBehaviour
     internal void UpdateCover(float dt)
     {
         if (m_nview == null || !m_nview.IsValid()) return;
+        m_updateCoverTimer += dt;
+        if (m_updateCoverTimer <= 4f) return;
+        m_updateCoverTimer = 0f;
         m_haveRoof = Physics.Raycast(transform.position + Vector3.up, Vector3.up, out RaycastHit _, 100f, GroundMask(), QueryTriggerInteraction.Ignore);
     }
 

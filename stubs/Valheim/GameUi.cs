@@ -7,10 +7,34 @@ using UnityEngine;
 public class Game : MonoBehaviour
 {
     public static Game instance;
+    public GameObject m_playerPrefab;
+    // Where the player's profile last stood in this world.
+    public Vector3 m_spawnPoint;
+    private bool m_firstSpawn = true;
     private bool m_shuttingDown;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { m_shuttingDown = true; if (instance == this) instance = null; }
+
+    private void Update() { UpdateRespawn(Time.deltaTime); }
+
+    // The first spawn: the world loads around the spawn point, and the local player appears once its area is ready.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateRespawn(float dt)
+    {
+        if (!m_firstSpawn || Player.m_localPlayer != null || m_playerPrefab == null || ZNet.instance == null || ZNetScene.instance == null) return;
+        ZNet.instance.SetReferencePosition(m_spawnPoint);
+        if (ZNetScene.instance.IsAreaReady(m_spawnPoint)) SpawnPlayer(m_spawnPoint);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        Player player = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
+        Player.m_localPlayer = player;
+        m_firstSpawn = false;
+        return player;
+    }
 
     public bool WaitingForRespawn() { return Player.m_localPlayer == null || Player.m_localPlayer.IsDead(); }
     public bool IsShuttingDown() { return m_shuttingDown; }

@@ -33,7 +33,7 @@ namespace InstaPort.Tests
             Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
         }
 
-        static void NearPortal(Program.World world) => world.Player.transform.position = Program.Entry + new Vector3(0f, 0f, -14f);
+        static void NearPortal(Program.World world) => Game.instance.m_spawnPoint = Program.Ground(Program.Entry.x, Program.Entry.z - 14f);
 
         [Fact]
         public void TimingDiagnostics_WritesStagesCrossingAndFrameSamples_NothingWhenOff()
@@ -63,20 +63,13 @@ namespace InstaPort.Tests
         [Fact]
         public void DetailedDiagnostics_TimesNativeMethodsTerrainActivationAndCpuPhases()
         {
-            // A zone prefab with ground, so that zones bring heightmaps as in the game.
-            void Ground(Program.World world)
+            void Wood(Program.World world)
             {
-                var zone = new GameObject("_Zone");
-                zone.transform.SetParent(world.Prefabs.transform, false);
-                var terrain = new GameObject("Terrain");
-                terrain.transform.SetParent(zone.transform, false);
-                terrain.AddComponent<MeshFilter>(); terrain.AddComponent<MeshCollider>(); terrain.AddComponent<Heightmap>();
-                world.Main.GetComponent<ZoneSystem>().m_zonePrefab = zone;
                 // A wooded base around the player, so that ZNetScene.Update costs what it does in the game (the 3 start objects stay under the report threshold).
                 for (int i = 0; i < 600; i++)
                     ZDOMan.instance.CreateNewZDO(new Vector3(-30f + i % 40 * 1.5f, 0f, -70f + i / 40 * 1.5f), "Beech1".GetStableHashCode()).Persistent = true;
             }
-            using var w = new PluginWorld(Ground, ("4. Diagnostics", "DetailedDiagnostics", "true"), Current);
+            using var w = new PluginWorld(Wood, ("4. Diagnostics", "DetailedDiagnostics", "true"), Current);
             w.Walk(North, 320);
             Assert.Contains("phase=detail_available ", w.Log);
             Assert.Matches(@"phase=detail_cpu .*part=ZNetScene\.Update kind=native_method calls=\d+", w.Log);

@@ -110,8 +110,8 @@ namespace InstaPort.Tests
                     z.Type = wall ? ZDO.ObjectType.Solid : ZDO.ObjectType.Default;
                     made.Add(z);
                 }
-                world.Player.transform.position = new Vector3(-100f, 0f, -100f);
-            });
+                Game.instance.m_spawnPoint = Program.Ground(-100f, -100f);
+            }, false);
             string before = NativeSpawnOrdering.Stats;
             int frames = 0;
             while (!made.Any(z => ZNetScene.instance.FindInstance(z)) && frames++ < 120) w.Frames(1);
@@ -186,7 +186,7 @@ namespace InstaPort.Tests
                 using var w = new PluginWorld(world =>
                 {
                     Setup(world);
-                    Player.m_localPlayer = null;
+                    Game.instance.m_playerPrefab = null;
                     ZNet.instance.SetReferencePosition(Spot);
                     AddPeer(999, true, Vector3.zero);
                 });
@@ -200,6 +200,50 @@ namespace InstaPort.Tests
                 for (int i = 0; i < 120 && !made.Any(z => ZNetScene.instance.FindInstance(z)); i++) w.Frames(1);
                 Assert.Contains(made.Skip(30), z => listed.Contains(z.m_uid) && ZNetScene.instance.FindInstance(z));
                 Assert.Contains(made.Take(30), z => !ZNetScene.instance.FindInstance(z));
+            }
+            finally { SetServer(true); }
+        }
+
+        // The game spawns the joining player once its area is ready; the roster holds that answer while a listed stand has not arrived.
+        [Fact]
+        public void LoginRoster_HoldsTheFirstSpawnWhileAListedStandIsMissing()
+        {
+            SetServer(false);
+            try
+            {
+                var trees = new List<ZDO>();
+                using var w = new PluginWorld(world =>
+                {
+                    var stand = new GameObject("ArmorStand");
+                    stand.transform.SetParent(world.Prefabs.transform, false);
+                    stand.AddComponent<ZNetView>().m_persistent = true;
+                    ZNetScene.instance.m_namedPrefabs["ArmorStand".GetStableHashCode()] = stand;
+                    Game.instance.m_spawnPoint = Spot;
+                    AddPeer(999, true, Vector3.zero);
+                    // What the server has sent so far: a wood around the spawn point.
+                    for (int i = 0; i < 300; i++) trees.Add(Make("Beech1", Spot + new Vector3(i % 20 * 2f - 20f, 0f, i / 20 * 2f - 20f)));
+                }, false);
+                ZNetPeer server = ZNet.instance.GetPeer(999);
+                for (int i = 0; i < 120 && Sent(server, "EasyInstaPort_v8_Subscribe") == null; i++) w.Frames(1);
+                ZPackage asked = Sent(server, "EasyInstaPort_v8_Subscribe").ReadPackage();
+                asked.ReadInt();
+                int token = asked.ReadInt();
+                Vector2s zone = ZoneSystem.GetZone(Spot);
+                var standId = new ZDOID(999, 77);
+                var rows = new ZPackage();
+                rows.Write(0x4A503334); rows.Write(token); rows.Write((int)zone.x); rows.Write((int)zone.y); rows.Write(false);
+                rows.Write(1); rows.Write(standId); rows.Write("ArmorStand".GetStableHashCode()); rows.Write(0u);
+                var reply = new ZPackage(); reply.Write(rows);
+                Deliver(999, "EasyInstaPort_LoginPopulation_1", reply);
+                for (int i = 0; i < 300 && !trees.All(z => ZNetScene.instance.FindInstance(z)); i++) w.Frames(1);
+                w.Frames(30);
+                Assert.True(trees.All(z => ZNetScene.instance.FindInstance(z)));
+                Assert.Null(Player.m_localPlayer);
+                ZDOMan.instance.CreateNewZDO(standId, Spot + new Vector3(30f, 0f, 0f), "ArmorStand".GetStableHashCode()).Persistent = true;
+                for (int i = 0; i < 120 && Player.m_localPlayer == null; i++) w.Frames(1);
+                Assert.NotNull(Player.m_localPlayer);
+                w.Frames(30);
+                Assert.Matches("phase=join_population_client .*? held_checks=[1-9]", w.Log);
             }
             finally { SetServer(true); }
         }
@@ -221,7 +265,7 @@ namespace InstaPort.Tests
                 Assert.NotNull(subscribe);
             }
             finally { SetServer(true); }
-            using (var w = new PluginWorld(world => AddPeer(4243, false, new Vector3(0f, 0f, -20f)).m_characterID = new ZDOID(4243, 1)))
+            using (var w = new PluginWorld(world => AddPeer(4243, false, Program.Ground(0f, -20f)).m_characterID = new ZDOID(4243, 1)))
             {
                 w.Frames(5);
                 Deliver(4243, "EasyInstaPort_v8_Subscribe", subscribe);
@@ -243,7 +287,7 @@ namespace InstaPort.Tests
                 {
                     AddPeer(999, true, Vector3.zero);
                     var all = (Dictionary<ZDOID, ZDO>)AccessTools.Field(typeof(ZDOMan), "m_objectsByID").GetValue(ZDOMan.instance);
-                    foreach (ZDO z in all.Values) if (z != world.Player.GetComponent<ZNetView>().GetZDO()) z.SetOwnerInternal(999);
+                    foreach (ZDO z in all.Values) z.SetOwnerInternal(999);
                 }, cap);
                 ZNetPeer server = ZNet.instance.GetPeer(999);
                 w.Walk(new Vector3(0f, 0f, 8f), 200);
@@ -278,8 +322,9 @@ namespace InstaPort.Tests
             ZNetPeer a = null, b = null;
             using var w = new PluginWorld(world =>
             {
-                a = AddPeer(4243, false, new Vector3(0f, 0f, -20f)); a.m_characterID = new ZDOID(4243, 1);
-                b = AddPeer(4244, false, new Vector3(0f, 0f, -20f)); b.m_characterID = new ZDOID(4244, 1);
+                a = AddPeer(4243, false, Program.Ground(0f, -20f)); a.m_characterID = new ZDOID(4243, 1);
+                b = AddPeer(4244, false, Program.Ground(0f, -20f)); b.m_characterID = new ZDOID(4244, 1);
+                Game.instance.m_spawnPoint = Program.Ground(0f, -200f);
             }, ("2. Performance", "MaximumServerPreviews", "1"));
             ZDOID source = w.World.EntryPortal.m_uid, target = w.World.ExitPortal.m_uid;
             ZPackage Subscribe() => Wire(p => { p.Write(8); p.Write(1); p.Write(source); p.Write(300); p.Write(false); p.Write(false); p.Write(true); });

@@ -15,7 +15,7 @@ namespace InstaPort.Tests
         public void LoginPopulation_AcceptsOnlyTheCurrentRequestsTokenAndSector()
         {
             var at = new Vector3(10f, 0f, 10f);
-            using var w = new PluginWorld(world => { Player.m_localPlayer = null; ZNet.instance.SetReferencePosition(at); });
+            using var w = new PluginWorld(world => { Game.instance.m_playerPrefab = null; ZNet.instance.SetReferencePosition(at); });
             try
             {
                 FieldInfo field = typeof(LoginPopulation).GetField("token", BindingFlags.NonPublic | BindingFlags.Static);

@@ -7,8 +7,8 @@ using UnityEngine;
 
 namespace InstaPort.Tests
 {
-    // Loads the plug-in as the start does (examples/Host): the start's world, then the BepInEx_Manager with Plugin.
-    // Settings are written to the config file first, as a user would; the console log is captured.
+    // Loads the plug-in as the start does (examples/Host): the BepInEx_Manager with Plugin, then the start's world,
+    // then the game spawns the local player. Settings are written to the config file first, as a user would; the console log is captured.
     internal sealed class PluginWorld : IDisposable
     {
         static readonly string ConfigPath = Path.GetFullPath(Path.Combine("BepInEx", "config", Plugin.Id + ".cfg"));
@@ -17,10 +17,13 @@ namespace InstaPort.Tests
         public readonly Program.World World;
         public readonly Plugin Plugin;
 
-        public PluginWorld(params (string section, string key, string value)[] settings) : this(null, settings) { }
+        public PluginWorld(params (string section, string key, string value)[] settings) : this(null, true, settings) { }
 
-        // setup runs after the start's world is built and before the plug-in loads (extra portals, peers, other plug-ins …).
-        public PluginWorld(Action<Program.World> setup, params (string section, string key, string value)[] settings)
+        // setup runs after the start's world is built and before the first frame (extra portals, peers, other plug-ins, the spawn point …).
+        public PluginWorld(Action<Program.World> setup, params (string section, string key, string value)[] settings) : this(setup, true, settings) { }
+
+        // With spawn false, the game's first spawn happens in the test's own frames.
+        public PluginWorld(Action<Program.World> setup, bool spawn, params (string section, string key, string value)[] settings)
         {
             if (File.Exists(ConfigPath)) File.Delete(ConfigPath);
             if (settings.Length > 0)
@@ -31,9 +34,10 @@ namespace InstaPort.Tests
                 File.WriteAllLines(ConfigPath, lines);
             }
             Console.SetOut(log);
+            Plugin = Program.LoadPlugin();
             World = Program.BuildWorld();
             setup?.Invoke(World);
-            Plugin = Program.LoadPlugin();
+            if (spawn) Program.Spawn(World);
         }
 
         public string Log => log.ToString();

@@ -11,7 +11,7 @@ namespace InstaPort.Tests
     {
         static readonly Vector3 North = new Vector3(0f, 0f, 4f);
 
-        static void Start(Program.World world, float z) => world.Player.transform.position = new Vector3(0f, 0f, z);
+        static void Start(Program.World world, float z) => Game.instance.m_spawnPoint = Program.Ground(0f, z);
 
         static TeleportWorld Portal(ZDO zdo) => ZNetScene.instance.FindInstance(zdo)?.GetComponent<TeleportWorld>();
 
@@ -51,6 +51,7 @@ namespace InstaPort.Tests
         {
             using var w = new PluginWorld(world => Start(world, -20f), ("1. Features", "SeamlessRunThrough", "false"), ("1. Features", "FasterWarmTravel", faster));
             w.Walk(North, 1200, 60);
+            w.Frames(1);
             Assert.Contains("Portal travel started; destination preloaded=True.", w.Log);
             Match done = Regex.Match(w.Log, @"Portal travel completed in ([0-9.]+)s; accelerated=(\w+)\.");
             Assert.True(done.Success);
@@ -76,15 +77,17 @@ namespace InstaPort.Tests
             Assert.DoesNotContain("Portal travel started", w.Log);
         }
 
-        // Preparation off, or prepared but with no floor at the exit for a safe run-through.
+        // Preparation off, or prepared but with no floor at the exit for a safe run-through (its floor strip gone, the portal 6 m above the ground).
         [Theory]
         [InlineData(false, "phase=crossing_blocked t=[0-9.]+ reason=player_not_eligible", "preloaded=False")]
         [InlineData(true, "phase=fallback t=[0-9.]+ reason=arrival_floor_missing selected=True airborne=False", "preloaded=True")]
         public void NotReady_FallsBackToTeleportAndLogsWhy(bool preload, string why, string preloaded)
         {
+            Vector3 exit = Program.Exit + Vector3.up * 6f;
             using var w = new PluginWorld(world =>
             {
                 Start(world, -3f);
+                world.ExitPortal.SetPosition(exit);
                 var exitArea = new List<ZDO>();
                 ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(Program.Exit), new SimulationDistance(1, 0, true), exitArea);
                 foreach (ZDO z in exitArea) if (z.GetPrefab() == "wood_floor".GetStableHashCode()) ZDOMan.instance.DestroyZDO(z);
@@ -94,7 +97,7 @@ namespace InstaPort.Tests
             Assert.Matches(why, w.Log);
             Assert.Contains("Portal travel started; destination " + preloaded + ".", w.Log);
             Assert.DoesNotContain("phase=seamless_complete", w.Log);
-            Assert.True((w.World.Player.transform.position - Program.Exit).magnitude < 3f);
+            Assert.True((w.World.Player.transform.position - exit).magnitude < 3f);
         }
     }
 }

@@ -40,19 +40,15 @@ namespace InstaPort.Tests
             return mod;
         }
 
-        // A base of six placed wood walls with readable meshes, 10 m in front of the player.
+        // A base of six placed wood walls, 10 m in front of the player.
         static void Base(Program.World world)
         {
-            GameObject wall = world.Prefabs.transform.Find("wood_wall").gameObject;
-            var mesh = new Mesh { vertices = new[] { new Vector3(-1, 0, 0), new Vector3(1, 0, 0), new Vector3(1, 2, 0), new Vector3(-1, 2, 0) }, triangles = new[] { 0, 2, 1, 0, 3, 2 } };
-            wall.AddComponent<MeshFilter>().sharedMesh = mesh;
-            wall.AddComponent<MeshRenderer>().sharedMaterial = new Material(new Shader());
             for (int i = 0; i < 6; i++)
             {
-                ZDO zdo = ZDOMan.instance.CreateNewZDO(new Vector3(2f + i * 2f, 0f, -30f), "wood_wall".GetStableHashCode());
+                ZDO zdo = ZDOMan.instance.CreateNewZDO(Program.Ground(2f + i * 2f, -30f), "wood_wall".GetStableHashCode());
                 zdo.Persistent = true;
                 zdo.Type = ZDO.ObjectType.Solid;
-                zdo.Set("creator".GetStableHashCode(), 1L);
+                zdo.Set("creator".GetStableHashCode(), Program.ProfileId);
             }
         }
 
@@ -66,7 +62,7 @@ namespace InstaPort.Tests
             {
                 w.Frames(90);
                 GameObject cell = Assert.Single(Cells());
-                Assert.Equal(24, cell.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+                Assert.Equal(48, cell.GetComponent<MeshFilter>().sharedMesh.vertexCount);
                 Assert.True(cell.GetComponent<MeshRenderer>().enabled);
                 var walls = Lifecycle.gameObjects.Where(g => g && g.activeInHierarchy).Select(g => g.GetComponent<WearNTear>()).Where(x => x && x.name == "wood_wall(Clone)").ToArray();
                 Assert.Equal(6, walls.Length);
@@ -107,7 +103,7 @@ namespace InstaPort.Tests
             {
                 RenderSettings.fog = true;
                 // Outdoors on land above the sea.
-                using var w = new PluginWorld(world => world.Player.transform.position += Vector3.up * 40f);
+                using var w = new PluginWorld(world => Game.instance.m_spawnPoint += Vector3.up * 40f);
                 var camera = w.World.Camera.GetComponent<Camera>();
                 w.Frames(2);
                 Assert.False(RenderSettings.fog);
@@ -190,7 +186,7 @@ namespace InstaPort.Tests
                     for (int i = 0; i < 2; i++)
                     {
                         var go = new GameObject("torch");
-                        go.transform.position = world.Player.transform.position + new Vector3(4f + i * 4f, 1f, 0f);
+                        go.transform.position = Game.instance.m_spawnPoint + new Vector3(4f + i * 4f, 1f, 0f);
                         lights[i] = go.AddComponent<Light>();
                         go.AddComponent<LightLod>();
                     }
@@ -243,7 +239,7 @@ namespace InstaPort.Tests
                 w.Frames(700);
                 Assert.True(w.World.Player.transform.position.x < 100f);
                 string report = w.Log.Split('\n').Last(l => l.Contains("phase=building_draw_cells"));
-                Assert.Contains("groups=1 grouped_pieces=6 detached_pieces=0", report);
+                Assert.Contains("groups=2 grouped_pieces=12 detached_pieces=0", report);
                 Assert.Matches("shell_windows=[1-9]", report);
                 Assert.True(cell && cell.GetComponent<MeshRenderer>().enabled);
             }
@@ -278,7 +274,7 @@ namespace InstaPort.Tests
                         zdo.Set("creator".GetStableHashCode(), 1L);
                         return zdo;
                     }).ToArray();
-                    world.Player.transform.position = new Vector3(0f, 0f, -320f);
+                    Game.instance.m_spawnPoint = Program.Ground(0f, -320f);
                 });
                 w.Frames(120);
                 w.Walk(new Vector3(0f, 0f, 20f), 1400);

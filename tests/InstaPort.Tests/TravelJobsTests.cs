@@ -22,7 +22,7 @@ namespace InstaPort.Tests
             return item;
         }
 
-        static void Near(Program.World w, float z) => w.Player.transform.position = new Vector3(0f, 0f, z);
+        static void Near(Program.World w, float z) => Game.instance.m_spawnPoint = Program.Ground(0f, z);
 
         static GameObject Instance(ZDO zdo) => ZNetScene.instance.FindInstance(zdo)?.gameObject;
 
@@ -87,32 +87,12 @@ namespace InstaPort.Tests
             Assert.Contains("reason=drop_spawn_crossed_portal", w.Log);
         }
 
-        // A portal model 3 m wide and 4 m high whose frame (two posts, lintel, sill) leaves a 2 m x 3.3 m opening.
-        static void Frame(Program.World world)
-        {
-            GameObject prefab = world.Prefabs.transform.Find("portal_wood").gameObject;
-            var model = new GameObject("model");
-            model.transform.SetParent(prefab.transform, false);
-            var mesh = new Mesh { vertices = new[] { new Vector3(-1.5f, 0f, -0.25f), new Vector3(1.5f, 4f, 0.25f) } };
-            mesh.RecalculateBounds();
-            model.AddComponent<MeshFilter>().sharedMesh = mesh;
-            prefab.GetComponent<TeleportWorld>().m_model = model.AddComponent<MeshRenderer>();
-            foreach (var (at, size) in new[] { (new Vector3(-1.2f, 2f, 0f), new Vector3(0.4f, 4f, 0.4f)), (new Vector3(1.2f, 2f, 0f), new Vector3(0.4f, 4f, 0.4f)),
-                (new Vector3(0f, 3.8f, 0f), new Vector3(2.8f, 0.4f, 0.4f)), (new Vector3(0f, 0.15f, 0f), new Vector3(2.8f, 0.3f, 0.4f)) })
-            {
-                var part = new GameObject("frame");
-                part.transform.SetParent(prefab.transform, false);
-                part.transform.localPosition = at;
-                part.AddComponent<BoxCollider>().size = size;
-            }
-        }
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
         public void FitNativePortalFrame_MeasuresTheOpeningFromTheFrameOrUsesTheWoodSettings(bool fit)
         {
-            using var w = new PluginWorld(Frame, ("3. Aperture fit", "FitNativePortalFrame", fit ? "true" : "false"),
+            using var w = new PluginWorld(("3. Aperture fit", "FitNativePortalFrame", fit ? "true" : "false"),
                 ("3. Aperture fit", "WoodHalfWidth", "0.8"), ("3. Aperture fit", "WoodHalfHeight", "1.2"));
             w.Walk(North, 60);
             w.Frames(240);
@@ -290,9 +270,9 @@ namespace InstaPort.Tests
             using var w = new PluginWorld(world =>
             {
                 Near(world, -4f);
-                if (gate == "item") Carry(world.Player, false);
-                else Field<Dictionary<GlobalKeys, float>>(ZoneSystem.instance, "m_globalKeys")[GlobalKeys.NoWorldPortals] = 0f;
+                if (gate == "key") Field<Dictionary<GlobalKeys, float>>(ZoneSystem.instance, "m_globalKeys")[GlobalKeys.NoWorldPortals] = 0f;
             });
+            if (gate == "item") Carry(w.World.Player, false);
             w.Walk(North, 150, 30);
             w.Frames(30);
             Assert.Contains("phase=portal_denied", w.Log);

@@ -50,17 +50,9 @@ namespace InstaPort.Tests
             return zdo;
         }
 
-        // Ground for loaded zones: the game's zone prefab holds a Heightmap, generated from the world generator.
-        static void Ground(Program.World world)
+        // A stone floor piece that levels the ground under it.
+        static void StoneFloor(Program.World world)
         {
-            WorldGenerator.Initialize(1);
-            GameObject zone = Prefab(world, "_Zone");
-            var terrain = new GameObject("Terrain");
-            terrain.transform.SetParent(zone.transform, false);
-            terrain.AddComponent<MeshFilter>();
-            terrain.AddComponent<MeshCollider>();
-            terrain.AddComponent<Heightmap>();
-            ZoneSystem.instance.m_zonePrefab = zone;
             GameObject floor = Prefab(world, "stone_floor");
             var view = floor.AddComponent<ZNetView>();
             view.m_persistent = true;
@@ -137,18 +129,16 @@ namespace InstaPort.Tests
     
         static void OnGround(Action<Program.World> setup, Action<PluginWorld> run, params (string, string, string)[] settings)
         {
-            try
-            {
-                using var w = new PluginWorld(world => { Ground(world); setup?.Invoke(world); }, settings);
-                run(w);
-            }
-            finally { typeof(WorldGenerator).GetField("m_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null); }
+            using var w = new PluginWorld(world => { StoneFloor(world); setup?.Invoke(world); }, settings);
+            run(w);
         }
 
         [Fact]
         public void ReuseGeneratedGround_RebuildNearThePlayerReusesStoredTerrainSamples()
-            => OnGround(world => Pieces("stone_floor", new Vector3(-60f, 0f, -60f), 10), w =>
+            => OnGround(null, w =>
             {
+                // Floors that level the ground, placed once the player is in the world.
+                Pieces("stone_floor", Program.Ground(-60f, -60f), 10);
                 w.Frames(640);
                 Assert.True(Sum(w.Log, "terrain_tile_memo", "stored") > 0);
                 Assert.True(Sum(w.Log, "terrain_tile_memo", "reuse") > 0);
@@ -204,43 +194,23 @@ namespace InstaPort.Tests
         public void BaseJoinPacing_OptionalWorkYieldsWhileALargeBaseGrowsThenReleases()
         {
             ZDO[] walls = null;
-            using var w = new PluginWorld(world => walls = Enumerable.Range(0, 1100)
-                .Select(i => Place("wood_wall", new Vector3(-60f + (i % 40) * 3f, 0f, -120f + (i / 40) * 3f))).ToArray(),
-                ("2. Performance", "PerformanceGuardFps", "50"));
+            // The player spawns in an empty area; the base stands beyond it, within the loaded area.
+            using var w = new PluginWorld(world =>
+            {
+                Game.instance.m_spawnPoint = Program.Ground(0f, -200f);
+                walls = Enumerable.Range(0, 1100).Select(i => Place("wood_wall", new Vector3(100f + (i % 20) * 3f, 0f, -260f + (i / 20) * 3f))).ToArray();
+            }, ("2. Performance", "PerformanceGuardFps", "50"));
             w.Frames(600);
             Assert.True(AllCreated(walls));
             Assert.Matches("phase=base_join .*?phase=busy objects=\\d+ building_pieces=1\\d{3}", w.Log);
             Assert.Matches("phase=base_join .*?phase=released .*?yielded_frames=[1-9]", w.Log);
         }
 
-        // The player's feet follow the ground under it while walking (the test stands in for gravity).
-        static void WalkOnGround(PluginWorld w, Vector3 velocity, int frames)
-        {
-            Transform body = w.World.Player.transform;
-            for (int i = 0; i < frames; i++)
-            {
-                Vector3 p = body.position + velocity * Program.Step;
-                body.GetComponent<CapsuleCollider>().enabled = false;
-                if (Physics.Raycast(p + Vector3.up * 300f, Vector3.down, out RaycastHit hit, 600f, -1, QueryTriggerInteraction.Ignore)) p.y = hit.point.y;
-                body.GetComponent<CapsuleCollider>().enabled = true;
-                body.position = p;
-                w.World.Player.GetComponent<Rigidbody>().linearVelocity = velocity;
-                EngineLoop.RunFrame(Program.Step);
-            }
-        }
-
         [Fact]
         public void PrepareWorldOnApproach_WalkingOverGroundRequestsTerrainOneZoneAhead()
-            => OnGround(world =>
+            => OnGround(null, w =>
             {
-                // The game's 64 m zone tile (32 x 2 m); its zone prefab is an asset found without includeInactive, so not under the inactive holder.
-                GameObject zone = ZoneSystem.instance.m_zonePrefab;
-                zone.GetComponentInChildren<Heightmap>(true).m_scale = 2f;
-                zone.transform.SetParent(null, false);
-                zone.transform.position = new Vector3(0f, -5000f, 0f);
-            }, w =>
-            {
-                WalkOnGround(w, new Vector3(-8f, 0f, 0f), 300);
+                w.Walk(new Vector3(-8f, 0f, 0f), 300);
                 Assert.True(w.World.Player.IsOnGround());
                 Assert.True(Sum(w.Log, "world_scene_work", "terrain_ready") > 0);
             }, ("2. Performance", "PerformanceGuardFps", "50"));
@@ -257,7 +227,7 @@ namespace InstaPort.Tests
                 oak.AddComponent<TreeBase>();
                 for (int i = 0; i < 4000; i++) Prefab(world, "branch").transform.SetParent(oak.transform, false);
                 ZNetScene.instance.m_namedPrefabs["Oak1".GetStableHashCode()] = oak;
-                trees = Enumerable.Range(0, 8).Select(i => Place("Oak1", new Vector3(-230f - (i % 8) * 6f, 0f, -60f + (i / 8) * 6f))).ToArray();
+                trees = Enumerable.Range(0, 8).Select(i => Place("Oak1", Program.Ground(-295f - i * 6f, -60f))).ToArray();
                 foreach (ZDO z in trees) z.Distant = true;
             }, ("2. Performance", "PerformanceGuardFps", "50"));
             w.Walk(new Vector3(-8f, 0f, 0f), 400);
@@ -271,10 +241,6 @@ namespace InstaPort.Tests
         public void AcceleratePortalTerrain_WorkerSkipsItsSleepWhileDestinationTilesAreQueued()
             => OnGround(null, w =>
             {
-                // The zone prefab is an asset found without includeInactive; rooted after load, so the terrain worker starts under the plug-in's patch.
-                GameObject zone = ZoneSystem.instance.m_zonePrefab;
-                zone.transform.SetParent(null, false);
-                zone.transform.position = new Vector3(0f, -5000f, 0f);
                 // Frames at the game's pace: the worker's waits and the pacing report run on real time.
                 var clock = System.Diagnostics.Stopwatch.StartNew();
                 for (int frame = 1; frame <= 600 && !Regex.IsMatch(w.Log, "phase=terrain_worker_pacing .*skipped_sleeps=[1-9]"); frame++)
