@@ -6,7 +6,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    // Physics: no simulation; raycasts test the live colliders (the floor the game finds), overlaps and casts answer as an empty scene does.
+    // Physics: no simulation; raycasts, capsule overlaps and capsule casts test the live colliders.
     public static class Physics
     {
         static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
@@ -60,8 +60,28 @@ namespace UnityEngine
                     reach.Intersects(c.WorldBounds()) && c.Raycast(ray, out RaycastHit hit, maxDistance))
                     yield return hit;
         }
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
-        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            int count = 0;
+            foreach (RaycastHit hit in Sweeps(point0, point1, radius, Vector3.zero, 0f, layerMask, queryTriggerInteraction))
+                if (count < results.Length) results[count++] = hit.collider;
+            return count;
+        }
+        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            int count = 0;
+            foreach (RaycastHit hit in Sweeps(point1, point2, radius, direction.normalized, Mathf.Min(maxDistance, 100000f), layerMask, queryTriggerInteraction))
+                if (count < results.Length) results[count++] = hit;
+            return count;
+        }
+        // Scene capsule queries: every enabled collider on a layer in the mask (triggers unless Ignore), each through Collider.Sweep.
+        static IEnumerable<RaycastHit> Sweeps(Vector3 a, Vector3 b, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query)
+        {
+            foreach (Collider c in Lifecycle.Live<Collider>(false))
+                if ((layerMask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && query == QueryTriggerInteraction.Ignore) &&
+                    c.Sweep(a, b, radius, direction, maxDistance, out RaycastHit hit))
+                    yield return hit;
+        }
         public static void SyncTransforms() { }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {
@@ -114,6 +134,70 @@ namespace UnityEngine
 
         // The shape's box in local space, for the physics step's trigger overlaps.
         internal virtual Bounds LocalBounds() => new Bounds(Vector3.zero, Vector3.one);
+
+        // The nearest point of the shape to a local point (the point itself inside); the box's here.
+        internal virtual Vector3 Closest(Vector3 p) { Bounds b = LocalBounds(); return Vector3.Max(b.min, Vector3.Min(b.max, p)); }
+
+        // The shape as convex pieces near a world box, each as its nearest world point to a world point.
+        internal virtual IEnumerable<Func<Vector3, Vector3>> Pieces(Bounds near)
+        {
+            Matrix4x4 toWorld = transform.localToWorldMatrix, toLocal = toWorld.inverse;
+            yield return p => toWorld.MultiplyPoint3x4(Closest(toLocal.MultiplyPoint3x4(p)));
+        }
+
+        // The capsule (segment a-b, radius) moved along the unit direction up to maxDistance: the first move at which it touches
+        // this collider; a capsule that touches from the start hits at 0 with the normal against the move, as Unity reports it.
+        internal bool Sweep(Vector3 a, Vector3 b, float radius, Vector3 direction, float maxDistance, out RaycastHit hitInfo)
+        {
+            hitInfo = default;
+            if (!enabled || !gameObject.activeInHierarchy) return false;
+            Vector3 move = direction * maxDistance;
+            var reach = new Bounds(a, Vector3.zero);
+            reach.Encapsulate(b); reach.Encapsulate(a + move); reach.Encapsulate(b + move);
+            reach.extents += Vector3.one * radius;
+            if (!reach.Intersects(WorldBounds())) return false;
+            float first = float.PositiveInfinity;
+            foreach (Func<Vector3, Vector3> closest in Pieces(reach))
+            {
+                // The gap from a convex piece to the moved segment is convex in the move and along the segment.
+                float Gap(float s, out Vector3 at)
+                {
+                    Vector3 from = a + direction * s, to = b + direction * s;
+                    Least(t => { Vector3 p = Vector3.Lerp(from, to, t); return (p - closest(p)).magnitude; }, 0f, 1f, out float along);
+                    at = Vector3.Lerp(from, to, along);
+                    return (at - closest(at)).magnitude;
+                }
+                float lo = 0f, hi = 0f;
+                if (Gap(0f, out _) > radius && Least(s => Gap(s, out _), 0f, maxDistance, out hi) > radius) continue;
+                while (hi - lo > 1e-4f) { float mid = (lo + hi) * 0.5f; if (Gap(mid, out _) <= radius) hi = mid; else lo = mid; }
+                if (hi >= first) continue;
+                Gap(hi, out Vector3 segment);
+                Vector3 point = closest(segment);
+                first = hi;
+                hitInfo = hi == 0f ? new RaycastHit { m_Collider = this, m_Normal = -direction }
+                    : new RaycastHit { m_Collider = this, m_Distance = hi, m_Point = point, m_Normal = (segment - point).normalized };
+            }
+            return hitInfo.collider != null;
+        }
+
+        // The least value of a convex function on [lo, hi], and where it is (ternary search).
+        internal static float Least(Func<float, float> f, float lo, float hi, out float at)
+        {
+            while (hi - lo > 1e-4f)
+            {
+                float third = (hi - lo) * 0.382f;
+                if (f(lo + third) <= f(hi - third)) hi -= third; else lo += third;
+            }
+            at = (lo + hi) * 0.5f;
+            return f(at);
+        }
+
+        internal static Vector3 OnSegment(Vector3 p, Vector3 a, Vector3 b)
+        {
+            Vector3 ab = b - a;
+            float length = Vector3.Dot(ab, ab);
+            return length == 0f ? a : a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / length);
+        }
 
         internal Bounds WorldBounds()
         {
@@ -175,6 +259,12 @@ namespace UnityEngine
         public int direction { get; set; } = 1;
         internal override Bounds LocalBounds() => new Bounds(center, Vector3.one * (radius * 2f) + Unit(direction, Mathf.Max(0f, height - radius * 2f)));
 
+        internal override Vector3 Closest(Vector3 p)
+        {
+            Vector3 axis = Unit(direction, 1f) * Mathf.Max(0f, height * 0.5f - radius), q = OnSegment(p, center - axis, center + axis);
+            return (p - q).magnitude <= radius ? p : q + (p - q).normalized * radius;
+        }
+
         internal override bool Intersect(Vector3 origin, Vector3 dir, out float distance, out Vector3 normal)
         {
             Vector3 axis = Unit(direction, 1f);
@@ -197,6 +287,8 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
+        internal override Vector3 Closest(Vector3 p) => p.magnitude <= 0.5f ? p : p.normalized * 0.5f;
+
         internal override bool Intersect(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
             => Sphere(origin, direction, Vector3.zero, 0.5f, out distance, out normal);
     }
@@ -206,6 +298,31 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         internal override Bounds LocalBounds() => sharedMesh != null ? sharedMesh.m_Bounds : new Bounds();
         public bool convex { get; set; }
+
+        // Each triangle near the box is a piece: its nearest point is in its plane when the projection falls inside, else on an edge.
+        internal override IEnumerable<Func<Vector3, Vector3>> Pieces(Bounds near)
+        {
+            if (sharedMesh == null) yield break;
+            Matrix4x4 m = transform.localToWorldMatrix;
+            Vector3[] v = sharedMesh.m_Vertices;
+            foreach (int[] indices in sharedMesh.m_Indices)
+                for (int i = 0; i + 2 < indices.Length; i += 3)
+                {
+                    Vector3 a = m.MultiplyPoint3x4(v[indices[i]]), b = m.MultiplyPoint3x4(v[indices[i + 1]]), c = m.MultiplyPoint3x4(v[indices[i + 2]]);
+                    var box = new Bounds(a, Vector3.zero);
+                    box.Encapsulate(b); box.Encapsulate(c);
+                    if (!box.Intersects(near)) continue;
+                    Vector3 n = Vector3.Cross(b - a, c - a);
+                    yield return p =>
+                    {
+                        Vector3 q = p - n * (Vector3.Dot(p - a, n) / Vector3.Dot(n, n));
+                        if (Vector3.Dot(Vector3.Cross(b - a, q - a), n) >= 0f && Vector3.Dot(Vector3.Cross(c - b, q - b), n) >= 0f && Vector3.Dot(Vector3.Cross(a - c, q - c), n) >= 0f) return q;
+                        Vector3 ab = OnSegment(p, a, b), bc = OnSegment(p, b, c), ca = OnSegment(p, c, a);
+                        Vector3 edge = (p - ab).sqrMagnitude < (p - bc).sqrMagnitude ? ab : bc;
+                        return (p - edge).sqrMagnitude < (p - ca).sqrMagnitude ? edge : ca;
+                    };
+                }
+        }
 
         internal override bool Intersect(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
         {

@@ -76,20 +76,28 @@ namespace InstaPort.Tests
             Assert.DoesNotContain("Portal travel started", w.Log);
         }
 
-        // Preparation off, or prepared but with no floor at the exit for a safe run-through.
+        // Preparation off, or prepared but with no floor at the exit or with a wall across the exit opening for a safe run-through.
         [Theory]
-        [InlineData(false, "phase=crossing_blocked t=[0-9.]+ reason=player_not_eligible", "preloaded=False")]
-        [InlineData(true, "phase=fallback t=[0-9.]+ reason=arrival_floor_missing selected=True airborne=False", "preloaded=True")]
-        public void NotReady_FallsBackToTeleportAndLogsWhy(bool preload, string why, string preloaded)
+        [InlineData(false, false, "phase=crossing_blocked t=[0-9.]+ reason=player_not_eligible", "preloaded=False")]
+        [InlineData(true, false, "phase=fallback t=[0-9.]+ reason=arrival_floor_missing selected=True airborne=False", "preloaded=True")]
+        [InlineData(true, true, "phase=fallback t=[0-9.]+ reason=arrival_capsule_blocked selected=True .* exit_blocker=wood_wall", "preloaded=True")]
+        public void NotReady_FallsBackToTeleportAndLogsWhy(bool preload, bool wall, string why, string preloaded)
         {
             using var w = new PluginWorld(world =>
             {
                 Start(world, -3f);
+                if (wall)
+                {
+                    ZDO across = ZDOMan.instance.CreateNewZDO(Program.Exit + new Vector3(0f, 1f, -0.7f), "wood_wall".GetStableHashCode());
+                    across.Persistent = true;
+                    across.Type = ZDO.ObjectType.Solid;
+                    return;
+                }
                 var exitArea = new List<ZDO>();
                 ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(Program.Exit), new SimulationDistance(1, 0, true), exitArea);
                 foreach (ZDO z in exitArea) if (z.GetPrefab() == "wood_floor".GetStableHashCode()) ZDOMan.instance.DestroyZDO(z);
             }, ("1. Features", "DestinationPreload", preload ? "true" : "false"));
-            w.Walk(North, 900, 125);
+            w.Walk(North, 900, 300);
             w.Frames(30);
             Assert.Matches(why, w.Log);
             Assert.Contains("Portal travel started; destination " + preloaded + ".", w.Log);
