@@ -14,8 +14,11 @@ public interface ISocket
 
 public class ZPlayFabSocket : ISocket
 {
+    // The connection's send rate: Valheim caps its sockets at 150 KiB/s.
+    private const float c_sendRate = 153600f;
     private readonly Queue<ZPackage> m_sendQueue = new Queue<ZPackage>();
     private float m_partyResetTimeout;
+    private float m_sendAllowance;
     private bool m_closed;
 
     public bool IsConnected() { return !m_closed; }
@@ -29,6 +32,14 @@ public class ZPlayFabSocket : ISocket
     }
 
     public void Close() { m_closed = true; m_sendQueue.Clear(); }
+
+    // The transport: each update sends the queued packets, in order, that the send rate allows; a sent packet leaves the queue.
+    internal void Update(float dt)
+    {
+        m_sendAllowance += c_sendRate * dt;
+        while (m_sendQueue.Count > 0 && m_sendQueue.Peek().Size() <= m_sendAllowance) m_sendAllowance -= m_sendQueue.Dequeue().Size();
+        if (m_sendQueue.Count == 0) m_sendAllowance = 0f;
+    }
 }
 
 public class ZRpc
@@ -42,7 +53,11 @@ public class ZRpc
     public ISocket GetSocket() { return m_socket; }
     public bool IsConnected() { return m_socket != null && m_socket.IsConnected(); }
     public float GetTimeSinceLastPing() { return m_timeSinceLastPing; }
-    public void Update(float dt) { m_timeSinceLastPing += dt; }
+    public void Update(float dt)
+    {
+        m_timeSinceLastPing += dt;
+        (m_socket as ZPlayFabSocket)?.Update(dt);
+    }
 
     public void Invoke(string method, params object[] parameters)
     {

@@ -31,6 +31,19 @@ namespace InstaPort.Tests
 
         static ZPackage Sent(ZNetPeer peer, string method) => peer.m_rpc.m_outbox.LastOrDefault(m => m.Key == method).Value;
 
+        // Whether a ZDOData package (id, owner revision, data revision, owner, position, data; ZDOID.None ends it) carries the object.
+        static bool Carries(ZPackage sent, ZDOID id)
+        {
+            sent.SetPos(0);
+            ZPackage data = sent.ReadPackage();
+            for (ZDOID z = data.ReadZDOID(); z != ZDOID.None; z = data.ReadZDOID())
+            {
+                if (z == id) return true;
+                data.ReadUShort(); data.ReadUInt(); data.ReadLong(); data.ReadVector3(); data.ReadPackage();
+            }
+            return false;
+        }
+
         static void SetServer(bool server) => AccessTools.Field(typeof(ZNet), "m_isServer").SetValue(null, server);
 
         static ZDO Make(string prefab, Vector3 at, bool persistent = true)
@@ -230,11 +243,15 @@ namespace InstaPort.Tests
                 Assert.NotNull(manifest);
                 Assert.Contains("peer=4243 epoch=1 area_objects=16", w.Log);
                 Assert.Contains("manifest_objects=16 complete_area=True negotiated_cap=300", w.Log);
+                // A long session: the host walks about for 10 s, its moves going out to the peer, before the destination changes.
+                for (int i = 0; i < 600; i++) { Deliver(4243, "EasyInstaPort_v8_Subscribe", subscribe); w.Walk(new Vector3(4f, 0f, 0f), 1); }
                 added = Make("wood_wall", Program.Exit + new Vector3(4f, 0f, 6f)).m_uid;
-                for (int i = 0; i < 240 && Sent(ZNet.instance.GetPeer(4243), "EasyInstaPort_v8_Delta") == null; i++)
+                ZNetPeer peer = ZNet.instance.GetPeer(4243);
+                for (int i = 0; i < 240 && (Sent(peer, "EasyInstaPort_v8_Delta") == null || !peer.m_rpc.m_outbox.Any(m => m.Key == "ZDOData" && Carries(m.Value, added))); i++)
                 { Deliver(4243, "EasyInstaPort_v8_Subscribe", subscribe); w.Frames(1); }
-                delta = Sent(ZNet.instance.GetPeer(4243), "EasyInstaPort_v8_Delta");
+                delta = Sent(peer, "EasyInstaPort_v8_Delta");
                 Assert.NotNull(delta);
+                Assert.Contains(peer.m_rpc.m_outbox, m => m.Key == "ZDOData" && Carries(m.Value, added));
             }
             SetServer(false);
             try
