@@ -144,32 +144,66 @@ namespace Unity.Collections
 
 namespace Unity.Profiling
 {
-    // An empty profiler: no recorder handle is available, a recorder is never valid and holds no samples.
+    // A recorder of one of the engine's per-frame figures: once started it holds the last finished frame's value.
     public struct ProfilerRecorder : IDisposable
     {
-        public ProfilerRecorder(Unity.Profiling.LowLevel.Unsafe.ProfilerRecorderHandle statHandle, int capacity, ProfilerRecorderOptions options) { }
-        public bool Valid { get { return false; } }
-        public int Count { get { return 0; } }
-        public long LastValue { get { return 0; } }
-        public void Start() { }
+        readonly int stat, capacity;
+        long startedAt;
+
+        public ProfilerRecorder(Unity.Profiling.LowLevel.Unsafe.ProfilerRecorderHandle statHandle, int capacity, ProfilerRecorderOptions options)
+        {
+            stat = statHandle.index; this.capacity = capacity; startedAt = 0;
+        }
+        public bool Valid { get { return stat > 0; } }
+        public int Count { get { return stat > 0 && startedAt > 0 ? (int)Math.Min(capacity, FrameStats.Frames + 1 - startedAt) : 0; } }
+        public long LastValue { get { return Count > 0 ? FrameStats.Last[stat - 1] : 0; } }
+        public void Start() { if (startedAt == 0) startedAt = FrameStats.Frames + 1; }
         public void Dispose() { }
     }
 
     [Flags]
     public enum ProfilerRecorderOptions { None = 0, WrapAroundWhenCapacityReached = 1 << 3, SumAllSamplesInFrame = 1 << 4 }
-    public enum ProfilerMarkerDataUnit { Undefined = 0, TimeNanoseconds = 1 }
+    public enum ProfilerMarkerDataUnit { Undefined = 0, TimeNanoseconds = 1, Count = 3 }
+
+    // What the engine measures in each frame (EngineLoop.RunFrame, Camera.Render, Graphics): the running frame's sums,
+    // which become the last frame's values when the frame ends.
+    internal static class FrameStats
+    {
+        internal const int MainThread = 0, CameraRender = 1, DrawCalls = 2;
+        internal static readonly string[] Names = { "Main Thread", "Camera.Render", "Draw Calls Count" };
+        internal static readonly ProfilerMarkerDataUnit[] Units = { ProfilerMarkerDataUnit.TimeNanoseconds, ProfilerMarkerDataUnit.TimeNanoseconds, ProfilerMarkerDataUnit.Count };
+        internal static readonly long[] Current = new long[3], Last = new long[3];
+        internal static long Frames;
+
+        internal static void EndFrame()
+        {
+            Array.Copy(Current, Last, Current.Length);
+            Array.Clear(Current);
+            Frames++;
+        }
+    }
 }
 
 namespace Unity.Profiling.LowLevel.Unsafe
 {
     public struct ProfilerRecorderHandle
     {
-        public static void GetAvailable(List<ProfilerRecorderHandle> outRecorderHandleList) { outRecorderHandleList.Clear(); }
-        public static ProfilerRecorderDescription GetDescription(ProfilerRecorderHandle handle) { return default; }
+        internal int index;
+
+        public static void GetAvailable(List<ProfilerRecorderHandle> outRecorderHandleList)
+        {
+            outRecorderHandleList.Clear();
+            for (int i = 1; i <= FrameStats.Names.Length; i++) outRecorderHandleList.Add(new ProfilerRecorderHandle { index = i });
+        }
+        public static ProfilerRecorderDescription GetDescription(ProfilerRecorderHandle handle)
+        {
+            return handle.index > 0 ? new ProfilerRecorderDescription(FrameStats.Names[handle.index - 1], FrameStats.Units[handle.index - 1]) : default;
+        }
     }
 
     public struct ProfilerRecorderDescription
     {
+        internal ProfilerRecorderDescription(string name, ProfilerMarkerDataUnit unit) { Name = name; UnitType = unit; }
         public string Name { get; }
         public ProfilerMarkerDataUnit UnitType { get; }
     }

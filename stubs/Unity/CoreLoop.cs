@@ -11,8 +11,10 @@ namespace UnityEngine
     {
         internal static readonly List<Object> destroyQueue = new List<Object>();
 
+        // The frame's wall time is the profiler's main thread time.
         public static void RunFrame(float deltaTime)
         {
+            long start = System.Diagnostics.Stopwatch.GetTimestamp();
             Time.Advance(deltaTime);
             UnityEngine.LowLevel.PlayerLoop.Run(UnityEngine.LowLevel.PlayerLoop.GetCurrentPlayerLoop());
             while (destroyQueue.Count > 0)
@@ -21,6 +23,8 @@ namespace UnityEngine
                 destroyQueue.Clear();
                 foreach (Object obj in batch) Lifecycle.DestroyNow(obj);
             }
+            Unity.Profiling.FrameStats.Current[Unity.Profiling.FrameStats.MainThread] = System.Diagnostics.Stopwatch.GetElapsedTime(start).Ticks * 100;
+            Unity.Profiling.FrameStats.EndFrame();
         }
 
         static MonoBehaviour[] Live()

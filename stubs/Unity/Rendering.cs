@@ -440,11 +440,13 @@ namespace UnityEngine
             foreach (Camera c in all.ToArray()) if (c != null && c.isActiveAndEnabled) c.Render();
         }
 
-        // No scene is drawn; the render callbacks run as around a real render.
+        // No scene is drawn; the render callbacks run as around a real render, and the profiler counts the time.
         public void Render()
         {
+            long start = System.Diagnostics.Stopwatch.GetTimestamp();
             onPreCull?.Invoke(this);
             onPostRender?.Invoke(this);
+            Unity.Profiling.FrameStats.Current[Unity.Profiling.FrameStats.CameraRender] += System.Diagnostics.Stopwatch.GetElapsedTime(start).Ticks * 100;
         }
     }
 
@@ -727,13 +729,16 @@ namespace UnityEngine
 
     public sealed class LightProbeProxyVolume : Behaviour { }
 
-    // Draw submissions: nothing is drawn without a display.
+    // Draw submissions: nothing is drawn without a display; the profiler counts each draw submitted in the frame.
     public static class Graphics
     {
-        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld) { }
-        public static void RenderMeshInstanced(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4[] instanceData, int instanceCount) { }
+        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld) { Unity.Profiling.FrameStats.Current[Unity.Profiling.FrameStats.DrawCalls]++; }
+        public static void RenderMeshInstanced(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4[] instanceData, int instanceCount) { Unity.Profiling.FrameStats.Current[Unity.Profiling.FrameStats.DrawCalls]++; }
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties,
-            ShadowCastingMode castShadows, bool receiveShadows, int layer, Camera camera, LightProbeUsage lightProbeUsage, LightProbeProxyVolume lightProbeProxyVolume) { }
+            ShadowCastingMode castShadows, bool receiveShadows, int layer, Camera camera, LightProbeUsage lightProbeUsage, LightProbeProxyVolume lightProbeProxyVolume)
+        {
+            Unity.Profiling.FrameStats.Current[Unity.Profiling.FrameStats.DrawCalls]++;
+        }
     }
 
     public struct LOD

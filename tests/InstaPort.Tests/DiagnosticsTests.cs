@@ -105,7 +105,8 @@ namespace InstaPort.Tests
             Assert.Contains("phase=frame_attribution ", w.Log);
             Assert.Matches(@"phase=mod_update_work .*plugin=test\.slowmod calls=\d+ .*max_method=SlowMod\.Update", w.Log);
             Assert.Matches(@"phase=native_manager_work .*plugin=ZNetScene\.Update", w.Log);
-            Assert.Matches(@"phase=engine_timing_available t=[\d.]+ recorders=\d+", w.Log);
+            Assert.Matches(@"phase=engine_timing_available t=[\d.]+ recorders=[1-9]", w.Log);
+            Assert.Matches(@"phase=engine_timing t=[\d.]+ marker=Main_Thread samples=[1-9]\d* total_ms=[\d.]+ max_ms=(9\d|\d{3,})", w.Log);
         }
 
         [Fact]
