@@ -341,6 +341,7 @@ public class ZoneSystem : MonoBehaviour
     private readonly Dictionary<Vector2s, ZoneData> m_zones = new Dictionary<Vector2s, ZoneData>();
     private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
     private readonly Dictionary<int, ZoneLocation> m_locationsByHash = new Dictionary<int, ZoneLocation>();
+    private readonly HashSet<ZoneLocation> m_loadedLocations = new HashSet<ZoneLocation>();
     private readonly Dictionary<Vector2s, List<ZDO>> m_loadingObjectsInZones = new Dictionary<Vector2s, List<ZDO>>();
     private readonly Dictionary<GlobalKeys, float> m_globalKeys = new Dictionary<GlobalKeys, float>();
     private readonly List<Vector2s> m_tempToRemove = new List<Vector2s>();
@@ -353,7 +354,11 @@ public class ZoneSystem : MonoBehaviour
     {
         foreach (ZoneLocation location in m_locations) m_locationsByHash[location.m_prefabName.GetStableHashCode()] = location;
     }
-    private void OnDestroy() { if (instance == this) instance = null; }
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+        foreach (ZoneLocation location in m_loadedLocations) location.m_prefab.Release();
+    }
 
     public static Vector2s GetZone(Vector3 point)
     {
@@ -462,7 +467,14 @@ public class ZoneSystem : MonoBehaviour
 
     public ZoneLocation GetLocation(int hash) { return m_locationsByHash.TryGetValue(hash, out ZoneLocation location) ? location : null; }
 
-    public bool ShouldDelayProxyLocationSpawning(int hash) { return false; }
+    // The first question about a location starts its asset's load, held by the zone system; spawning waits until it has loaded.
+    public bool ShouldDelayProxyLocationSpawning(int hash)
+    {
+        ZoneLocation location = GetLocation(hash);
+        if (location == null) return false;
+        if (m_loadedLocations.Add(location)) location.m_prefab.Load();
+        return !SoftReferenceableAssets.Utils.IsLoaded(location.m_prefab.Asset);
+    }
 
     public bool GetGlobalKey(GlobalKeys key) { return m_globalKeys.ContainsKey(key); }
     public bool GetGlobalKey(GlobalKeys key, out float value) { return m_globalKeys.TryGetValue(key, out value); }

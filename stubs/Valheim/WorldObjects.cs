@@ -184,7 +184,7 @@ public class TimedDestruction : MonoBehaviour
 
 namespace SoftReferenceableAssets
 {
-    // A reference to an asset with a shared load count; the asset stays resident in this stand-in.
+    // A reference to an asset with a shared load count: the first Load() starts a load that completes some frames later; at count 0 it is released.
     public struct SoftReference<T> where T : UnityEngine.Object
     {
         private readonly T m_asset;
@@ -199,14 +199,23 @@ namespace SoftReferenceableAssets
 
     public static class Utils
     {
+        private const int LoadFrames = 30;
         private static readonly Dictionary<UnityEngine.Object, int> s_loads = new Dictionary<UnityEngine.Object, int>();
+        private static readonly Dictionary<UnityEngine.Object, int> s_loadedAtFrame = new Dictionary<UnityEngine.Object, int>();
 
         internal static void AddLoad(UnityEngine.Object asset, int change)
         {
             if ((object)asset == null) return;
             s_loads.TryGetValue(asset, out int count);
+            if (count == 0 && change > 0) s_loadedAtFrame[asset] = Time.frameCount + LoadFrames;
             count += change;
-            if (count > 0) s_loads[asset] = count; else s_loads.Remove(asset);
+            if (count > 0) s_loads[asset] = count;
+            else { s_loads.Remove(asset); s_loadedAtFrame.Remove(asset); }
+        }
+
+        internal static bool IsLoaded(UnityEngine.Object asset)
+        {
+            return (object)asset != null && s_loadedAtFrame.TryGetValue(asset, out int frame) && Time.frameCount >= frame;
         }
 
         // The clone holds one load of the asset until it is destroyed.

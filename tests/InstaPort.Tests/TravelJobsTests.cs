@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -185,10 +186,12 @@ namespace InstaPort.Tests
         public void WarmNearbyPortalAssets_AsksForTheLocationPlansAndWarmsTheirAssets()
         {
             using var w = new PluginWorld(Neighbours, ("2. Performance", "NearbyPortalAssetCount", "2"));
-            w.Frames(120);
-            Assert.Contains("phase=nearby_asset_ready t=", w.Log);
-            Assert.Contains("hash=" + "StoneRuin".GetStableHashCode(), w.Log);
+            w.Frames(240);
             Assert.Contains("routes=2", w.Log);
+            // The asset was still loading when first asked for, and became ready later.
+            Match ready = Regex.Match(w.Log, "phase=nearby_asset_ready t=\\S+ hash=" + "StoneRuin".GetStableHashCode() + " load_ms=(\\S+)");
+            Assert.True(ready.Success);
+            Assert.True(float.Parse(ready.Groups[1].Value, CultureInfo.InvariantCulture) > 0f);
         }
 
         // Walks from 10 m before the entry through it; returns the frames after arrival were run.

@@ -116,6 +116,21 @@ namespace InstaPort.Tests
         }
     
         [Fact]
+        public void LocationSpawn_WaitsUntilItsAssetHasLoaded()
+        {
+            ZDO ruin = null;
+            using var w = new PluginWorld(world => ruin = Location(world, "Ruin", new Vector3(-20f, 0f, -40f)));
+            FieldInfo instance = typeof(LocationProxy).GetField("m_instance", BindingFlags.NonPublic | BindingFlags.Instance);
+            LocationProxy shell = null;
+            for (int i = 0; i < 300 && shell == null; i++) { w.Frames(1); shell = ZNetScene.instance.FindInstance(ruin)?.GetComponent<LocationProxy>(); }
+            w.Frames(20); // the game would spawn it within a frame or two, were its asset loaded
+            Assert.Null(instance.GetValue(shell));
+            w.Frames(60);
+            var visual = (GameObject)instance.GetValue(shell);
+            Assert.True(visual.activeInHierarchy && visual.transform.parent == shell.transform);
+        }
+    
+        [Fact]
         public void ReuseBoundarySectors_QuickReturnReusesLeftPiecesAndLaterRemovalIsPaced()
         {
             ZDO[] walls = null;
