@@ -138,6 +138,9 @@ public class Player : Humanoid
 {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
+    private static readonly int s_interactMask = LayerMask.GetMask("item", "piece", "piece_nonsolid", "Default", "static_solid", "Default_small", "character", "character_net", "terrain", "vehicle");
+    public float m_maxInteractDistance = 5f;
+    private GameObject m_hovering;
     private bool m_teleporting;
     private bool m_distantTeleport;
     private float m_teleportTimer;
@@ -169,7 +172,22 @@ public class Player : Humanoid
         base.Update();
         UpdateTeleport(Time.deltaTime);
         if (this == m_localPlayer && ZNet.instance != null) ZNet.instance.SetReferencePosition(transform.position);
+        if (this == m_localPlayer) UpdateHover();
     }
+
+    // The object under the crosshair: the camera ray's first solid hit, if it lies within interact range of the eye.
+    private void UpdateHover()
+    {
+        m_hovering = null;
+        if (GameCamera.instance == null) return;
+        Transform camera = GameCamera.instance.transform;
+        Vector3 eye = m_eye != null ? m_eye.position : transform.position;
+        if (Physics.Raycast(camera.position, camera.forward, out RaycastHit hit, 50f, s_interactMask, QueryTriggerInteraction.Ignore)
+            && Vector3.Distance(eye, hit.point) < m_maxInteractDistance)
+            m_hovering = hit.collider.gameObject;
+    }
+
+    internal GameObject GetHoverObject() { return m_hovering; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()

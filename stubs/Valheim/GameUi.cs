@@ -68,7 +68,19 @@ public class Hud : MonoBehaviour
     public static bool IsUserHidden() { return instance != null && instance.m_userHidden; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update() { UpdateBlackScreen(Player.m_localPlayer, Time.deltaTime); }
+    private void Update()
+    {
+        UpdateBlackScreen(Player.m_localPlayer, Time.deltaTime);
+        UpdateCrosshair(Player.m_localPlayer);
+    }
+
+    // The crosshair's label shows the hovered object's hover text (the portal is the stand-in's only hoverable); the UI draws nothing.
+    private void UpdateCrosshair(Player player)
+    {
+        GameObject hover = player != null ? player.GetHoverObject() : null;
+        TeleportWorld hoverable = hover != null ? hover.GetComponentInParent<TeleportWorld>() : null;
+        if (hoverable != null) hoverable.GetHoverText();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateBlackScreen(Player player, float dt)

@@ -76,6 +76,25 @@ namespace InstaPort.Tests
             Assert.DoesNotContain("Portal travel started", w.Log);
         }
 
+        [Fact]
+        public void HoverSignal_PlayerStandingAndLookingAtAPreparedPortalKeepsItsSelection()
+        {
+            using var w = new PluginWorld(world =>
+            {
+                Start(world, -10f);
+                // A solid post beside the opening, as the game's portal frame, that the crosshair ray hits.
+                var post = new GameObject("frame_post");
+                post.transform.SetParent(ZNetScene.instance.GetPrefab("portal_wood").transform, false);
+                post.transform.localPosition = new Vector3(1.1f, 1.5f, 0f);
+                post.AddComponent<BoxCollider>().size = new Vector3(0.2f, 3f, 0.2f);
+            });
+            w.Walk(North, 105); // to 3 m before the entry, selecting it on the way
+            w.World.Player.SetLookDir(new Vector3(-1.1f, 0f, 3f)); // the crosshair on the post
+            w.Walk(Vector3.zero, 400); // stands still well past 3 s
+            Assert.Contains("phase=selection_begin", w.Log);
+            Assert.DoesNotContain("unprepared_visibility_timeout", w.Log);
+        }
+
         // Preparation off, or prepared but with no floor at the exit for a safe run-through.
         [Theory]
         [InlineData(false, "phase=crossing_blocked t=[0-9.]+ reason=player_not_eligible", "preloaded=False")]
