@@ -48,6 +48,7 @@ public class WearNTear : MonoBehaviour
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        m_support = MaxSupport;
         s_allInstances.Add(this);
     }
 
