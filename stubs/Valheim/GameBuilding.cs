@@ -49,6 +49,7 @@ public class WearNTear : MonoBehaviour
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        m_support = MaxSupport;
         s_allInstances.Add(this);
     }
 

@@ -77,6 +77,17 @@ namespace InstaPort.Tests
             Assert.DoesNotContain("Portal travel started", w.Log);
         }
 
+        [Fact]
+        public void HoverSignal_PlayerStandingAndLookingAtAPreparedPortalKeepsItsSelection()
+        {
+            using var w = new PluginWorld(world => Start(world, -10f));
+            w.Walk(North, 105); // to 3 m before the entry, selecting it on the way
+            w.World.Player.SetLookDir(new Vector3(-1.2f, 0f, 3f)); // the crosshair on a post of the frame
+            w.Walk(Vector3.zero, 400); // stands still well past 3 s
+            Assert.Contains("phase=selection_begin", w.Log);
+            Assert.DoesNotContain("unprepared_visibility_timeout", w.Log);
+        }
+
         // Preparation off, or prepared but with no floor at the exit (its floor strip gone, the portal 6 m above the ground)
         // or with a wall across the exit opening for a safe run-through.
         [Theory]
