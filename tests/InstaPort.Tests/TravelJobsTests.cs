@@ -229,7 +229,6 @@ namespace InstaPort.Tests
             using var w = new PluginWorld(world =>
             {
                 Near(world, -10f);
-                world.Main.AddComponent<WearNTearUpdater>();
                 world.Prefabs.transform.Find("wood_wall").GetComponent<WearNTear>().m_noSupportWear = true;
             });
             Travel(w, 240);
@@ -247,17 +246,10 @@ namespace InstaPort.Tests
             using var w = new PluginWorld(world =>
             {
                 Near(world, -10f);
-                world.Main.AddComponent<WearNTearUpdater>();
                 world.Prefabs.transform.Find("wood_floor").GetComponent<WearNTear>().m_noSupportWear = true;
                 world.Prefabs.transform.Find("wood_wall").GetComponent<WearNTear>().m_noSupportWear = true;
                 // A stack of four walls on the ground, top first.
-                for (int i = 3; i >= 0; i--) Place("wood_wall", Program.Exit + new Vector3(-4f, 2f * i, 4f), Quaternion.identity);
-                var zone = new GameObject("_Zone");
-                zone.transform.SetParent(world.Prefabs.transform, false);
-                var terrain = new GameObject("Terrain");
-                terrain.transform.SetParent(zone.transform, false);
-                terrain.AddComponent<MeshFilter>(); terrain.AddComponent<MeshCollider>(); terrain.AddComponent<Heightmap>();
-                ZoneSystem.instance.m_zonePrefab = zone;
+                for (int i = 3; i >= 0; i--) Place("wood_wall", Program.Ground(Program.Exit.x - 4f, Program.Exit.z + 4f) + new Vector3(0f, 2f * i, 0f), Quaternion.identity);
             });
             Travel(w, 2300);
             int floors = 0;
@@ -266,7 +258,7 @@ namespace InstaPort.Tests
             Assert.Equal(3, floors);
             int stack = 0;
             foreach (WearNTear piece in WearNTear.GetAllInstances())
-                if (piece.gameObject.activeInHierarchy && piece.name.StartsWith("wood_wall") && (piece.transform.position - (Program.Exit + new Vector3(-4f, 3f, 4f))).magnitude < 4f) stack++;
+                if (piece.gameObject.activeInHierarchy && piece.name.StartsWith("wood_wall") && (piece.transform.position - (Program.Ground(Program.Exit.x - 4f, Program.Exit.z + 4f) + new Vector3(0f, 3f, 0f))).magnitude < 4f) stack++;
             Assert.Equal(4, stack);
             Assert.Matches("phase=structural_guard .* allowed=[1-9][0-9]* .*cache_releases=[1-9]", w.Log);
             Assert.DoesNotContain("native_unsupported prefab=wood_floor", w.Log);

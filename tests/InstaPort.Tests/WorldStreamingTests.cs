@@ -152,9 +152,11 @@ namespace InstaPort.Tests
         public void ReuseGeneratedGround_RebuildNearThePlayerReusesStoredTerrainSamples()
             => OnGround(null, w =>
             {
-                // Floors that level the ground, placed once the player is in the world.
-                Pieces("stone_floor", Program.Ground(-60f, -60f), 10);
-                w.Frames(640);
+                // Floors that level the ground, placed once the player is in the world, then more on the same tile.
+                Pieces("stone_floor", Program.Ground(-60f, -60f), 5);
+                w.Frames(120);
+                Pieces("stone_floor", Program.Ground(-60f, -51f), 5);
+                w.Frames(520);
                 Assert.True(Sum(w.Log, "terrain_tile_memo", "stored") > 0);
                 Assert.True(Sum(w.Log, "terrain_tile_memo", "reuse") > 0);
             });
