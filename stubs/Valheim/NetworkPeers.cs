@@ -14,7 +14,7 @@ public interface ISocket
 
 public class ZPlayFabSocket : ISocket
 {
-    // The connection's send rate: Valheim caps its sockets at 150 KiB/s.
+    // The stand-in connection's send rate, in bytes per second.
     private const float c_sendRate = 153600f;
     private readonly Queue<ZPackage> m_sendQueue = new Queue<ZPackage>();
     private float m_partyResetTimeout;
