@@ -15,27 +15,24 @@ namespace InstaPort.Tests
         public void LoginPopulation_AcceptsOnlyTheCurrentRequestsTokenAndSector()
         {
             var at = new Vector3(10f, 0f, 10f);
+            // The game waits with no player to spawn: the first spawn goes on.
             using var w = new PluginWorld(world => { Game.instance.m_playerPrefab = null; ZNet.instance.SetReferencePosition(at); });
-            try
-            {
-                FieldInfo field = typeof(LoginPopulation).GetField("token", BindingFlags.NonPublic | BindingFlags.Static);
-                w.Frames(60);
-                int token = (int)field.GetValue(null);
-                Vector2s sector = ZoneSystem.GetZone(at);
-                Assert.True(token > 0, "no login request during the first spawn");
-                Assert.True(LoginPopulation.Accepts(token, sector));
-                Assert.False(LoginPopulation.Accepts(token + 1, sector));
-                Assert.False(LoginPopulation.Accepts(token, new Vector2s(sector.x + 1, sector.y)));
+            FieldInfo field = typeof(LoginPopulation).GetField("token", BindingFlags.NonPublic | BindingFlags.Static);
+            w.Frames(60);
+            int token = (int)field.GetValue(null);
+            Vector2s sector = ZoneSystem.GetZone(at);
+            Assert.True(token > 0, "no login request during the first spawn");
+            Assert.True(LoginPopulation.Accepts(token, sector));
+            Assert.False(LoginPopulation.Accepts(token + 1, sector));
+            Assert.False(LoginPopulation.Accepts(token, new Vector2s(sector.x + 1, sector.y)));
 
-                ZNet.instance.SetReferencePosition(at + new Vector3(200f, 0f, 0f));
-                w.Frames(60);
-                int next = (int)field.GetValue(null);
-                Vector2s moved = ZoneSystem.GetZone(at + new Vector3(200f, 0f, 0f));
-                Assert.NotEqual(token, next);
-                Assert.False(LoginPopulation.Accepts(token, sector));
-                Assert.True(LoginPopulation.Accepts(next, moved));
-            }
-            finally { Player.m_localPlayer = w.World.Player; }
+            ZNet.instance.SetReferencePosition(at + new Vector3(200f, 0f, 0f));
+            w.Frames(60);
+            int next = (int)field.GetValue(null);
+            Vector2s moved = ZoneSystem.GetZone(at + new Vector3(200f, 0f, 0f));
+            Assert.NotEqual(token, next);
+            Assert.False(LoginPopulation.Accepts(token, sector));
+            Assert.True(LoginPopulation.Accepts(next, moved));
         }
 
         [Fact]
