@@ -99,6 +99,7 @@ public class WearNTear : MonoBehaviour
     internal void UpdateCover(float dt)
     {
         if (m_nview == null || !m_nview.IsValid()) return;
+        // The roof above a piece is looked for every few seconds, not every frame.
         m_updateCoverTimer += dt;
         if (m_updateCoverTimer <= 4f) return;
         m_updateCoverTimer = 0f;
