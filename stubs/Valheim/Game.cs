@@ -139,7 +139,7 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
     private static readonly int s_interactMask = LayerMask.GetMask("item", "piece", "piece_nonsolid", "Default", "static_solid", "Default_small", "character", "character_net", "terrain", "vehicle");
-    public float m_maxInteractDistance = 5f;
+    private float m_maxInteractDistance = 5f;
     private GameObject m_hovering;
     private bool m_teleporting;
     private bool m_distantTeleport;

@@ -16,11 +16,11 @@ public class Game : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { m_shuttingDown = true; if (instance == this) instance = null; }
 
-    private void Update() { UpdateRespawn(Time.deltaTime); }
+    private void Update() { UpdateRespawn(); }
 
     // The first spawn: the world loads around the spawn point, and the local player appears once its area is ready.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateRespawn(float dt)
+    private void UpdateRespawn()
     {
         if (!m_firstSpawn || Player.m_localPlayer != null || m_playerPrefab == null || ZNet.instance == null || ZNetScene.instance == null) return;
         ZNet.instance.SetReferencePosition(m_spawnPoint);
@@ -28,12 +28,10 @@ public class Game : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private Player SpawnPlayer(Vector3 spawnPoint)
+    private void SpawnPlayer(Vector3 spawnPoint)
     {
-        Player player = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
-        Player.m_localPlayer = player;
+        Player.m_localPlayer = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
         m_firstSpawn = false;
-        return player;
     }
 
     public bool WaitingForRespawn() { return Player.m_localPlayer == null || Player.m_localPlayer.IsDead(); }
