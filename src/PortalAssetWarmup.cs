@@ -222,6 +222,14 @@ namespace InstaPort
                     sender, source, position) != true) return;
                 if (peerNext.TryGetValue(sender, out float willing)
                     && Time.unscaledTime < willing) return;
+                if (peerNext.Count >= MaximumServerPlans && !peerNext.ContainsKey(sender))
+                {
+                    // A peer whose pause has passed holds no place.
+                    List<long> expired = new List<long>();
+                    foreach (KeyValuePair<long, float> entry in peerNext)
+                        if (Time.unscaledTime >= entry.Value) expired.Add(entry.Key);
+                    foreach (long id in expired) peerNext.Remove(id);
+                }
                 if (peerNext.Count >= MaximumServerPlans
                     && !peerNext.ContainsKey(sender)) return;
                 peerNext[sender] = Time.unscaledTime + 1f;

@@ -19,10 +19,13 @@ internal static class ReturnDrawQueue
 		internal int reflection;
 		internal uint mask;
 		internal bool shadows;
+		internal int casting;
+		internal int motion;
+		internal int camera;
 
 		public bool Equals(Key k)
 		{
-			return mesh == k.mesh && material == k.material && sub == k.sub && layer == k.layer && priority == k.priority && light == k.light && reflection == k.reflection && mask == k.mask && shadows == k.shadows;
+			return mesh == k.mesh && material == k.material && sub == k.sub && layer == k.layer && priority == k.priority && light == k.light && reflection == k.reflection && mask == k.mask && shadows == k.shadows && casting == k.casting && motion == k.motion && camera == k.camera;
 		}
 
 		public override int GetHashCode()
@@ -83,7 +86,10 @@ internal static class ReturnDrawQueue
 			mask = args.renderingLayerMask,
 			light = (int)args.lightProbeUsage,
 			reflection = (int)args.reflectionProbeUsage,
-			shadows = args.receiveShadows
+			shadows = args.receiveShadows,
+			casting = (int)args.shadowCastingMode,
+			motion = (int)args.motionVectorMode,
+			camera = args.camera != null ? args.camera.GetInstanceID() : 0
 		};
 		if (!open.TryGetValue(key, out int i) || pool[i].count == 64)
 		{

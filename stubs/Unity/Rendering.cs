@@ -724,6 +724,7 @@ namespace UnityEngine
         public Bounds worldBounds { get; set; }
         public bool receiveShadows { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; }
+        public MotionVectorGenerationMode motionVectorMode { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; }
         public ReflectionProbeUsage reflectionProbeUsage { get; set; }
     }

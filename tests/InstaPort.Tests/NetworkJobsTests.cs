@@ -373,5 +373,25 @@ namespace InstaPort.Tests
             Assert.NotNull(Sent(a, "EasyInstaPort_v8_Delta"));
             Assert.Null(Sent(b, "EasyInstaPort_v8_Manifest"));
         }
+
+        // The server answers asset plan requests from players near a portal; after 64 players have asked, a player who asks later is answered too.
+        [Fact]
+        public void WarmNearbyPortalAssets_ServerAnswersAPlayerWhoAsksAfter64Others()
+        {
+            var peers = new List<ZNetPeer>();
+            using var w = new PluginWorld(world =>
+            {
+                for (int i = 0; i <= 64; i++) { ZNetPeer peer = AddPeer(5000 + i, false, Program.Ground(0f, -20f)); peer.m_characterID = new ZDOID(5000 + i, 1); peers.Add(peer); }
+                Game.instance.m_spawnPoint = Program.Ground(0f, -200f);
+            });
+            ZDOID source = w.World.EntryPortal.m_uid;
+            ZPackage Request() { var p = new ZPackage(); p.Write(1); p.Write(1); p.Write(source); var o = new ZPackage(); o.Write(p); return o; }
+            w.Frames(5);
+            foreach (ZNetPeer peer in peers.Take(64)) { Deliver(peer.m_uid, "EasyInstaPort_Assets_v1_Request", Request()); w.Frames(1); }
+            Assert.All(peers.Take(64), peer => Assert.NotNull(Sent(peer, "EasyInstaPort_Assets_v1_Reply")));
+            w.Frames(70);
+            Deliver(peers[64].m_uid, "EasyInstaPort_Assets_v1_Request", Request());
+            Assert.NotNull(Sent(peers[64], "EasyInstaPort_Assets_v1_Reply"));
+        }
     }
 }

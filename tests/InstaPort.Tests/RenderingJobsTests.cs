@@ -289,5 +289,22 @@ namespace InstaPort.Tests
             }
             finally { FreshProcess(); }
         }
+
+        // Copies of one mesh and material share an instanced draw only when they are drawn alike: one that casts no shadow is drawn apart.
+        [Fact]
+        public void ExtendedBuildingView_GroupsCopiesDrawnAlike_NotThoseThatDifferInShadowCasting()
+        {
+            var mesh = new Mesh();
+            var material = new Material(new Shader()) { enableInstancing = true };
+            ReturnDrawQueue.Reset();
+            ReturnDrawQueue.Begin(8);
+            ReturnDrawQueue.Add(new RenderParams(material), mesh, 0, Matrix4x4.identity);
+            ReturnDrawQueue.Add(new RenderParams(material), mesh, 0, Matrix4x4.Translate(Vector3.one));
+            ReturnDrawQueue.Add(new RenderParams(material) { shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off }, mesh, 0, Matrix4x4.identity);
+            ReturnDrawQueue.Flush();
+            Assert.Equal(2, ReturnDrawQueue.Draws);
+            Assert.Equal(3, ReturnDrawQueue.Copies);
+            ReturnDrawQueue.Reset();
+        }
     }
 }
