@@ -124,7 +124,7 @@ namespace InstaPort
                 Entry r;
                 if (!held.TryGetValue(e.Data, out r) || r != e) continue;
                 if (!Valid(e) || (e.Transform.position - e.Position).sqrMagnitude > 0.0001f) { Forget(e); invalidated++; continue; }
-                if (Plugin.Instance.Client.Held.ContainsKey(e.Data)) { Forget(e); continue; }
+                if (Plugin.Instance.Client?.Held.ContainsKey(e.Data) == true) { Forget(e); continue; }
                 if (e.LastCycle < cycle - 1 && NativeSceneResidency.Keeps(e.Data)) { if (e.Return) returnReused++; Forget(e); reused++; }
                 else maintenance.AddLast(e.Node);
             }

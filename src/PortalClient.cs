@@ -1947,6 +1947,7 @@ void LoadOneZone(double allowance)
         if (accepted) pinned++;
         int nativeOverlap = accepted &&
             NativeSceneResidency.KeepsAt(departure, referenceSector, syncedSimulation) ? 1 : 0;
+        int outerRetained = pinned;
         foreach (ZDO z in work)
         {
             if (alreadyRetained + pinned >= Plugin.ObjectLimit.Value) break;
@@ -1957,7 +1958,6 @@ void LoadOneZone(double allowance)
                     nativeOverlap++;
             }
         }
-        int outerRetained = pinned;
         returnRing = false;
         foreach (KeyValuePair<ZDO, ZNetView> retained in Held)
             if (retained.Value) presentationQueue.Enqueue(retained.Value);

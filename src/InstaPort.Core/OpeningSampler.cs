@@ -37,8 +37,9 @@ namespace InstaPort.Core
             {
                 if (!solid(SeedX, SeedY)) { checkingSeed = false; BeginSide(); return; }
                 if (++seedTry > 8) { Fail("opening_centre_blocked"); return; }
-                SeedX = originalX + (seedTry % 3 - 1) * (maxX - minX) * 0.1f;
-                SeedY = originalY + (seedTry / 3 - 1) * (maxY - minY) * 0.1f;
+                int cell = seedTry < 5 ? seedTry - 1 : seedTry; // the eight cells around the centre
+                SeedX = originalX + (cell % 3 - 1) * (maxX - minX) * 0.1f;
+                SeedY = originalY + (cell / 3 - 1) * (maxY - minY) * 0.1f;
                 return;
             }
             if (refinement > 0)

@@ -131,7 +131,7 @@ namespace InstaPort
             // Creation may use all remaining destination-pass headroom. Once
             // that allocation is spent, native work waits for the next frame.
             var limit = Active
-                ? Math.Min(frameMaximum, Math.Max(0.5, Allowance))
+                ? Math.Min(Math.Max(0.5, Allowance), frameMaximum)
                 : Math.Min(1f, Plugin.WorkMs.Value);
             var yield = !Budget.CanCreate(limit, PortalArrival.NativeCountLimit);
             if (yield) ++nativeYields;

@@ -93,6 +93,8 @@ internal sealed class DestinationStreams
                     plan.AnchorSource = anchor;
                 return plan;
             }
+            if (!foreground && ReferenceEquals(plan, Selected))
+                return null;
             Drop(plan);
         }
         if (plans.Count >= Capacity)

@@ -134,7 +134,7 @@ namespace InstaPort
                         Vector2s zone = ZoneSystem.GetZone(comp.transform.position);
                         PortalDiagnostics.Event("terrain_slow_work", "method=" + entry.Name +
                             " cpu_ms=" + cpuMs.ToString("F2") + " sector_x=" + zone.x + " sector_y=" + zone.y +
-                            " player_distance_m=" + Vector3.Distance(Player.m_localPlayer.transform.position, comp.transform.position).ToString("F1"));
+                            " player_distance_m=" + (Player.m_localPlayer == null ? -1f : Vector3.Distance(Player.m_localPlayer.transform.position, comp.transform.position)).ToString("F1"));
                     }
                 }
             }

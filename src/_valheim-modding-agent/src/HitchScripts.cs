@@ -71,7 +71,7 @@ internal static class HitchScripts
             if (!ready)
             {
                 // Patching installs at most one method per healthy, focused frame.
-                if (Application.isFocused && Time.unscaledDeltaTime < .050f)
+                if (harmony != null && Application.isFocused && Time.unscaledDeltaTime < .050f)
                     InstallNext();
                 return;
             }
@@ -140,7 +140,7 @@ internal static class HitchScripts
                     if (pending.Count >= 512) break;
                     var method = type.GetMethod(name,
                         BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public |
-                        BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                        BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                     if (method == null || method.IsAbstract || method.ReturnType != typeof(void) ||
                         method.GetMethodBody() == null) continue;
                     pending.Enqueue(method);
