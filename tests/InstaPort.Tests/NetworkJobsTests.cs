@@ -44,6 +44,9 @@ namespace InstaPort.Tests
             return false;
         }
 
+        // A routed call's ZPackage argument, as the sender wraps it.
+        static ZPackage Wire(Action<ZPackage> write) { var p = new ZPackage(); write(p); var o = new ZPackage(); o.Write(p); return o; }
+
         static void SetServer(bool server) => AccessTools.Field(typeof(ZNet), "m_isServer").SetValue(null, server);
 
         static ZDO Make(string prefab, Vector3 at, bool persistent = true)
@@ -335,7 +338,6 @@ namespace InstaPort.Tests
         [Fact]
         public void ServerPreviews_CapAdmissions_AnswerOwnerQueryAndRepair()
         {
-            static ZPackage Wire(Action<ZPackage> write) { var p = new ZPackage(); write(p); var o = new ZPackage(); o.Write(p); return o; }
             ZNetPeer a = null, b = null;
             using var w = new PluginWorld(world =>
             {
@@ -385,7 +387,7 @@ namespace InstaPort.Tests
                 Game.instance.m_spawnPoint = Program.Ground(0f, -200f);
             });
             ZDOID source = w.World.EntryPortal.m_uid;
-            ZPackage Request() { var p = new ZPackage(); p.Write(1); p.Write(1); p.Write(source); var o = new ZPackage(); o.Write(p); return o; }
+            ZPackage Request() => Wire(p => { p.Write(1); p.Write(1); p.Write(source); });
             w.Frames(5);
             foreach (ZNetPeer peer in peers.Take(64)) { Deliver(peer.m_uid, "EasyInstaPort_Assets_v1_Request", Request()); w.Frames(1); }
             Assert.All(peers.Take(64), peer => Assert.NotNull(Sent(peer, "EasyInstaPort_Assets_v1_Reply")));
