@@ -269,9 +269,8 @@ internal static class WorldStreaming
             if (ms > maxCreateMs)
             {
                 maxCreateMs = ms;
-                string name = z == null ? "unknown"
+                slowestPrefab = z == null ? "unknown"
                     : ZNetScene.instance?.GetPrefab(z.GetPrefab())?.name ?? "unknown";
-                slowestPrefab = name;
             }
             if (sortedDepth > 0 && nativeSortedLimit > 0 && batchCreated >= nativeSortedLimit)
             {
