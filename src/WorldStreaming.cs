@@ -164,7 +164,7 @@ internal static class WorldStreaming
             int begin = Math.Max(0, Math.Min(sorted.Count, nativeCreated));
             if (begin * 2L <= sorted.Count - 4) begin *= 2;
             int end = Math.Min(sorted.Count - begin, 128);
-            for (int n = begin; n < begin + end && PortalAsync.WorldCount < 16 && Elapsed(start) < allowance; n++)
+            for (int n = begin; n < begin + end && PortalAsync.WorldCount < Core.WorldPreparation.MaximumWorld && Elapsed(start) < allowance; n++)
             {
                 ZDO z = sorted[n];
                 if (priority && !Expensive(z)) continue;
