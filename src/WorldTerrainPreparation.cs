@@ -76,7 +76,7 @@ internal static class WorldTerrainPreparation
         if (radius < 1 || radius > 3) return;
         Vector2s current = ZoneSystem.GetZone(net.GetReferencePosition());
         Vector3 unit = velocity.normalized;
-        Vector2s along = ZoneSystem.GetZone(((Component)player).transform.position + unit * Mathf.Clamp(velocity.magnitude * 3f, 16f, 32f));
+        Vector2s along = ZoneSystem.GetZone(player.transform.position + unit * Mathf.Clamp(velocity.magnitude * 3f, 16f, 32f));
         Vector2s travel = new(current.x + Math.Sign(along.x - current.x), current.y + Math.Sign(along.y - current.y));
         if (travel == current) return;
         Vector3 edge = ZoneSystem.GetZonePos(current) + unit * ((radius + 1) * zones.m_zoneSize);
