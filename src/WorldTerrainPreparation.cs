@@ -10,7 +10,7 @@ namespace InstaPort;
 internal static class WorldTerrainPreparation
 {
     private struct Recent { internal Vector2s Sector; internal float At; }
-    private static readonly List<Recent> recent = new(8);
+    private static readonly List<Recent> recent = new(MaximumRecent);
     private const int MaximumRecent = 8, MaximumUnconsumed = 2;
     private const float RecentSeconds = 20;
     private static ZNetScene scene;
