@@ -99,9 +99,9 @@ namespace InstaPort
             get
             {
                 var client = Plugin.Instance?.Client;
-                var diagnostic = Recovery.Limit(Time.frameCount, Time.unscaledTime, Allowance,
+                var allowance = Recovery.Limit(Time.frameCount, Time.unscaledTime, Allowance,
                     client != null && (client.NeedsDestinationPreparation || LocationPreparation.HasPendingWork), Transit);
-                return Budget.PreparationLimit(diagnostic, false);
+                return Budget.PreparationLimit(allowance, false);
             }
         }
         private static int allowanceFrame = -1;
