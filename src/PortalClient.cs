@@ -1032,7 +1032,7 @@ internal void ReceiveLocalManifest(int epoch, ZDOID source, ZDOID target, int ge
         SnapshotBuffer<PortalRecord> receivedSnapshot = owner.Snapshot;
         bool begin = generation > receivedSnapshot.Generation;
         if (!receivedSnapshot.Begin(generation, total, full)) return;
-        if (pkg.Size() - pkg.GetPos() == 4 && pkg.ReadInt() == 1229999921) Plugin.Instance.Network.EnableOwners();
+        if (pkg.Size() - pkg.GetPos() == 4 && pkg.ReadInt() == PortalNetwork.OwnerExtension) Plugin.Instance.Network.EnableOwners();
         bool committed = false;
         for (int i = 0; i < count; i++) committed |= receivedSnapshot.Put(offset + i, ids[i]);
         streams.Received(owner, committed);
