@@ -2269,7 +2269,7 @@ void SuspendPreparation()
                 nearestVerified, out ZDO parked))
             {
                 PortalDiagnostics.Event("cache_stored", "reason=" + reason + " target=" + Target.m_uid +
-                    " seconds=" + Math.Min(45, DestinationResidency<ZDO>.Lifetime(nearestVerified)) +
+                    " seconds=" + Math.Min(PortalCachePolicy.LeaseSeconds, DestinationResidency<ZDO>.Lifetime(nearestVerified)) +
                     " dormant=" + dormant.Count + " capacity=" + dormant.Capacity + " held=" + Held.Count +
                     " verified_residency=" + nearestVerified);
                 if (parked is not null)
@@ -2488,7 +2488,7 @@ void SuspendPreparation()
         string victimReason = "live_object_budget";
         foreach (ResidencyEntry<ZDO> area in ledgerAreas)
         {
-            if (now - area.LastUsed >= 45)
+            if (now - area.LastUsed >= PortalCachePolicy.LeaseSeconds)
             {
                 pressureVictim = area.Key;
                 victimReason = "idle_lease";
