@@ -2362,7 +2362,7 @@ void SuspendPreparation()
         returnKey = z;
         returnId = z.m_uid;
         returnBegan = Time.unscaledTime;
-        returnUntil = returnBegan + 16f;
+        returnUntil = returnBegan + PortalCachePolicy.NearReturnSeconds;
     }
     void ResetLiveCache()
     {
