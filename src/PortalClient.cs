@@ -465,7 +465,7 @@ internal void Tick()
                         !StreamComplete ? "selected_not_ready" :
                         dormant.Count >= dormant.Capacity && !dormant.HasPartial ? "cache_full" :
                         PortalArrival.LocalStreamingBusy ? "native_world_busy" :
-                        Time.unscaledTime - lastPreparationIntent < 0.75 ? "recent_intent" :
+                        Time.unscaledTime - lastPreparationIntent < NearbyPreparation.IdleSeconds ? "recent_intent" :
                         RemainingPreparation < 0.5 ? "cpu_budget" : "resident_limit";
                 if (validSelection && Time.unscaledTime >= nextBackground && canStart)
                 {
