@@ -1178,7 +1178,7 @@ void LoadOneZone(double allowance)
         if (!hasReadyStaged && !repairOnly && clock.Elapsed.TotalMilliseconds < preparationAllowance)
             PrefetchRemoteObjects(preparationAllowance);
         int created = 0;
-        int percent = 0;
+        int measuredCount = 0;
         int capacityStops = 0;
         int residentYields = 0;
         int residentLimit = ArrivalCapacity.Effective(Plugin.ObjectLimit.Value,
@@ -1323,12 +1323,12 @@ void LoadOneZone(double allowance)
             double iterationMs = clock.Elapsed.TotalMilliseconds - iterationStart;
             reportMaximumIterationMs = Math.Max(reportMaximumIterationMs, iterationMs);
             measuredMax = Math.Max(measuredMax, iterationMs);
-            if (plannedAreaReady) { percent++;
+            if (plannedAreaReady) { measuredCount++;
                 lastPreparationProgress = Time.unscaledTime; }
             else measuredMax = double.PositiveInfinity;
             int expandedLimit = LoadingProgress.ExpandCreationLimit(objectCreationLimit,
                 Plugin.ObjectsPerFrame.Value, Plugin.AdaptiveObjectBatching.Value && !repairOnly,
-                percent, measuredMax, preparationAllowance - clock.Elapsed.TotalMilliseconds,
+                measuredCount, measuredMax, preparationAllowance - clock.Elapsed.TotalMilliseconds,
                 lastUpdateFrameMs, Budget.BaselineMs, Plugin.MinimumFps.Value);
             if (expandedLimit > objectCreationLimit)
             {
