@@ -728,8 +728,8 @@ RequestData();
                 ? Mathf.Max(Plugin.PrepareRange.Value, Plugin.ApproachRange.Value)
                 : Plugin.ApproachRange.Value;
             if (distance > keepDistance * keepDistance) continue;
-            Vector3 center = world.transform.InverseTransformPoint(player.transform.position);
-            if (Plugin.Preview.Value && center.z < -0.15f) continue;
+            Vector3 playerLocal = world.transform.InverseTransformPoint(player.transform.position);
+            if (Plugin.Preview.Value && playerLocal.z < -0.15f) continue;
             ZDO source = world.GetComponent<ZNetView>()?.GetZDO();
             if (!PortalNetwork.Supported(source)) continue;
             TrackPortal.Register(world);
@@ -740,7 +740,7 @@ RequestData();
             }
             Aperture precise = PortalAperture.Get(world, source);
             Vector3 velocity = world.transform.InverseTransformDirection(player.GetVelocity());
-            if (heavyCamera && distance <= 24f * 24f && Mathf.Abs(center.y - precise.Center.y) <= 4f && streams.KnownLarge(source))
+            if (heavyCamera && distance <= 24f * 24f && Mathf.Abs(playerLocal.y - precise.Center.y) <= 4f && streams.KnownLarge(source))
             {
                 Vector3 aimPoint = world.transform.TransformPoint(precise.Center);
                 Vector3 toAperture = aimPoint - heavyCamera.transform.position;
@@ -748,13 +748,13 @@ RequestData();
                 if (dot > heavyDot) { heavyDot = dot; heavyOpening = world; heavyTarget = aimPoint; }
             }
             bool approach = Plugin.Preload.Value && ApproachPreparation.OnCourse(
-                center.x - precise.Center.x, center.z - precise.Center.z,
+                playerLocal.x - precise.Center.x, playerLocal.z - precise.Center.z,
                 velocity.x, velocity.z, precise.Width);
             bool hovered = world == hoveredPortal && Time.unscaledTime - hoveredAt < 0.6f;
             bool inFront = PortalCachePolicy.MovingIntoOpening(
-                center.x - precise.Center.x, center.z - precise.Center.z, velocity.z, precise.Width);
-            bool approachesCache = ApproachForCache(center - precise.Center, velocity, precise.Width);
-            if (!Plugin.Preview.Value && !hovered && Math.Abs(center.y - precise.Center.y) > 6f) continue;
+                playerLocal.x - precise.Center.x, playerLocal.z - precise.Center.z, velocity.z, precise.Width);
+            bool approachesCache = ApproachForCache(playerLocal - precise.Center, velocity, precise.Width);
+            if (!Plugin.Preview.Value && !hovered && Math.Abs(playerLocal.y - precise.Center.y) > 6f) continue;
             if (!PortalCachePolicy.Eligible(Plugin.Preview.Value, approach, approachesCache, hovered, inFront)) continue;
             Vector3 apertureWorld = default; Vector3 view = default; bool inFrame = false;
             if (Plugin.Preview.Value)
@@ -777,7 +777,7 @@ RequestData();
                 ? ApproachPreparation.Score(distance,
                     new Vector2(view.x - .5f, view.y - .5f).sqrMagnitude, approach, inFrame)
                 : approach ? distance * 0.1f : distance;
-            if (ApproachPreparation.Urgent(center.x - precise.Center.x, center.z - precise.Center.z,
+            if (ApproachPreparation.Urgent(playerLocal.x - precise.Center.x, playerLocal.z - precise.Center.z,
                 velocity.x, velocity.z, precise.Width)) score -= 10000f;
                 else if (world == hoveredPortal && Time.unscaledTime - hoveredAt < 0.6f)
                     score -= 5000f;
