@@ -999,25 +999,25 @@ RequestData();
         streamPlan is not null && streamPlan.Ticket == ticket &&
         Source == source && Target == target && streamPlan.Valid;
 
-internal void ReceiveLocalManifest(int epoch, ZDOID source, ZDOID target, int generation, bool full, List<PortalRecord> ids)
+internal void ReceiveLocalManifest(int epoch, ZDOID source, ZDOID target, int generation, bool full, List<PortalRecord> records)
     {
         if (ZNet.instance is null || !ZNet.instance.IsServer()) return;
         DestinationStreams.Plan owner = streams.Match(epoch, source, target);
-        if (owner is null || !streams.ReserveManifest(owner, ids.Count)) return;
+        if (owner is null || !streams.ReserveManifest(owner, records.Count)) return;
         SnapshotBuffer<PortalRecord> receivedSnapshot = owner.Snapshot;
-        if (!receivedSnapshot.Begin(generation, ids.Count, full)) return;
+        if (!receivedSnapshot.Begin(generation, records.Count, full)) return;
         bool committed = false;
-        if (receivedSnapshot.Pending) for (int i = 0; i < ids.Count; i++) committed |= receivedSnapshot.Put(i, ids[i]);
+        if (receivedSnapshot.Pending) for (int i = 0; i < records.Count; i++) committed |= receivedSnapshot.Put(i, records[i]);
         streams.Received(owner, committed);
         if (committed)
             PortalDiagnostics.Event("manifest_commit", "generation=" + generation +
-                " objects=" + ids.Count + " transport=local target=" + target);
+                " objects=" + records.Count + " transport=local target=" + target);
     }
     internal void ReceiveManifest(int epoch, ZDOID source, ZDOID target, int generation, bool full, int total, int offset, int count, ZPackage pkg)
     {
         DestinationStreams.Plan owner = streams.Match(epoch, source, target);
         if (owner is null || !streams.ReserveManifest(owner, total)) return;
-        PortalRecord[] ids = new PortalRecord[count];
+        PortalRecord[] records = new PortalRecord[count];
         for (int i = 0; i < count; i++)
         {
             ZDOID id = pkg.ReadZDOID();
@@ -1027,14 +1027,14 @@ internal void ReceiveLocalManifest(int epoch, ZDOID source, ZDOID target, int ge
             int prefab = pkg.ReadInt();
             bool persistent = pkg.ReadBool();
             if (id == ZDOID.None || type > 3) throw new InvalidOperationException("Invalid manifest record.");
-            ids[i] = new PortalRecord(id, (ZDO.ObjectType)type, data, ownerRevision, prefab, persistent);
+            records[i] = new PortalRecord(id, (ZDO.ObjectType)type, data, ownerRevision, prefab, persistent);
         }
         SnapshotBuffer<PortalRecord> receivedSnapshot = owner.Snapshot;
         bool begin = generation > receivedSnapshot.Generation;
         if (!receivedSnapshot.Begin(generation, total, full)) return;
         if (pkg.Size() - pkg.GetPos() == 4 && pkg.ReadInt() == PortalNetwork.OwnerExtension) Plugin.Instance.Network.EnableOwners();
         bool committed = false;
-        for (int i = 0; i < count; i++) committed |= receivedSnapshot.Put(offset + i, ids[i]);
+        for (int i = 0; i < count; i++) committed |= receivedSnapshot.Put(offset + i, records[i]);
         streams.Received(owner, committed);
         if (begin) PortalDiagnostics.Event("manifest_begin", "generation=" + generation +
             " objects=" + total + " complete_area=" + full + " target=" + target);
@@ -1589,33 +1589,33 @@ void LoadOneZone(double allowance)
         ownerRepair.Clear();
         if (complete && !hostDestination && !hostOwned)
         {
-            foreach (PortalRecord id in snapshots.Active)
+            foreach (PortalRecord record in snapshots.Active)
             {
-                ZDO expected = ZDOMan.instance.GetZDO(id.Id);
-                if (PortalReadiness.IsTransientRecord(scene, id, expected))
+                ZDO expected = ZDOMan.instance.GetZDO(record.Id);
+                if (PortalReadiness.IsTransientRecord(scene, record, expected))
                 { ignoredManifestCosmetics++; continue; }
                 bool absent = expected is null;
                 bool stale = !absent && !RemoteRevision.Covers(expected.DataRevision,
-                    expected.OwnerRevision, id.DataRevision, id.OwnerRevision);
+                    expected.OwnerRevision, record.DataRevision, record.OwnerRevision);
                 if (!absent && !stale) continue;
                 if (firstDataGap == "none")
                 {
-                    firstDataGap = scene.GetPrefab(id.Prefab)?.name ?? "hash_" + id.Prefab;
+                    firstDataGap = scene.GetPrefab(record.Prefab)?.name ?? "hash_" + record.Prefab;
                     gapAbsent = absent;
-                    gapRequiredData = id.DataRevision;
-                    gapRequiredOwner = id.OwnerRevision;
+                    gapRequiredData = record.DataRevision;
+                    gapRequiredOwner = record.OwnerRevision;
                     gapLocalData = expected?.DataRevision ?? 0;
                     gapLocalOwner = expected?.OwnerRevision ?? 0;
                 }
-                if (!absent && expected.DataRevision < id.DataRevision) staleDataRevisions++;
-                if (!absent && expected.OwnerRevision < id.OwnerRevision) staleOwnerRevisions++;
-                if (!absent && expected.DataRevision >= id.DataRevision &&
-                    expected.OwnerRevision < id.OwnerRevision) ownerRepair.Add(id);
-                if (dataRepair.Count < 128) dataRepair.Add(id.Id);
+                if (!absent && expected.DataRevision < record.DataRevision) staleDataRevisions++;
+                if (!absent && expected.OwnerRevision < record.OwnerRevision) staleOwnerRevisions++;
+                if (!absent && expected.DataRevision >= record.DataRevision &&
+                    expected.OwnerRevision < record.OwnerRevision) ownerRepair.Add(record);
+                if (dataRepair.Count < 128) dataRepair.Add(record.Id);
                 complete = false;
                 if (absent) missingData++;
                 else staleData++;
-                if (id.Type == ZDO.ObjectType.Terrain) conclusiveObjectScan = false;
+                if (record.Type == ZDO.ObjectType.Terrain) conclusiveObjectScan = false;
             }
         }
         Plugin.Instance.Network.QueueOwnerRepair(streamPlan?.Ticket ?? 0, Source, Target, ownerRepair);
