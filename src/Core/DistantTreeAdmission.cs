@@ -46,7 +46,7 @@ namespace InstaPort.Core
         public static bool Foreground(bool active, bool cold, bool background,
             bool localDestination, bool travelling, double sourceDistanceSquared) => active && cold && !background &&
                 !localDestination && !travelling && !double.IsNaN(sourceDistanceSquared) && !double.IsInfinity(sourceDistanceSquared) &&
-                sourceDistanceSquared >= 0d && sourceDistanceSquared <= 16d * 16d;
+                sourceDistanceSquared >= 0d && sourceDistanceSquared <= ForegroundRange * ForegroundRange;
 
         public void Reset()
         {
