@@ -20,12 +20,12 @@ namespace InstaPort.Core
 
         internal static int Cell(float coordinate)
         {
-            return (int)Math.Floor(coordinate / 24);
+            return (int)Math.Floor(coordinate / Side);
         }
 
         internal static bool Fits(int count, int verts, int addition)
         {
-            return count < 24 && addition > 0 && addition <= Vertices &&
+            return count < Parts && addition > 0 && addition <= Vertices &&
                 verts >= 0 && verts <= Vertices - addition;
         }
 
