@@ -413,8 +413,8 @@ namespace InstaPort.Core {
             long Unleased() {
                 long releasable = 0;
                 foreach (var pair in sectors) {
-                    int z = (short)(pair.Key >> 16), x = (short)pair.Key;
-                    if (pair.Value > 0 && !cache.ContainsZone(z, x, now)) releasable += pair.Value;
+                    int x = (short)(pair.Key >> 16), y = (short)pair.Key;
+                    if (pair.Value > 0 && !cache.ContainsZone(x, y, now)) releasable += pair.Value;
                 }
                 return releasable;
             }
