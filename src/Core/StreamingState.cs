@@ -499,27 +499,27 @@ namespace InstaPort.Core {
         public double SpentMs => spent;
         public double EstimatedMs => Math.Max(.025, cost * 2);
 
-        void Frame(int value) {
-            if (value < frame) Reset();
-            if (value != frame) { frame = value; spent = 0; }
+        void Frame(int currentFrame) {
+            if (currentFrame < frame) Reset();
+            if (currentFrame != frame) { frame = currentFrame; spent = 0; }
         }
 
-        public void Record(int value, double milliseconds, bool success) {
-            Frame(value);
-            if (value < 0 || !Finite(milliseconds) || milliseconds < 0) { Reset(); return; }
-            if (lastSample >= 0 && value - lastSample > 120) { samples = 0; cost = 0; }
+        public void Record(int currentFrame, double milliseconds, bool success) {
+            Frame(currentFrame);
+            if (currentFrame < 0 || !Finite(milliseconds) || milliseconds < 0) { Reset(); return; }
+            if (lastSample >= 0 && currentFrame - lastSample > 120) { samples = 0; cost = 0; }
             spent += milliseconds;
             if (!success) { samples = 0; cost = 0; return; }
             cost = samples == 0 ? milliseconds : Math.Max(milliseconds, cost * .9 + milliseconds * .1);
             samples = Math.Min(64, samples + 1);
-            lastSample = value;
+            lastSample = currentFrame;
         }
 
-        public int Limit(int value, int started, double remaining, bool enabled, bool required, bool locations) {
-            Frame(value);
+        public int Limit(int currentFrame, int started, double remaining, bool enabled, bool required, bool locations) {
+            Frame(currentFrame);
             const int minimum = 7;
-            if (value < 0 || !enabled || !required || locations || samples < 16 || value < lastSample
-                || value - lastSample > 120 || !Finite(remaining) || remaining <= 0 || started < 0) return minimum;
+            if (currentFrame < 0 || !enabled || !required || locations || samples < 16 || currentFrame < lastSample
+                || currentFrame - lastSample > 120 || !Finite(remaining) || remaining <= 0 || started < 0) return minimum;
             int more = (int)Math.Floor(Math.Max(0, Math.Min(remaining, .5 - spent)) / EstimatedMs);
             return Math.Max(minimum, Math.Min(31, started + more));
         }
