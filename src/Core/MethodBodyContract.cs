@@ -55,9 +55,9 @@ namespace InstaPort.Core
                 if (il == null || il.Length == 0 || il.Length > 1000000) return null;
                 byte[] abstractBytes = (byte[])il.Clone();
                 List<KeyValuePair<int, string>> symbols = new List<KeyValuePair<int, string>>();
-                Type[] type = method.DeclaringType?.IsGenericType == true
+                Type[] typeArguments = method.DeclaringType?.IsGenericType == true
                     ? method.DeclaringType.GetGenericArguments() : null;
-                Type[] methodType = method.IsGenericMethod ? method.GetGenericArguments() : null;
+                Type[] methodArguments = method.IsGenericMethod ? method.GetGenericArguments() : null;
                 for (int i = 0; i < il.Length;)
                 {
                     ushort code = il[i++];
@@ -92,7 +92,7 @@ namespace InstaPort.Core
                             int token = BitConverter.ToInt32(il, i);
                             string name = op.OperandType == OperandType.InlineString
                                 ? "string:" + method.Module.ResolveString(token)
-                                : MemberName(method.Module.ResolveMember(token, type, methodType));
+                                : MemberName(method.Module.ResolveMember(token, typeArguments, methodArguments));
                             symbols.Add(new KeyValuePair<int, string>(i, name));
                             Array.Clear(abstractBytes, i, size);
                             break;
