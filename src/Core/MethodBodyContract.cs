@@ -113,8 +113,8 @@ namespace InstaPort.Core
                         foreach (ExceptionHandlingClause c in body.ExceptionHandlingClauses)
                         { writer.Write((int)c.Flags); writer.Write(c.TryOffset); writer.Write(c.TryLength);
                           writer.Write(c.HandlerOffset); writer.Write(c.HandlerLength);
-                          if ((int)c.Flags == (int)ExceptionHandlingClauseOptions.Clause) writer.Write(TypeName(c.CatchType));
-                          if ((int)c.Flags == (int)ExceptionHandlingClauseOptions.Filter) writer.Write(c.FilterOffset); }
+                          if (c.Flags == ExceptionHandlingClauseOptions.Clause) writer.Write(TypeName(c.CatchType));
+                          if (c.Flags == ExceptionHandlingClauseOptions.Filter) writer.Write(c.FilterOffset); }
                         writer.Write(abstractBytes.Length); writer.Write(abstractBytes);
                         writer.Write(symbols.Count);
                         foreach (KeyValuePair<int, string> symbol in symbols)
