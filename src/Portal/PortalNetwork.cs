@@ -212,14 +212,14 @@ namespace InstaPort
         foreach (JoinRecord row in p.rows) { o.Write(row.Id); o.Write(row.Prefab); o.Write(row.Revision); }
         o.SetPos(0); registered.InvokeRoutedRPC(p.peer.m_uid, JoinReplyRpc, o);
       }
-      int poultry=0, dirty=0, stands=0;
+      int poultry=0, ownerless=0, stands=0;
       foreach (JoinRecord row in p.rows)
       {
         if (row.Kind == JoinKind.Stand) stands++;
-        if (row.Kind == JoinKind.Bird) { poultry++; if (ZDOMan.instance.GetZDO(row.Id)?.HasOwner() != true) dirty++; }
+        if (row.Kind == JoinKind.Bird) { poultry++; if (ZDOMan.instance.GetZDO(row.Id)?.HasOwner() != true) ownerless++; }
       }
       PortalDiagnostics.Event("join_population_server", "token=" + p.token + " listed=" + p.rows.Count
-        + " stands=" + stands + " poultry=" + poultry + " ownerless_poultry=" + dirty
+        + " stands=" + stands + " poultry=" + poultry + " ownerless_poultry=" + ownerless
         + " limited=" + p.limited + " promoted=" + p.boosts + " snapshot=" + p.builds);
     }
     private void ReceiveLoginReply(long sender, ZPackage pkg)
