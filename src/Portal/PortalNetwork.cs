@@ -853,7 +853,7 @@ namespace InstaPort
         if (pkg.ReadInt() != WireVersion)
           return;
         int epoch = pkg.ReadInt();
-        ZDOID area = pkg.ReadZDOID();
+        ZDOID source = pkg.ReadZDOID();
         ZDOID target = pkg.ReadZDOID();
         int generation = pkg.ReadInt();
         bool fullArea = pkg.ReadBool();
@@ -863,7 +863,7 @@ namespace InstaPort
         if (generation < 1 || total < 1 || total > 16384 || total > Plugin.ObjectLimit.Value ||
             offset < 0 || length < 0 || length > 512 || offset + length > total)
           return;
-        Plugin.Instance?.Client?.ReceiveManifest(epoch, area, target, generation,
+        Plugin.Instance?.Client?.ReceiveManifest(epoch, source, target, generation,
             fullArea, total, offset, length, pkg);
       }
       catch (Exception e)
@@ -904,10 +904,10 @@ namespace InstaPort
             || count < 1 || count > 128)
           return;
         ZNetPeer peer = ZNet.instance.GetPeer(sender);
-        ZDO area = ZDOMan.instance.GetZDO(source);
-        if (peer == null || !peer.IsReady() || area == null || Destination(area) == null
-            || Destination(area).m_uid != target
-            || !Rules.ValidDistance((peer.GetRefPos() - area.GetPosition()).sqrMagnitude, 64f))
+        ZDO portal = ZDOMan.instance.GetZDO(source);
+        if (peer == null || !peer.IsReady() || portal == null || Destination(portal) == null
+            || Destination(portal).m_uid != target
+            || !Rules.ValidDistance((peer.GetRefPos() - portal.GetPosition()).sqrMagnitude, 64f))
           return;
         var ids = new ZDOID[count];
         for (int i = 0; i < count; i++)
@@ -931,7 +931,7 @@ namespace InstaPort
         }
         if (locationOutdated)
         {
-          RefreshObjects(route, Destination(area), false);
+          RefreshObjects(route, Destination(portal), false);
           SendManifestBurst(route);
           route.DeletedRepairRefreshes++;
         }
@@ -1326,10 +1326,10 @@ namespace InstaPort
         if (sequence <= 0 || count < 1 || count > 256 ||
             !subscriptions.TryGetValue(sender, out PeerStreams group) || !group.Routes.TryGetValue(source, out Subscription s) ||
             s.Epoch != ticket || s.Target != target || Time.unscaledTime > s.Expires) return;
-        ZNetPeer peer = ZNet.instance.GetPeer(sender); ZDO zone = ZDOMan.instance.GetZDO(source);
-        if (peer == null || !peer.IsReady() || peer.m_socket == null || zone == null ||
-            Destination(zone) == null || Destination(zone).m_uid != target ||
-            !Rules.ValidDistance((peer.GetRefPos() - zone.GetPosition()).sqrMagnitude, 64f)) return;
+        ZNetPeer peer = ZNet.instance.GetPeer(sender); ZDO portal = ZDOMan.instance.GetZDO(source);
+        if (peer == null || !peer.IsReady() || peer.m_socket == null || portal == null ||
+            Destination(portal) == null || Destination(portal).m_uid != target ||
+            !Rules.ValidDistance((peer.GetRefPos() - portal.GetPosition()).sqrMagnitude, 64f)) return;
         int pressure = peer.m_socket.GetSendQueueSize();
         bool backpressure = !OwnershipBaseline.CanQueueReply(pressure, count);
         if (backpressure) ownerBackpressure++;
