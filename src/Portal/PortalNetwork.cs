@@ -1417,11 +1417,11 @@ namespace InstaPort
               || Time.unscaledTime - f.Started > 2f)
           { ownerQueued -= d.Values.Length - d.Cursor; ownerDeliveries.Dequeue(); continue; }
           OwnerValue value = d.Values[d.Cursor++]; ownerQueued--;
-          OwnerWitness witness = f.Witnesses[value.Id]; ZDO y = ZDOMan.instance.GetZDO(value.Id);
-          if (y != null && OwnershipBaseline.CanApply(
-              y == witness.Data && y.m_uid == value.Id && y.GetPrefab() == witness.Prefab,
-              witness.Revision, y.DataRevision, y.OwnerRevision, value.Data, value.Revision))
-          { y.SetOwnerInternal(value.Owner); y.OwnerRevision = value.Revision; ownerApplied++; }
+          OwnerWitness witness = f.Witnesses[value.Id]; ZDO z = ZDOMan.instance.GetZDO(value.Id);
+          if (z != null && OwnershipBaseline.CanApply(
+              z == witness.Data && z.m_uid == value.Id && z.GetPrefab() == witness.Prefab,
+              witness.Revision, z.DataRevision, z.OwnerRevision, value.Data, value.Revision))
+          { z.SetOwnerInternal(value.Owner); z.OwnerRevision = value.Revision; ownerApplied++; }
           else ownerRejected++;
           if (d.Cursor == d.Values.Length) ownerDeliveries.Dequeue();
         }
