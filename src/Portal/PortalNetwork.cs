@@ -540,7 +540,7 @@ namespace InstaPort
             streams.Routes.Remove(source);
           return;
         }
-        if (limit < 200 || limit > 16384)
+        if (limit < StreamLimits.MinimumObjects || limit > StreamLimits.MaximumObjects)
           return;
         if (source == ZDOID.None)
         {
@@ -860,7 +860,7 @@ namespace InstaPort
         int total = pkg.ReadInt();
         int offset = pkg.ReadInt();
         int length = pkg.ReadInt();
-        if (generation < 1 || total < 1 || total > 16384 || total > Plugin.ObjectLimit.Value ||
+        if (generation < 1 || total < 1 || total > StreamLimits.MaximumObjects || total > Plugin.ObjectLimit.Value ||
             offset < 0 || length < 0 || length > 512 || offset + length > total)
           return;
         Plugin.Instance?.Client?.ReceiveManifest(epoch, source, target, generation,
