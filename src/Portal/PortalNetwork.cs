@@ -747,7 +747,7 @@ namespace InstaPort
     {
       if (s.Peer == ZNet.GetUID()) return false;
       ZNetPeer peer = ZNet.instance.GetPeer(s.Peer);
-      if (peer == null || peer.m_socket == null || peer.m_socket.GetSendQueueSize() >= 131072) return false;
+      if (peer == null || peer.m_socket == null || peer.m_socket.GetSendQueueSize() >= StreamLimits.QueueCeiling) return false;
       var pkg = new ZPackage();
       pkg.Write(WireVersion); pkg.Write(s.Epoch); pkg.Write(s.Source); pkg.Write(s.Target);
       pkg.Write(basis); pkg.Write(s.Generation); pkg.Write(s.FullArea);
@@ -819,7 +819,7 @@ namespace InstaPort
         return;
       }
       ZNetPeer peer = ZNet.instance.GetPeer(s.Peer);
-      if (peer == null || peer.m_socket == null || peer.m_socket.GetSendQueueSize() >= 131072) return;
+      if (peer == null || peer.m_socket == null || peer.m_socket.GetSendQueueSize() >= StreamLimits.QueueCeiling) return;
       int count = Math.Min(512,
           s.Manifest.Count - s.ManifestOffset);
       var pkg = new ZPackage();
@@ -981,7 +981,7 @@ namespace InstaPort
       var peer = (ZNetPeer)Api.Peer.GetValue(privatePeer);
       if (peer == null || !subscriptions.TryGetValue(peer.m_uid, out PeerStreams group)) return;
       AfterSend(privatePeer);
-      if (!peer.IsReady() || peer.m_socket == null || !peer.m_socket.IsConnected() || peer.m_socket.GetSendQueueSize() >= 131072) return;
+      if (!peer.IsReady() || peer.m_socket == null || !peer.m_socket.IsConnected() || peer.m_socket.GetSendQueueSize() >= StreamLimits.QueueCeiling) return;
       Ordered(group);
       float now = Time.unscaledTime;
       bool wide = toSync.Count >= 512;
