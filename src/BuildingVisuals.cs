@@ -551,14 +551,14 @@ internal static class BuildingVisuals
             for (int i = b.Items.Count - 1; i >= 0; i--)
                 if (!Valid(b.Items[i], false)) { Forget(b.Items[i]); b.Items.RemoveAt(i); }
             if (b.Items.Count < 4) { foreach (var p in b.Items) Forget(p); continue; }
-            bool same = false;
+            bool separateLow = false;
             int high = 0, low = 0;
             foreach (var p in b.Items)
             {
                 high += p.HighMesh.vertexCount; low += p.LowMesh.vertexCount;
-                same |= p.HighMesh != p.LowMesh || p.HighPose != p.LowPose;
+                separateLow |= p.HighMesh != p.LowMesh || p.HighPose != p.LowPose;
             }
-            int verts = high + (same ? low : 0);
+            int verts = high + (separateLow ? low : 0);
             if (batches.Count >= 384 || verts + totalVerts > 1100000)
             {
                 Batch victim = null; float far = -1;
@@ -579,7 +579,7 @@ internal static class BuildingVisuals
             try
             {
                 g.High = Combine(b, false);
-                g.Low = same ? Combine(b, true) : g.High;
+                g.Low = separateLow ? Combine(b, true) : g.High;
                 if (!root) root = new GameObject("InstaPort visual cells") { hideFlags = HideFlags.HideAndDontSave };
                 g.Go = new GameObject("InstaPort building cell") { hideFlags = HideFlags.HideAndDontSave, layer = b.Key.Layer };
                 g.Go.SetActive(false);
