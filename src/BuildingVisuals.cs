@@ -564,8 +564,8 @@ internal static class BuildingVisuals
                 Batch victim = null; float far = -1;
                 foreach (var existing in batches)
                 {
-                    float k = (existing.Key.Center - player).sqrMagnitude;
-                    if ((existing.Detached > 0 || k > 240.0f * 240.0f) && k > far) { far = k; victim = existing; }
+                    float distance = (existing.Key.Center - player).sqrMagnitude;
+                    if ((existing.Detached > 0 || distance > 240.0f * 240.0f) && distance > far) { far = distance; victim = existing; }
                 }
                 if (victim != null) Drop(victim);
             }
