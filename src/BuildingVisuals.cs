@@ -873,15 +873,15 @@ internal static class BuildingVisuals
         Detach(__instance, false);
     }
 
-    static void Detach(WearNTear __instance, bool streaming)
+    static void Detach(WearNTear wear, bool streaming)
     {
         try
         {
-            if (!live.TryGetValue(__instance, out var p)) return;
+            if (!live.TryGetValue(wear, out var p)) return;
             if (p.Group == null) { PendingRemove(p); return; }
             var player = Player.m_localPlayer;
             if (!Plugin.FarBuildings.Value || !player || (!streaming && (p.Key.Center - player.transform.position).sqrMagnitude < 112 * 112)) { Drop(p.Group); return; }
-            live.Remove(__instance);
+            live.Remove(wear);
             if (p.Draws != null) foreach (var r in p.Draws) if (r) r.forceRenderingOff = false;
             p.Wear = null; p.View = null; p.Draws = null; p.Hidden = false;
             p.High = p.Low = null; p.HighFilter = p.LowFilter = null; p.HighMesh = p.LowMesh = null;
