@@ -367,10 +367,9 @@ namespace InstaPort {
             if (sourceFloorClearance < -0.08f
                     || sourceFloorClearance > 1.75f) { alignmentReason = "source_clearance_out_of_range"; return; }
 
-            ZDO targetObject = target;
-            Vector3 nominal = targetObject.GetPosition() + targetObject.GetRotation() * exit.Center;
+            Vector3 nominal = target.GetPosition() + target.GetRotation() * exit.Center;
             if (!ProbeFloor(new Vector3(point.x, nominal.y + 0.25f, point.z), exit.Height + 1f,
-                    ZNetScene.instance.FindInstance(targetObject), capsule, out RaycastHit exitFloor,
+                    ZNetScene.instance.FindInstance(target), capsule, out RaycastHit exitFloor,
                     out string targetReason)) {
                 alignmentReason = "target_" + targetReason;
                 return;
@@ -402,11 +401,10 @@ namespace InstaPort {
             arrival = point; reason = "arrival_floor_not_ready"; exitBlocker = "none"; exitLift = exitFloorCorrection = exitThresholdShift = 0f;
             if (!Core.Rules.Finite(point.x) || !Core.Rules.Finite(point.y) || !Core.Rules.Finite(point.z)
                     || radius <= 0f || radius > 1f) return false;
-            ZDO targetObject = target;
-            Vector3 direction = targetObject.GetRotation() * Vector3.forward;
+            Vector3 direction = target.GetRotation() * Vector3.forward;
             if (!ZoneSystem.instance.IsZoneLoaded(point) || !ZoneSystem.instance.IsZoneLoaded(point + direction * 2f))
                 return false;
-            ZNetView portal = ZNetScene.instance.FindInstance(targetObject);
+            ZNetView portal = ZNetScene.instance.FindInstance(target);
             if (!ProbeFloor(point + Vector3.up, 3f, portal, capsule, out RaycastHit floor, out string floorReason)) {
                 reason = "arrival_floor_" + floorReason;
                 return false;
@@ -425,7 +423,7 @@ namespace InstaPort {
             for (int step = 0; step < 4; step++) {
                 if (!Core.ArrivalClearance.Lift(floorCorrection, step, sourceFloorClearance, out float lift)) break;
                 Vector3 candidate = point + Vector3.up * lift;
-                ClearThreshold(ref candidate, rotation, scale, capsule, radius, targetObject);
+                ClearThreshold(ref candidate, rotation, scale, capsule, radius, target);
                 if (exitThresholdShift > 0f && (!ZoneSystem.instance.IsZoneLoaded(candidate)
                         || !ProbeFloor(candidate + Vector3.up, 3f, portal, capsule, out RaycastHit candidateFloor, out _)
                         || !Core.ArrivalClearance.FloorAllowed(
