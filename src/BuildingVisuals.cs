@@ -336,7 +336,7 @@ internal static class BuildingVisuals
         internal int X, Y, Z, Layer, Mat, Cast, Probe, Reflection, Motion, Priority, SortLayer, Order;
         internal uint Mask;
         internal bool Shadows, Occludes;
-        internal Vector3 Origin => new(X * 24, Y * 24, Z * 24);
+        internal Vector3 Origin => new(X * DrawCellPolicy.Side, Y * DrawCellPolicy.Side, Z * DrawCellPolicy.Side);
         internal Vector3 Center => Origin + Vector3.one * 12f;
         public bool Equals(Key b) => X == b.X && Y == b.Y && Z == b.Z && Layer == b.Layer && Mat == b.Mat && Cast == b.Cast && Probe == b.Probe && Reflection == b.Reflection && Motion == b.Motion && Priority == b.Priority && SortLayer == b.SortLayer && Order == b.Order && Mask == b.Mask && Shadows == b.Shadows && Occludes == b.Occludes;
         public override bool Equals(object o) => o is Key k && Equals(k);
@@ -352,7 +352,7 @@ internal static class BuildingVisuals
 
     sealed class Bucket
     {
-        internal Key Key; internal List<Part> Items = new(24); internal int High, Low; internal float Since;
+        internal Key Key; internal List<Part> Items = new(DrawCellPolicy.Parts); internal int High, Low; internal float Since;
     }
 
     sealed class Batch
@@ -378,7 +378,7 @@ internal static class BuildingVisuals
         if (existing != null && (existing.Group == null || existing.Wear is not null)) return;
         // Preserve native behavior once the safety budget is exhausted. Existing
         // identities may still bridge outside preparation; new candidates wait.
-        if (existing == null && pending >= 1536) return;
+        if (existing == null && pending >= DrawCellPolicy.MaxPending) return;
         int pf = z.GetPrefab();
         if (!allowed.TryGetValue(pf, out bool batchable))
         {
@@ -489,7 +489,7 @@ internal static class BuildingVisuals
                 BuildingReturnShell.Forget(z.m_uid);
                 if (!gathering.TryGetValue(key, out var bucket) || !DrawCellPolicy.Fits(bucket.Items.Count, bucket.High, hm.vertexCount) || !DrawCellPolicy.Fits(bucket.Items.Count, bucket.Low, sm.vertexCount))
                 {
-                    if (schedule.Count >= 320) return;
+                    if (schedule.Count >= DrawCellPolicy.MaxBuckets) return;
                     bucket = new Bucket { Key = key, Since = now };
                     gathering[key] = bucket;
                     schedule.Enqueue(bucket);
@@ -539,18 +539,18 @@ internal static class BuildingVisuals
         for (int attempts = System.Math.Min(6, schedule.Count); attempts-- > 0; )
         {
             var b = schedule.Dequeue();
-            if (b.Items.Count < 4)
+            if (b.Items.Count < DrawCellPolicy.MinParts)
             {
                 if (now - b.Since > 12.0f) { Unlink(b); foreach (var p in b.Items) Forget(p); pending -= b.Items.Count; }
                 else schedule.Enqueue(b);
                 continue;
             }
-            if (b.Items.Count < 24 && now - b.Since < 0.3f) { schedule.Enqueue(b); continue; }
+            if (b.Items.Count < DrawCellPolicy.Parts && now - b.Since < 0.3f) { schedule.Enqueue(b); continue; }
             Unlink(b); pending -= b.Items.Count;
             foreach (var p in b.Items) p.Pending = null;
             for (int i = b.Items.Count - 1; i >= 0; i--)
                 if (!Valid(b.Items[i], false)) { Forget(b.Items[i]); b.Items.RemoveAt(i); }
-            if (b.Items.Count < 4) { foreach (var p in b.Items) Forget(p); continue; }
+            if (b.Items.Count < DrawCellPolicy.MinParts) { foreach (var p in b.Items) Forget(p); continue; }
             bool separateLow = false;
             int high = 0, low = 0;
             foreach (var p in b.Items)
@@ -559,7 +559,7 @@ internal static class BuildingVisuals
                 separateLow |= p.HighMesh != p.LowMesh || p.HighPose != p.LowPose;
             }
             int verts = high + (separateLow ? low : 0);
-            if (batches.Count >= 384 || verts + totalVerts > 1100000)
+            if (batches.Count >= DrawCellPolicy.MaxBatches || verts + totalVerts > DrawCellPolicy.WorldVertices)
             {
                 Batch victim = null; float far = -1;
                 foreach (var existing in batches)
@@ -569,7 +569,7 @@ internal static class BuildingVisuals
                 }
                 if (victim != null) Drop(victim);
             }
-            if (verts + totalVerts > 1100000 || batches.Count >= 384)
+            if (verts + totalVerts > DrawCellPolicy.WorldVertices || batches.Count >= DrawCellPolicy.MaxBatches)
             {
                 foreach (var p in b.Items) Forget(p);
                 nextBuild = now + 0.5f; return;
