@@ -235,8 +235,7 @@ public sealed class Plugin : BaseUnityPlugin
         }
         if (settingsRevision.Value < 8)
         {
-            var migrated = PortalCachePolicy.SlotLimit(CachedDestinations.Value);
-            CachedDestinations.Value = migrated;
+            CachedDestinations.Value = PortalCachePolicy.SlotLimit(CachedDestinations.Value);
             try { settingsRevision.Value = 8; Config.Save(); }
             catch (Exception exception)
             {
