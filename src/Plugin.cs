@@ -317,7 +317,7 @@ public sealed class Plugin : BaseUnityPlugin
             ModTimings.Tick();
             TerrainTimings.Tick();
             CpuBreakdown.Report();
-            PortalArrival.Tick(); Network.Tick(); long clientStart=CpuBreakdown.Begin(); try { Client.Tick(); } finally { CpuBreakdown.End(0,clientStart); } TerrainWorkerPacing.Tick(); long locationStart=CpuBreakdown.Begin(); try { LocationPreparation.Tick(); } finally { CpuBreakdown.End(1,locationStart); } RemoteTerrainRebuild.Pump(); long worldStart=CpuBreakdown.Begin(); try { WorldStreaming.Tick(); } finally { CpuBreakdown.End(2,worldStart); }
+            PortalArrival.Tick(); Network.Tick(); long clientStart=CpuBreakdown.Begin(); try { Client.Tick(); } finally { CpuBreakdown.End(CpuPhase.Client,clientStart); } TerrainWorkerPacing.Tick(); long locationStart=CpuBreakdown.Begin(); try { LocationPreparation.Tick(); } finally { CpuBreakdown.End(CpuPhase.Location,locationStart); } RemoteTerrainRebuild.Pump(); long worldStart=CpuBreakdown.Begin(); try { WorldStreaming.Tick(); } finally { CpuBreakdown.End(CpuPhase.WorldStreaming,worldStart); }
             if (!BaseJoinPacing.YieldOptional) PortalAssetWarmup.Tick(); SeamlessTravel.Tick();
             Travel.Tick();
             ReadinessGlow.Tick(); FrameLookups.Tick(); TerrainTileMemo.Tick(Client); BuildingVisuals.Tick();
