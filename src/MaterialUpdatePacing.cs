@@ -70,7 +70,7 @@ namespace InstaPort
     [HarmonyPatch(typeof(MaterialVariationWorld), "Update")]
     static class PaceNativeMaterialUpdates
     {
-        [HarmonyPriority(0)] static bool Prefix(MaterialVariationWorld __instance, out long __state) => MaterialUpdatePacing.Begin(__instance, out __state);
+        [HarmonyPriority(Priority.Last)] static bool Prefix(MaterialVariationWorld __instance, out long __state) => MaterialUpdatePacing.Begin(__instance, out __state);
         static Exception Finalizer(long __state, Exception __exception) { MaterialUpdatePacing.End(__state); return __exception; }
     }
 
@@ -142,8 +142,8 @@ namespace InstaPort
     [HarmonyPatch(typeof(ZNetScene), "CreateObject")]
     static class MeasureCompleteNativeConstruction
     {
-        [HarmonyPriority(800)] static void Prefix(ZDO zdo, out MeasuredNativeCreation.Sample __state) => __state = MeasuredNativeCreation.Begin(zdo);
-        [HarmonyPriority(0)]
+        [HarmonyPriority(Priority.First)] static void Prefix(ZDO zdo, out MeasuredNativeCreation.Sample __state) => __state = MeasuredNativeCreation.Begin(zdo);
+        [HarmonyPriority(Priority.Last)]
         static Exception Finalizer(MeasuredNativeCreation.Sample __state, GameObject __result, Exception __exception) { MeasuredNativeCreation.End(__state, __result, __exception); return __exception; }
     }
 }
