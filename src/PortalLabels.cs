@@ -119,7 +119,7 @@ namespace InstaPort
                 }
                 if (hud == null || main == null || !view.HasImage ||
                     Hud.IsUserHidden() || Player.m_localPlayer == null ||
-                    ((Character)Player.m_localPlayer).IsTeleporting())
+                    Player.m_localPlayer.IsTeleporting())
                 { Hide(); return; }
                 if (source != view.ImagePortal || target !=
                     view.FrameTarget)
@@ -261,7 +261,7 @@ namespace InstaPort
             if (!polygon.Contains(screen.x, screen.y)) return false;
             if (!RemoteClear(camera, center, character) && !RemoteClear(camera,
                 Vector3.Lerp(center, top, 0.8f), character)) return false;
-            if (!ClearRay(((Component)main).transform.position, worldPoint,
+            if (!ClearRay(main.transform.position, worldPoint,
                 Player.m_localPlayer)) return false;
             string localized = Localization.instance.Localize(
                 character.GetHoverName());
@@ -315,7 +315,7 @@ namespace InstaPort
             if (viewport.z <= camera.nearClipPlane || viewport.x <= 0f ||
                 viewport.x >= 1f || viewport.y <= 0f || viewport.y >= 1f)
                 return false;
-            Vector3 origin = Vector3.Lerp(((Component)camera).transform
+            Vector3 origin = Vector3.Lerp(camera.transform
                 .position, point, (camera.nearClipPlane + 0.02f) /
                 viewport.z);
             return ClearRay(origin, point, c);
