@@ -257,7 +257,7 @@ namespace InstaPort
         private static bool Immediate(Heightmap map, Pending entry)
         {
             return !Enabled || entry.Immediate || entry.Loading && (!Plugin.BatchLoadingTerrain.Value
-                || (((Character?)Player.m_localPlayer)?.IsTeleporting() ?? false) && !StreamingController.Transit
+                || (Player.m_localPlayer?.IsTeleporting() ?? false) && !StreamingController.Transit
                 || NearPlayer(map))
                 || !entry.Loading && NearPlayer(map);
         }
@@ -268,7 +268,7 @@ namespace InstaPort
             Mesh? mesh = collision(map);
             bool batch = Enabled && Plugin.BatchLoadingTerrain.Value && TerrainBatchPolicy.CanBatch(
                 LoadingTerrainScope.Active, delayed, mesh != null && mesh.vertexCount > 0,
-                ((Character?)Player.m_localPlayer)?.IsTeleporting() is true && !StreamingController.Transit,
+                Player.m_localPlayer?.IsTeleporting() is true && !StreamingController.Transit,
                 NearPlayer(map));
             if (!batch && pending.TryGetValue(map, out Pending waiting) && waiting.Loading) waiting.Immediate = true;
             if (!Enabled || map.IsDistantLod || !map.gameObject.activeInHierarchy) return;
