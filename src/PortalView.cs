@@ -325,12 +325,12 @@ namespace InstaPort
                 return;
             }
             fade.Step(Time.unscaledTime);
-            float native = fadeSupported ? fade.Opacity : (shown ? 1 : 0);
-            renderer.enabled = native > 0;
-            if (Mathf.Approximately(native, appliedOpacity)) return;
-            appliedOpacity = native;
-            if (fadeSupported) material.SetColor("_Color", new Color(1, 1, 1, native));
-            PortalEffects.Opacity(particles, 1 - native);
+            float opacity = fadeSupported ? fade.Opacity : (shown ? 1 : 0);
+            renderer.enabled = opacity > 0;
+            if (Mathf.Approximately(opacity, appliedOpacity)) return;
+            appliedOpacity = opacity;
+            if (fadeSupported) material.SetColor("_Color", new Color(1, 1, 1, opacity));
+            PortalEffects.Opacity(particles, 1 - opacity);
         }
 
         void ResetSurface()
