@@ -369,14 +369,14 @@ namespace InstaPort
 
         internal static bool Check(TeleportWorld portal, out string reason)
         {
-            var selected = Plugin.Instance?.Client;
+            var client = Plugin.Instance?.Client;
             var player = Player.m_localPlayer;
             reason = "disabled";
             if (Plugin.Instance?.Running != true || !Plugin.Seamless.Value || !Plugin.Preload.Value) return false;
             reason = "not_selected";
-            if (player == null || selected?.Selected != portal || portal == null) return false;
-            if (!selected.CurrentReadiness(portal, out reason)) return false;
-            return SeamlessTravel.PreviewReady(selected, player, out reason);
+            if (player == null || client?.Selected != portal || portal == null) return false;
+            if (!client.CurrentReadiness(portal, out reason)) return false;
+            return SeamlessTravel.PreviewReady(client, player, out reason);
         }
 
         internal static string Status(string reason)
