@@ -88,13 +88,13 @@ namespace InstaPort
         {
             if (scene != ZNetScene.instance) { Reset(); scene = ZNetScene.instance; }
             Player player = Player.m_localPlayer;
-            PortalClient portal = Plugin.Instance?.Client;
+            PortalClient client = Plugin.Instance?.Client;
             if (!Enabled || rpc == null || scene == null || ZoneSystem.instance == null
-                || player == null || portal == null || player.IsTeleporting()
+                || player == null || client == null || player.IsTeleporting()
                 || player.IsDead() || player.InInterior() || !Application.isFocused
                 || Time.timeScale <= 0f) return;
-            if (portal.RemainingPreparation < 0.25
-                || !portal.Budget.CanWork(portal.DisplayFrameMs, Plugin.MinimumFps.Value))
+            if (client.RemainingPreparation < 0.25
+                || !client.Budget.CanWork(client.DisplayFrameMs, Plugin.MinimumFps.Value))
                 return;
             long began = Stopwatch.GetTimestamp();
             try
@@ -106,7 +106,7 @@ namespace InstaPort
                 }
                 if (Time.unscaledTime >= nextRequest) RequestNext();
                 if (Time.unscaledTime >= nextAsset
-                    && portal.RemainingPreparation > Ms(began) + 0.1)
+                    && client.RemainingPreparation > Ms(began) + 0.1)
                 {
                     nextAsset = Time.unscaledTime + 0.1f;
                     WarmOne();
@@ -133,7 +133,7 @@ namespace InstaPort
                 PortalDiagnostics.Event("nearby_assets_disabled",
                     "cause=" + ex.GetType().Name);
             }
-            finally { portal.SpendPreparation(Ms(began)); }
+            finally { client.SpendPreparation(Ms(began)); }
         }
 
         private static void Scan(Player player)
