@@ -220,8 +220,8 @@ namespace InstaPort
                 ZDO destination = PortalNetwork.Destination(source);
                 if (destination == null || Plugin.Instance.Network?.CanPrepareSource(
                     sender, source, position) != true) return;
-                if (peerNext.TryGetValue(sender, out float willing)
-                    && Time.unscaledTime < willing) return;
+                if (peerNext.TryGetValue(sender, out float pausedUntil)
+                    && Time.unscaledTime < pausedUntil) return;
                 if (peerNext.Count >= MaximumServerPlans && !peerNext.ContainsKey(sender))
                 {
                     // A peer whose pause has passed holds no place.
