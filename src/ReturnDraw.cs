@@ -107,11 +107,11 @@ internal static class ReturnDrawQueue
 			b.sub = sub;
 			b.args = args;
 		}
-		Batch q = pool[i];
-		q.poses[q.count++] = matrix;
-		Bounds bounds = q.args.worldBounds;
+		Batch batch = pool[i];
+		batch.poses[batch.count++] = matrix;
+		Bounds bounds = batch.args.worldBounds;
 		bounds.Encapsulate(args.worldBounds);
-		q.args.worldBounds = bounds;
+		batch.args.worldBounds = bounds;
 		points++;
 		vertexBudget -= mesh.vertexCount;
 	}
@@ -136,16 +136,16 @@ internal static class ReturnDrawQueue
 		// calls inside the remaining draw budget.
 		for (int i = 0; i < used; i++)
 		{
-			Batch q = pool[i];
-			RenderParams args = q.args;
+			Batch batch = pool[i];
+			RenderParams args = batch.args;
 			try
 			{
-				if (q.count == 1)
-					Graphics.RenderMesh(in args, q.mesh, q.sub, q.poses[0]);
+				if (batch.count == 1)
+					Graphics.RenderMesh(in args, batch.mesh, batch.sub, batch.poses[0]);
 				else
-					Graphics.RenderMeshInstanced(in args, q.mesh, q.sub, q.poses, q.count);
+					Graphics.RenderMeshInstanced(in args, batch.mesh, batch.sub, batch.poses, batch.count);
 				Draws++;
-				Copies += q.count;
+				Copies += batch.count;
 			}
 			catch (Exception e) when (e is InvalidOperationException or ArgumentException or NotSupportedException or UnityException)
 			{
@@ -153,17 +153,17 @@ internal static class ReturnDrawQueue
 					unsupported.Add(args.material.GetInstanceID());
 				else
 					deviceFailed = true;
-				for (int k = 0; k < q.count && Draws < limit - (used - i - 1); k++)
+				for (int k = 0; k < batch.count && Draws < limit - (used - i - 1); k++)
 				{
-					Graphics.RenderMesh(in args, q.mesh, q.sub, q.poses[k]);
+					Graphics.RenderMesh(in args, batch.mesh, batch.sub, batch.poses[k]);
 					Draws++;
 					Copies++;
 				}
 			}
 			finally
 			{
-				q.mesh = null;
-				q.args = default;
+				batch.mesh = null;
+				batch.args = default;
 			}
 		}
 	}
