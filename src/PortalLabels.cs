@@ -279,8 +279,8 @@ namespace InstaPort
                 out Vector3 world)) return false;
             tag.Text.rectTransform.position = world;
             BoundsOnScreen(tag.Text.rectTransform, out float left,
-                out float bottom, out float right, out float top2);
-            if (!polygon.Encloses(left, bottom, right, top2)) return false;
+                out float bottom, out float right, out float textTop);
+            if (!polygon.Encloses(left, bottom, right, textTop)) return false;
             if (!tag.Text.gameObject.activeSelf)
                 tag.Text.gameObject.SetActive(true);
             RemoteShown++;
