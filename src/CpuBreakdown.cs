@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace InstaPort
 {
-    // Phases of the plug-in's own frame work; plugin.cs passes 0, 1, 2 for the client, location and world-streaming ticks.
+    // Phases of the plug-in's own frame work: the client, location and world-streaming ticks that Plugin times.
     internal static class CpuPhase
     {
         internal const int Client = 0, Location = 1, WorldStreaming = 2;
