@@ -16,7 +16,6 @@ namespace InstaPort
 
                 internal static void Tick()
                 {
-                        Player p=Player.m_localPlayer;
                         Plugin plugin=Plugin.Instance;
                         PortalClient client=plugin?.Client;
                         bool destination=plugin?.Running == true &&
