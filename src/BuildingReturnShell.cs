@@ -92,7 +92,7 @@ namespace InstaPort
         internal static void ObserveTree(TreeBase tree, ZDO z, List<MeshRenderer> renderers) { if (!tree) { return; } ObserveCore(tree, null, tree.transform, z, renderers); }
         private static void ObserveCore(Component root, WearNTear w, Transform rootTransform, ZDO z, List<MeshRenderer> renderers)
         {
-            bool kinPiece = w == null;
+            bool isTree = w == null;
             if (!Plugin.FarBuildings.Value || !(root) || z == null || renderers.Count == 0 || renderers.Count > 24) return;
             Stamp old;
             if (stamps.TryGetValue(z.m_uid, out old))
@@ -115,23 +115,23 @@ namespace InstaPort
                     if (!lg.transform.IsChildOf(rootTransform)) continue;
                     LOD[] ls = lg.GetLODs(); if (ls.Length == 0) continue;
                     int best = 0;
-                    if (kinPiece) { best = ls.Length - 1; while (best >= 0 && !Array.Exists(ls[best].renderers, x => x is MeshRenderer)) best--; }
+                    if (isTree) { best = ls.Length - 1; while (best >= 0 && !Array.Exists(ls[best].renderers, x => x is MeshRenderer)) best--; }
                     if (best < 0 || Array.IndexOf(ls[best].renderers, (Renderer)mr) < 0) continue;
                 }
                 Mesh mesh = mr.GetComponent<MeshFilter>() ? mr.GetComponent<MeshFilter>().sharedMesh : null;
-                if (!mesh || mesh.subMeshCount < 1 || mesh.subMeshCount > 6 || mesh.vertexCount > (kinPiece ? 6500 : 24000)) continue;
+                if (!mesh || mesh.subMeshCount < 1 || mesh.subMeshCount > 6 || mesh.vertexCount > (isTree ? 6500 : 24000)) continue;
                 mr.GetSharedMaterials(mats); if (mats.Count != mesh.subMeshCount) continue;
                 Matrix4x4 m = mr.localToWorldMatrix; if (m.determinant <= 0f) continue;
-                bool hasRendererBlock = mr.HasPropertyBlock(); MaterialPropertyBlock blockA = null;
-                if (hasRendererBlock) { blockA = new MaterialPropertyBlock(); mr.GetPropertyBlock(blockA); if (blockA.isEmpty) blockA = null; }
+                bool hasRendererBlock = mr.HasPropertyBlock(); MaterialPropertyBlock rendererBlock = null;
+                if (hasRendererBlock) { rendererBlock = new MaterialPropertyBlock(); mr.GetPropertyBlock(rendererBlock); if (rendererBlock.isEmpty) rendererBlock = null; }
                 for (int sub = 0; sub < mats.Count; sub++)
                 {
-                    Material m0 = mats[sub];
-                    if (!m0 || !m0.shader || m0.renderQueue > 2500 || mesh.GetTopology(sub) != MeshTopology.Triangles) continue;
+                    Material material = mats[sub];
+                    if (!material || !material.shader || material.renderQueue > 2500 || mesh.GetTopology(sub) != MeshTopology.Triangles) continue;
                     if (scratch.Count >= PerPiece) { scratch.Clear(); return; }
-                    MaterialPropertyBlock p = blockA;
+                    MaterialPropertyBlock p = rendererBlock;
                     if (hasRendererBlock) { MaterialPropertyBlock local = new MaterialPropertyBlock(); mr.GetPropertyBlock(local, sub); if (!local.isEmpty) p = local; }
-                    RenderParams draw = new RenderParams(m0)
+                    RenderParams draw = new RenderParams(material)
                     {
                         matProps = p, layer = mr.gameObject.layer, renderingLayerMask = mr.renderingLayerMask,
                         worldBounds = mr.bounds, receiveShadows = mr.receiveShadows,
@@ -142,16 +142,16 @@ namespace InstaPort
                 }
             }
             if (scratch.Count == 0) return;
-            if (kinPiece && trees.Count >= Trees) Forget(trees.First.Value.id);
-            while (order.Count > 0 && (stamps.Count >= Pieces + Trees || (!kinPiece && stamps.Count - trees.Count >= Pieces) || sections + scratch.Count > Sections))
+            if (isTree && trees.Count >= Trees) Forget(trees.First.Value.id);
+            while (order.Count > 0 && (stamps.Count >= Pieces + Trees || (!isTree && stamps.Count - trees.Count >= Pieces) || sections + scratch.Count > Sections))
             {
                 Stamp oldest = order.First.Value;
-                if (!kinPiece && stamps.Count - trees.Count >= Pieces) { for (LinkedListNode<Stamp> n = order.First; n != null; n = n.Next) if (n.Value.treeOrder == null) { oldest = n.Value; break; } }
+                if (!isTree && stamps.Count - trees.Count >= Pieces) { for (LinkedListNode<Stamp> n = order.First; n != null; n = n.Next) if (n.Value.treeOrder == null) { oldest = n.Value; break; } }
                 Forget(oldest.id);
             }
             Stamp s = new Stamp { id = z.m_uid, prefab = z.GetPrefab(), revision = z.DataRevision, position = z.GetPosition(), rotation = z.GetRotation(), slices = scratch.ToArray() };
             s.order = order.AddLast(s);
-            if (kinPiece) s.treeOrder = trees.AddLast(s);
+            if (isTree) s.treeOrder = trees.AddLast(s);
             s.bounds = s.slices[0].draw.worldBounds;
             for (int i = 1; i < s.slices.Length; i++) s.bounds.Encapsulate(s.slices[i].draw.worldBounds);
             long key = TileKey(s.position); Tile tile;
