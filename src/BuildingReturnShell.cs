@@ -116,7 +116,7 @@ namespace InstaPort
                     LOD[] ls = lg.GetLODs(); if (ls.Length == 0) continue;
                     int best = 0;
                     if (isTree) { best = ls.Length - 1; while (best >= 0 && !Array.Exists(ls[best].renderers, x => x is MeshRenderer)) best--; }
-                    if (best < 0 || Array.IndexOf(ls[best].renderers, (Renderer)mr) < 0) continue;
+                    if (best < 0 || Array.IndexOf(ls[best].renderers, mr) < 0) continue;
                 }
                 Mesh mesh = mr.GetComponent<MeshFilter>() ? mr.GetComponent<MeshFilter>().sharedMesh : null;
                 if (!mesh || mesh.subMeshCount < 1 || mesh.subMeshCount > 6 || mesh.vertexCount > (isTree ? 6500 : 24000)) continue;
