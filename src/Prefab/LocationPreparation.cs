@@ -82,8 +82,8 @@ namespace InstaPort {
       var client = Plugin.Instance?.Client; var player = Player.m_localPlayer;
       if (!Active || client == null || ((player == null && !StreamingController.InitialLoading) || !StreamingController.Active || jobs.Count >= 4 || !dispatchBatch.CanStart(Time.frameCount) || client.RemainingPreparation <= .1)) return false;
       int count = Math.Min(16, waiting.Count);
-      LocationProxy blocked = null;
-      bool blockedLocal = false;
+      LocationProxy chosen = null;
+      bool chosenLocal = false;
       bool preferLocal = InstaPort.Core.LoadingProgress.PreferLocalLocation(client.NeedsDestinationPreparation, lastDispatchedLocal);
       for (int i = 0; i < count; i++) {
         var proxy = waiting.Dequeue(); queued.Remove(proxy); queueInspections++;
@@ -94,20 +94,20 @@ namespace InstaPort {
         if (!(client.IsObserver(z) || local)) continue;
         bool activation = local || client.NeedsDestinationPreparation;
         if (!WantedWork(z) || !activation) { Enqueue(proxy); continue; }
-        if (blocked == null || (local == preferLocal && blockedLocal != preferLocal)) {
-          if (blocked != null) Enqueue(blocked);
-          blocked = proxy; blockedLocal = local;
+        if (chosen == null || (local == preferLocal && chosenLocal != preferLocal)) {
+          if (chosen != null) Enqueue(chosen);
+          chosen = proxy; chosenLocal = local;
         } else { Enqueue(proxy); continue; }
       }
-      if (blocked == null) return false;
-      lastDispatchedLocal = blockedLocal;
+      if (chosen == null) return false;
+      lastDispatchedLocal = chosenLocal;
       int used = dispatchBatch.Used(Time.frameCount);
-      int hash = blocked.GetComponent<ZNetView>()?.GetZDO()?.GetInt(ZDOVars.s_location, 0) ?? 0;
-      dispatching = blocked;
-      try { spawn(blocked); }
+      int hash = chosen.GetComponent<ZNetView>()?.GetZDO()?.GetInt(ZDOVars.s_location, 0) ?? 0;
+      dispatching = chosen;
+      try { spawn(chosen); }
       finally {
         dispatching = null;
-        if (blocked != null && pending.Contains(blocked) && needsSpawn(blocked) && !jobs.ContainsKey(blocked)) Enqueue(blocked);
+        if (chosen != null && pending.Contains(chosen) && needsSpawn(chosen) && !jobs.ContainsKey(chosen)) Enqueue(chosen);
       }
       return dispatchBatch.Used(Time.frameCount) > used && dispatchBatch.CanStart(Time.frameCount, hash);
     }
