@@ -72,14 +72,14 @@ namespace InstaPort {
     static int submittedFrame = -1;
 
     internal static void NativeSubmitted(InstanceRenderer instance) {
-      var plugin = Plugin.Instance?.Client;
-      if (plugin == null || !plugin.Selected || !Plugin.Preview.Value || !Plugin.Grass.Value || plugin.Clutter.disabled) return;
+      var client = Plugin.Instance?.Client;
+      if (client == null || !client.Selected || !Plugin.Preview.Value || !Plugin.Grass.Value || client.Clutter.disabled) return;
       try {
         if (submittedFrame != Time.frameCount) { submittedFrame = Time.frameCount; submitted.Clear(); }
         if (Native.Count(instance) == 0 || !Utils.GetMainCamera()) return;
         if (instance.m_frustumCull && !Utils.InsideMainCamera(Native.Bounds(instance))) return;
         if (!instance.m_useLod || (int)Native.LodCount(instance) > 0) submitted.Add(instance);
-      } catch (Exception error) { plugin.Clutter.Disable(error); }
+      } catch (Exception error) { client.Clutter.Disable(error); }
     }
 
     internal void Draw(Camera camera, Vector3 center) {
