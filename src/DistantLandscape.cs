@@ -22,12 +22,12 @@ static class DistantLandscape {
 		try{
 			width=AccessTools.FieldRefAccess<TerrainLod,float>("m_terrainSize");
 			step=AccessTools.FieldRefAccess<TerrainLod,float>("m_vertexDistance");
-			var c=AccessTools.DeclaredMethod(typeof(TerrainLod),"CreateMeshes",Type.EmptyTypes);
-			var d=AccessTools.DeclaredMethod(typeof(TerrainLod),"OnDisable",Type.EmptyTypes);
-			if(c==null||d==null||width==null||step==null)throw new MissingMemberException();
+			var createMeshes=AccessTools.DeclaredMethod(typeof(TerrainLod),"CreateMeshes",Type.EmptyTypes);
+			var onDisable=AccessTools.DeclaredMethod(typeof(TerrainLod),"OnDisable",Type.EmptyTypes);
+			if(createMeshes==null||onDisable==null||width==null||step==null)throw new MissingMemberException();
 			owner=new Harmony("com.lorvofen.instaport.horizon");
-			owner.Patch(c,new HarmonyMethod(typeof(DistantLandscape),nameof(Before)));
-			owner.Patch(d,postfix:new HarmonyMethod(typeof(DistantLandscape),nameof(After)));
+			owner.Patch(createMeshes,new HarmonyMethod(typeof(DistantLandscape),nameof(Before)));
+			owner.Patch(onDisable,postfix:new HarmonyMethod(typeof(DistantLandscape),nameof(After)));
 		}catch(Exception e){Stop();Plugin.Log.LogWarning("Native distant terrain retained: "+e.GetType().Name);}
 	}
 	static void Before(TerrainLod __instance,int ___m_regionsPerAxis,float ___m_updateStepDistance){
