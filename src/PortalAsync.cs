@@ -174,7 +174,7 @@ namespace InstaPort
         }
         private static void MakeRoom()
         {
-            if (Count < 31) return;
+            if (Count < InstaPort.Core.PrerequisiteCapacity.GenericPendingLimit) return;
             Job victim = null;
             foreach (Job job in jobs.Values)
                 if (!Foreground(job) && (victim == null || job.Started < victim.Started)) victim = job;
@@ -448,7 +448,7 @@ namespace InstaPort
                 !InstaPort.Core.AsyncPreparation.CanReserve(resident, Count, Plugin.ObjectLimit.Value,
                     startedThisFrame, lastLaunchLimit + 1))
             {
-                if (Count >= 31 ||
+                if (Count >= InstaPort.Core.PrerequisiteCapacity.GenericPendingLimit ||
                     resident + Count >= Plugin.ObjectLimit.Value) launchPendingDenied++;
                 else launchCountDenied++;
                 admissionBlockedFrame = Time.frameCount;
