@@ -32,7 +32,7 @@ internal static class LocationCloneDiagnostics
     static readonly Dictionary<int, Entry> entries = new();
     static readonly HashSet<ZDOID> seen = new();
     static readonly Queue<ZDOID> identityOrder = new();
-    static readonly List<Entry> reports = new(128);
+    static readonly List<Entry> reports = new(MaximumPrefabs);
     const int MaximumPrefabs = 128;
     const int MaximumIdentities = 4096;
     static int omitted;
