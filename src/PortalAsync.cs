@@ -636,7 +636,7 @@ namespace InstaPort
                         subT0 = Stopwatch.GetTimestamp();
                         clone.transform.SetParent(null, true); detachMs += Elapsed(subT0);
                         subT0 = Stopwatch.GetTimestamp();
-                        using (ActivationDiagnostics.Scope budget = ActivationDiagnostics.Begin(original.name, job.World))
+                        using (ActivationDiagnostics.Scope scope = ActivationDiagnostics.Begin(original.name, job.World))
                             clone.SetActive(true);
                         double awake = Elapsed(subT0); awakeMs += awake;
                         ActivationDiagnostics.SlowPrefab(original, awake);
