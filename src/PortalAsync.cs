@@ -596,8 +596,8 @@ namespace InstaPort
                 { Disable("staging_invariant_failed"); return; }
                 completionWindow.Completion(Time.frameCount, measuringIntegration);
                 maxLatencyMs = Math.Max(maxLatencyMs, (Time.unscaledTime - job.Started) * 1000.0);
-                InstaPort.Core.AsyncRetry success;
-                if (retries.TryGetValue(job.Prefab, out success)) success.Succeeded(job.Started);
+                InstaPort.Core.AsyncRetry retry;
+                if (retries.TryGetValue(job.Prefab, out retry)) retry.Succeeded(job.Started);
                 job.CompletedAt = Time.unscaledTime;
                 if (job.Ready != null) job.Ready(job.Data);
             }
